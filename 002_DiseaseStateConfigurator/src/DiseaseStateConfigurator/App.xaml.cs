@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DiseaseStateConfigurator
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,106 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using DiseaseStateDB;
+using System.Data.Entity.Validation;
+using System.Globalization;
+using System.Windows.Data;
+
+namespace DiseaseStateConfigurator
+{
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            // Create the view model
+            view = new MainWindowViewModel(this);
+            // The ribbon grid and the three context menus each need the view model set explicitly.
+            // A ContextMenu is not part of the window's visual tree, so it does not inherit a
+            // DataContext.
+            controlGrid.DataContext = view;
+
+            typeContext.DataContext = view;
+            stateContext.DataContext = view;
+            paramContext.DataContext = view;
+
+
+            // Subscribe for close event
+            view.CloseEvent += new EventHandler(Close);
+
+            // DataGridContext has an empty body, so this subscription has no effect.
+            patientTypeDataGrid.MouseRightButtonUp += view.DataGridContext;
+        }
+
+
+        /// <summary>
+        /// Create connection to data base
+        /// </summary>
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Connect runs on Loaded, after InitializeComponent has created the resources it looks
+            // up.
+            view.Connect();
+        }
+
+        private MainWindowViewModel view;
+
+        /// <summary>
+        /// Close the window.
+        /// </summary>
+        /// <param name="sender">the window</param>
+        /// <param name="e">close event</param>
+        private void Close(object sender, EventArgs e)
+        {
+            // Calls Window.Close; a call to this class's own Close(object, EventArgs) would
+            // recurse.
+            base.Close();
+        }
+
+        /// <summary>
+        /// Calls the selection handler of the view for the specified data grid.
+        /// </summary>
+        /// <param name="sender">the datagrid</param>
+        /// <param name="e">selection changed event</param>
+        private void patientTypeDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            view.PatientTypes_SelectionChanged(sender, e);
+        }
+    }
+
+    /// <summary>
+    /// Shows the module name of the variable whose ID is bound. The ConverterParameter must be the
+    /// variables CollectionViewSource.
+    /// </summary>
+    public class IDToNameConverter : IValueConverter
+    {
+
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            int val = System.Convert.ToInt32(value);
+            
+            string abbr;
+            System.Collections.ObjectModel.ObservableCollection<Variables> variableSource = 
+                (((CollectionViewSource)parameter).Source as System.Collections.ObjectModel.ObservableCollection<Variables>);
+            try
+            {
+                // First throws when no variable has this ID, for example on a new row.
+                abbr = variableSource.First(v => v.VariableID == val).Modules.Name;
+            }
+            catch {
+                // Falls back to the first variable's module. This throws too if the list is empty.
+                abbr = variableSource.First().Modules.Name;
+            }
+                       
+            object out_val = abbr;
+            return out_val;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}

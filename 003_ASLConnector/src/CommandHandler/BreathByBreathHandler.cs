@@ -1,0 +1,144 @@
+using ASLFileHandler;
+using PipeConnector;
+using PipeConnector.ClientDataHandler;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ASLConnector.CommandHandler
+{
+    public class BreathByBreathHandler : SpecificCommandHandler
+    {
+        private static readonly string _header = "BreathByBreath:";
+        private bool breathbybreath_subscription;
+        private int thread_id;
+        List<ushort> subscriptions;
+
+        public override string Header
+        {
+            get { return _header; }
+        }
+
+        public BreathByBreathHandler(MainHandler Handler, int ThreadID) : base(Handler)
+        {
+            thread_id = ThreadID;
+            Handler.CloseEvent += new EventHandler(CloseAction);
+            subscriptions = new List<ushort>();
+        }
+
+        public override void ExecuteCommands(string[] Commands)
+        {
+            bool Subscribed = false;
+            string subscribed = "";
+            for (byte i = 0; i < Commands.Length; i++)
+            {
+                MainHandler.ASLLogger.Log("BBBHANDLER", "Command: " + Commands[i], null);
+                if (Commands[i] != "")
+                {
+                    subscribed += Commands[i] + ", ";
+                    switch (Commands[i])
+                    {
+                        case "PIF":
+                            HandleBreathByBreathEntry(0);
+                            Subscribed = true;
+                            break;
+                        case "PEF":
+                            HandleBreathByBreathEntry(1);
+                            Subscribed = true;
+                            break;
+                        case "TidalVolume":
+                            HandleBreathByBreathEntry(2);
+                            Subscribed = true;
+                            break;
+                        case "PEEP":
+                            HandleBreathByBreathEntry(3);
+                            Subscribed = true;
+                            break;
+                        case "PIP":
+                            HandleBreathByBreathEntry(4);
+                            Subscribed = true;
+                            break;
+                        case "PEP":
+                            HandleBreathByBreathEntry(5);
+                            Subscribed = true;
+                            break;
+                        case "BreathRate":
+                            HandleBreathByBreathEntry(6);
+                            Subscribed = true;
+                            break;
+                        case "IToERatio":
+                            HandleBreathByBreathEntry(7);
+                            Subscribed = true;
+                            break;
+                        case "BreathNumber":
+                            HandleBreathByBreathEntry(8);
+                            Subscribed = true;
+                            break;
+                        case "PPLAT":
+                            HandleBreathByBreathEntry(9);
+                            Subscribed = true;
+                            break;
+                    }
+                }
+            }
+            MainHandler.ASLLogger.Log("BreathByBreathHandler", "Client on thread [" + thread_id + "] subscribed/unsubscribed to/from signal: " + subscribed);
+            if (Subscribed)
+            {
+                if (DataToSend(DataHandler.BreathByBreathData.ToProcess))
+                {
+                    if (!breathbybreath_subscription)
+                    {
+                        DataHandler.NewBreathByBreathdataEvent += new NewBreathByBreathDataEventHandler(SendBreathByBreathData);
+                        breathbybreath_subscription = true;
+                    }
+                }
+                else
+                {
+
+                    DataHandler.NewBreathByBreathdataEvent -= new NewBreathByBreathDataEventHandler(SendBreathByBreathData);
+                    breathbybreath_subscription = false;
+                }
+            }
+        }
+
+        private void HandleBreathByBreathEntry(ushort VariableNumber)
+        {
+            if (!subscriptions.Contains(VariableNumber))
+            {
+                subscriptions.Add(VariableNumber);
+                DataHandler.BreathByBreathData.Addvalue(VariableNumber, thread_id);
+            }
+            else
+            {
+                subscriptions.Remove(VariableNumber);
+                DataHandler.BreathByBreathData.RemoveValue(VariableNumber, thread_id);
+            }
+        }
+
+        private bool DataToSend(bool[] values)
+        {
+            foreach (bool value in values)
+            {
+                if (value)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private void SendBreathByBreathData(object sender, NewBreathByBreathDataEventArgs e)
+        {
+            byte[] Order = DataHandler.BreathByBreathData.ReturnOrder(thread_id, true);
+
+
+            OnSend(new DataEventArgs(DataHandler.ReorganizeData(e.DataArray, Order)));
+        }
+
+        private void CloseAction(object sender, EventArgs e)
+        {
+            DataHandler.NewBreathByBreathdataEvent -= new NewBreathByBreathDataEventHandler(SendBreathByBreathData);
+            DataHandler.BreathByBreathData.RemoveAll(thread_id);
+        }
+    }
+}

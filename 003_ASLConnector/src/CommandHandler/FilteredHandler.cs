@@ -1,0 +1,178 @@
+using ASLFileHandler;
+using PipeConnector;
+using PipeConnector.ClientDataHandler;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ASLConnector.CommandHandler
+{
+    public class FilteredHandler : SpecificCommandHandler
+    {
+        private static readonly string _header = "Filtered:";
+        private bool filtered_subscription;
+        private int thread_id;
+        List<ushort> subscriptions;
+
+        public override string Header
+        {
+            get { return _header; }
+        }
+
+        public FilteredHandler(MainHandler Handler, int ThreadID) : base(Handler)
+        {
+            thread_id = ThreadID;
+            Handler.CloseEvent += new EventHandler(CloseAction);
+            subscriptions = new List<ushort>();
+        }
+
+        public override void ExecuteCommands(string[] Commands)
+        {
+            bool Subscribed = false;
+            string subscribed = "";
+            for (byte i = 0; i < Commands.Length; i++)
+            {
+                if (Commands[i] != "")
+                {
+                    subscribed += Commands[i] + ", ";
+                    switch (Commands[i])
+                    {
+                        case "Time":
+                            HandleFilteredEntry(0);                            
+                            Subscribed = true;
+                            break;
+                        case "AirwayPressure":
+                            HandleFilteredEntry(1);                            
+                            Subscribed = true;
+                            break;
+                        case "MusclePressure":
+                            HandleFilteredEntry(2);
+                            Subscribed = true;
+                            break;
+                        case "TrachealPressure":
+                            HandleFilteredEntry(3);
+                            Subscribed = true;
+                            break;
+                        case "Chamber1Volume":
+                            HandleFilteredEntry(4);
+                            Subscribed = true;
+                            break;
+                        case "Chamber2Volume":
+                            HandleFilteredEntry(5);
+                            Subscribed = true;
+                            break;
+                        case "TotalVolume":
+                            HandleFilteredEntry(6);
+                            Subscribed = true;
+                            break;
+                        case "Chamber1Pressure":
+                            HandleFilteredEntry(7);
+                            Subscribed = true;
+                            break;
+                        case "Chamber2Pressure":
+                            HandleFilteredEntry(8);
+                            Subscribed = true;
+                            break;
+                        case "BreathFileNumber":
+                            HandleFilteredEntry(9);
+                            Subscribed = true;
+                            break;
+                        case "Aux1":
+                            HandleFilteredEntry(11);
+                            Subscribed = true;
+                            break;
+                        case "Aux2":
+                            HandleFilteredEntry(12);
+                            Subscribed = true;
+                            break;
+                        case "OxygenSensor":
+                            HandleFilteredEntry(13);
+                            Subscribed = true;
+                            break;
+                        case "Chamber1Flow":
+                            HandleFilteredEntry(14);
+                            Subscribed = true;
+                            break;
+                        case "Chamber2Flow":
+                            HandleFilteredEntry(15);
+                            Subscribed = true;
+                            break;
+                        case "TotalFlow":
+                            HandleFilteredEntry(16);
+                            Subscribed = true;
+                            break;
+                        case "TidalVolume":
+                            HandleFilteredEntry(10);
+                            Subscribed = true;
+                            break;
+                    }
+                }
+            }
+            MainHandler.ASLLogger.Log("FilteredHandler", "Client on thread [" + thread_id + "] subscribed/unsubscribed to/from signal: " + subscribed);
+            if (Subscribed)
+            {
+                MainHandler.ASLLogger.Log("FilteredHandlerX", "Filtered change found.");
+                if (DataToSend(DataHandler.FilterData.ToProcess))
+                {
+                    MainHandler.ASLLogger.Log("FilteredHandlerX", $"DataToSend was {DataToSend(DataHandler.FilterData.ToProcess)}...");
+                    if (!filtered_subscription)
+                    {
+                        DataHandler.NewFilteredDataEvent += new NewContionousDataEventHandler(SendFilteredData);
+                        filtered_subscription = true;
+                    }
+                }
+                else
+                {
+                    DataHandler.NewFilteredDataEvent -= new NewContionousDataEventHandler(SendFilteredData);
+                    filtered_subscription = false;
+                }
+            }
+        }
+
+        private void HandleFilteredEntry(ushort VariableNumber)
+        {
+            if (!subscriptions.Contains(VariableNumber))
+            {
+                subscriptions.Add(VariableNumber);
+                DataHandler.FilterData.Addvalue(VariableNumber, thread_id);
+            }
+            else
+            {
+                subscriptions.Remove(VariableNumber);
+                DataHandler.FilterData.RemoveValue(VariableNumber, thread_id);
+            }
+        }
+
+        private bool DataToSend(bool[] values)
+        {
+            foreach (bool value in values)
+            {
+                if (value)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private void SendFilteredData(object sender, NewContinousDataEventArgs e)
+        {
+            try
+            {
+                byte[] Order = DataHandler.FilterData.ReturnOrder(thread_id, true);
+                OnSend(new DataEventArgs(DataHandler.ReorganizeData(e.DataArray, false, Order)));
+            }
+            catch(Exception ERR)
+            {
+                MainHandler.ASLLogger.Log("DEBUG TEST", $"An error occurred somewhere in SendFilteredData - {ERR.Message}\n\n{ERR.StackTrace ?? "No Stack"}.");
+            }
+            
+        }
+
+        private void CloseAction(object sender, EventArgs e)
+        {
+            DataHandler.NewFilteredDataEvent -= new NewContionousDataEventHandler(SendFilteredData);
+            DataHandler.FilterData.RemoveAll(thread_id);
+        }
+    }
+}

@@ -1,0 +1,155 @@
+using System;
+using System.Linq;
+using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Threading;
+using System.Security.Principal;
+using System.Runtime.Remoting.Messaging;
+using System.Diagnostics;
+using ASLFileHandler;
+
+namespace PipeConnector {
+
+    public class PipeClient : Pipe {
+
+        private string clientName = "PipeClient";
+
+        private NamedPipeClientStream in_pipeClient;
+
+        private NamedPipeClientStream out_pipeClient;
+
+        public override event NewDataEventHandler NewDataEvent;
+        protected override void OnNewData(NewDataEventArgs e) {
+
+            Delegate[] invocationList = NewDataEvent.GetInvocationList();
+            for (int i = 0; i < invocationList.Count(); ++i) {
+                NewDataEventHandler handler = (NewDataEventHandler)invocationList[i];
+
+                handler.BeginInvoke(this, e, new AsyncCallback(EndAsyncEvent), null);
+
+            }
+        }
+
+        private void EndAsyncEvent(IAsyncResult iar) {
+            var ar = (AsyncResult)iar;
+            var invokedMethod = (NewDataEventHandler)ar.AsyncDelegate;
+
+            // End the blocking call to the event handler.
+            try {
+                invokedMethod.EndInvoke(iar);
+            } catch {
+                GlobalLogger.Log("PipeClient", "An event listener was destroyed!");
+            }
+        }
+
+        public bool Start() {
+            return this.Start("Default");
+        }
+
+        public bool Start(string ClientName) {
+            clientName = ClientName;
+
+            EventWaitHandle connector_wait_handle;
+
+            if (!EventWaitHandle.TryOpenExisting("WaitForASLConnector", out connector_wait_handle)) {
+                SecurityIdentifier saSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+                EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(saSid, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow);
+                EventWaitHandleSecurity security = new EventWaitHandleSecurity();
+                security.AddAccessRule(rule);
+
+                bool createdNew;
+                connector_wait_handle = new EventWaitHandle(false, EventResetMode.AutoReset, "WaitForASLConnector", out createdNew, security);
+
+                ASLFileHandler.GlobalLogger.Initialize();
+
+                GlobalLogger.Log("PipeConnector", "Client " + ClientName + " is starting the ASLConnector");
+
+                Process ASLConnector = new Process();
+                ASLConnector.StartInfo.FileName = "ASLConnector.exe";
+                ASLConnector.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                ASLConnector.StartInfo.CreateNoWindow = true;
+                ASLConnector.Start();
+
+            }
+
+            GlobalLogger.Log("PipeConnector", "Client " + ClientName + " is waiting for permission to connect with ASLConnector");
+            int timeout = 5000;
+            if (!connector_wait_handle.WaitOne(timeout)) {
+                GlobalLogger.Log("PipeConnector", "Client " + ClientName + " waiting timed out. Retry.");
+                return this.Start(ClientName);
+            }
+            connector_wait_handle.Close();
+
+            GlobalLogger.Log("PipeConnector", "Client " + ClientName + " got permission to connect with ASLConnector and is invoking connection...");
+
+            // Open the pipes
+            out_pipeClient = new NamedPipeClientStream(".", "ASLInPipe", PipeDirection.Out, PipeOptions.None, TokenImpersonationLevel.Identification);
+            in_pipeClient = new NamedPipeClientStream(".", "ASLOutPipe", PipeDirection.In, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
+
+            out_pipeClient.Connect();
+            in_pipeClient.Connect();
+
+            // Create streams from the pipes
+            out_stream = new StreamString(out_pipeClient);
+            in_stream = new StreamString(in_pipeClient);
+
+            // Test connection
+            string serverMessage = in_stream.ReadString();
+            if (serverMessage == "I am the one true server!") {
+                GlobalLogger.Log("PipeConnector", "Client " + ClientName + " established connection with ASLConnector");
+
+                // Send client name
+                out_stream.WriteString(ClientName);
+                return true;
+            } else {
+                GlobalLogger.Log("PipeConnector", "Client " + ClientName + " refused connection with ASLConnector: Wrong verification string.");
+                
+                in_pipeClient.Close();
+                out_pipeClient.Close();
+
+                return false;
+            }
+        }
+
+        public void ReadOnce() {
+            OnNewData(new NewDataEventArgs(in_stream.ReadString()));
+        }
+
+        public override void Close() {
+            if (out_stream != null) {
+                GlobalLogger.Log("PipeConnector", "Client " + clientName + " is closing the connection with ASLConnector.");
+
+                closing = true;
+
+                out_stream.WriteString("Server:\nclose");
+
+                this.NewDataEvent += (object sender, NewDataEventArgs e) => {
+                    int nl = e.Data.IndexOf("\n");
+
+                    if (nl == -1) {
+                        return;
+                    } else {
+                        string header = e.Data.Substring(0, nl);
+                        string reponse = e.Data.Substring(nl + 1, e.Data.Length - nl - 1);
+
+                        if (reponse == "ACK") {
+                            in_pipeClient.Close();
+                            out_pipeClient.Close();
+                        }
+
+                        GlobalLogger.Log("PipeConnector", "Client " + clientName + " successfully closed connecction with ASLConnector.");
+                    }
+                };
+            }
+        }
+
+        public override void Kill() {
+            GlobalLogger.Log("PipeConnector", "Client " + clientName + " was killed, because the connection to the server was lost.");
+
+            closing = true;
+
+            in_pipeClient.Close();
+            out_pipeClient.Close();
+        }
+    }
+}
