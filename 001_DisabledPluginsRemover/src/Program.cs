@@ -9,7 +9,7 @@ namespace DisabledPluginsRemover
         static void Main(string[] args)
         {
             String UserProfile = System.Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            String ConfigurationPath = "\\Zalrevel Simulation\\Other files\\Profiles\\LLEAPPluginConfiguration.xml";
+            String ConfigurationPath = "/Zalrevel Simulation/Other files/Profiles/LLEAPPluginConfiguration.xml";
             String ConfigurationFullPath = UserProfile + ConfigurationPath;
 
             if (System.IO.File.Exists(ConfigurationFullPath))

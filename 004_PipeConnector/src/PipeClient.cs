@@ -4,7 +4,7 @@ using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Threading;
 using System.Security.Principal;
-using System.Runtime.Remoting.Messaging;
+using System.Threading.Tasks;
 using System.Diagnostics;
 using ASLFileHandler;
 
@@ -25,21 +25,13 @@ namespace PipeConnector {
             for (int i = 0; i < invocationList.Count(); ++i) {
                 NewDataEventHandler handler = (NewDataEventHandler)invocationList[i];
 
-                handler.BeginInvoke(this, e, new AsyncCallback(EndAsyncEvent), null);
+                Task.Run(() => handler(this, e)).ContinueWith(EndAsyncEvent, TaskContinuationOptions.OnlyOnFaulted);
 
             }
         }
 
-        private void EndAsyncEvent(IAsyncResult iar) {
-            var ar = (AsyncResult)iar;
-            var invokedMethod = (NewDataEventHandler)ar.AsyncDelegate;
-
-            // End the blocking call to the event handler.
-            try {
-                invokedMethod.EndInvoke(iar);
-            } catch {
-                GlobalLogger.Log("PipeClient", "An event listener was destroyed!");
-            }
+        private void EndAsyncEvent(Task handlerTask) {
+            GlobalLogger.Log("PipeClient", "An event listener was destroyed!");
         }
 
         public bool Start() {
@@ -49,36 +41,39 @@ namespace PipeConnector {
         public bool Start(string ClientName) {
             clientName = ClientName;
 
-            EventWaitHandle connector_wait_handle;
+            // Named events and their ACLs are Windows-only; elsewhere Connect below waits for the server.
+            if (OperatingSystem.IsWindows()) {
+                EventWaitHandle connector_wait_handle;
 
-            if (!EventWaitHandle.TryOpenExisting("WaitForASLConnector", out connector_wait_handle)) {
-                SecurityIdentifier saSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-                EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(saSid, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow);
-                EventWaitHandleSecurity security = new EventWaitHandleSecurity();
-                security.AddAccessRule(rule);
+                if (!EventWaitHandle.TryOpenExisting("WaitForASLConnector", out connector_wait_handle)) {
+                    SecurityIdentifier saSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+                    EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(saSid, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow);
+                    EventWaitHandleSecurity security = new EventWaitHandleSecurity();
+                    security.AddAccessRule(rule);
 
-                bool createdNew;
-                connector_wait_handle = new EventWaitHandle(false, EventResetMode.AutoReset, "WaitForASLConnector", out createdNew, security);
+                    bool createdNew;
+                    connector_wait_handle = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, "WaitForASLConnector", out createdNew, security);
 
-                ASLFileHandler.GlobalLogger.Initialize();
+                    ASLFileHandler.GlobalLogger.Initialize();
 
-                GlobalLogger.Log("PipeConnector", "Client " + ClientName + " is starting the ASLConnector");
+                    GlobalLogger.Log("PipeConnector", "Client " + ClientName + " is starting the ASLConnector");
 
-                Process ASLConnector = new Process();
-                ASLConnector.StartInfo.FileName = "ASLConnector.exe";
-                ASLConnector.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                ASLConnector.StartInfo.CreateNoWindow = true;
-                ASLConnector.Start();
+                    Process ASLConnector = new Process();
+                    ASLConnector.StartInfo.FileName = "ASLConnector.exe";
+                    ASLConnector.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    ASLConnector.StartInfo.CreateNoWindow = true;
+                    ASLConnector.Start();
 
+                }
+
+                GlobalLogger.Log("PipeConnector", "Client " + ClientName + " is waiting for permission to connect with ASLConnector");
+                int timeout = 5000;
+                if (!connector_wait_handle.WaitOne(timeout)) {
+                    GlobalLogger.Log("PipeConnector", "Client " + ClientName + " waiting timed out. Retry.");
+                    return this.Start(ClientName);
+                }
+                connector_wait_handle.Close();
             }
-
-            GlobalLogger.Log("PipeConnector", "Client " + ClientName + " is waiting for permission to connect with ASLConnector");
-            int timeout = 5000;
-            if (!connector_wait_handle.WaitOne(timeout)) {
-                GlobalLogger.Log("PipeConnector", "Client " + ClientName + " waiting timed out. Retry.");
-                return this.Start(ClientName);
-            }
-            connector_wait_handle.Close();
 
             GlobalLogger.Log("PipeConnector", "Client " + ClientName + " got permission to connect with ASLConnector and is invoking connection...");
 

@@ -80,7 +80,7 @@ namespace PipeConnector
                 if(!closing) {
                     closing = true;
                     // Send close acknoledgement
-                    out_stream.WriteString("Server:\n ack");
+                    out_stream.WriteString("Server:\nACK");
                     in_pipe.Close();
                     out_pipe.Close();
                 }
@@ -110,10 +110,15 @@ namespace PipeConnector
         static private byte mincount = 1;
 
         static public void Run() {
-            if (EventWaitHandle.TryOpenExisting("WaitForASLConnector", out connector_wait_handle)) {
+            if (OperatingSystem.IsWindows() && EventWaitHandle.TryOpenExisting("WaitForASLConnector", out connector_wait_handle)) {
                 GlobalLogger.Log("PipeServer", "ASL500 pipe server started on client request");
 
                 GlobalLogger.Log("PipeServer", "Released waiting clients");
+            } else if (!OperatingSystem.IsWindows()) {
+                // Named events and their ACLs are Windows-only: the clients connect straight to the pipes.
+                connector_wait_handle = new EventWaitHandle(false, EventResetMode.AutoReset);
+                ASLFileHandler.GlobalLogger.Initialize();
+                GlobalLogger.Log("PipeServer", "ASL500 pipe server started");
             } else {
                 SecurityIdentifier saSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
                 EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(saSid, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow);
@@ -121,7 +126,7 @@ namespace PipeConnector
                 security.AddAccessRule(rule);
 
                 bool createdNew;
-                connector_wait_handle = new EventWaitHandle(false, EventResetMode.AutoReset, "WaitForASLConnector", out createdNew, security);
+                connector_wait_handle = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, "WaitForASLConnector", out createdNew, security);
 
                 ASLFileHandler.GlobalLogger.Initialize();
 

@@ -29,7 +29,11 @@ namespace ASLFileHandler
                 // Reuses an existing mutex of this name if one is found. Otherwise it creates a
                 // named system-wide mutex that the Everyone group (WorldSid) may fully use, so
                 // processes under other accounts can share it.
-                if (!Mutex.TryOpenExisting("WaitForASLConnector", out mutex))
+                if (!OperatingSystem.IsWindows())
+                {
+                    mutex = new Mutex(false, "GlobalASL500Logger");
+                }
+                else if (!Mutex.TryOpenExisting("WaitForASLConnector", out mutex))
                 {
                     var CurrentUserRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
 
@@ -38,7 +42,7 @@ namespace ASLFileHandler
                     // Create a system-wide mutex with everybody access rights
                     bool Res;
                     // false means the mutex is not owned on creation.
-                    mutex = new Mutex(false, "GlobalASL500Logger", out Res, MutexSecurity);
+                    mutex = MutexAcl.Create(false, "GlobalASL500Logger", out Res, MutexSecurity);
                 }
             }
             else
@@ -62,7 +66,7 @@ namespace ASLFileHandler
             if (loggerPath == null)
             {
                 // get the path from registry
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\ASLConnector.exe");
+                RegistryKey key = Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\ASLConnector.exe");
                 if (key != null) loggerPath = key.GetValue("Path").ToString() + "Logs\\";
                 else loggerPath = "";
             }
