@@ -1,20 +1,15 @@
 using System;
 using System.Threading;
-using AltaLor.SDK.Devices;
+using IngMar.SDK.Devices;
 using System.Diagnostics;
 using System.Collections.Generic;
 using Zeroconf;
 using System.Net;
 using System.Threading.Tasks;
 using System.Linq;
-using AltaLor.SDK.DataModels.ASLData;
-using AltaLor.SDK.FunctionClasses.Helpers_and_Utils;
-using AltaLor.SDK.FunctionClasses.Helpers_and_Utils.Data_Processing;
+using ASLConnector.Models;
 using System.IO;
-using AltaLor.SDK.Models;
-using AltaLor.SDK.PipeLines;
 using System.Text.RegularExpressions;
-using AltaLor.Isl;
 using System.Globalization;
 using FileLogger = ASLFileHandler.Logger;
 
@@ -37,7 +32,7 @@ namespace ASLConnector
         static Mutex mutex = new Mutex();
         private static byte _state = (byte)StateEnum.UNCONNECTED;
         private static bool _remoteControlled = false;
-        private static AltaLor.Isl.LungModel pmodel;
+        private static IngMar.Isl.LungModel pmodel;
         static string pausedEffort = null;
         static string pausedExpEffort = null;
         static double pausedEffortVal = -1.0;
@@ -59,7 +54,7 @@ namespace ASLConnector
         {
             get
             {
-                return localDevice.Status != AltaLor.SDK.Devices.Device.DeviceStates.NOTCONNECTED;
+                return localDevice.Status != IngMar.SDK.Devices.Device.DeviceStates.NOTCONNECTED;
             }
         }
         public static byte State
@@ -105,7 +100,7 @@ namespace ASLConnector
 
         static ASLConnector()
         {
-            pmodel = AltaLor.Isl.LungModel.AdultNormal();
+            pmodel = IngMar.Isl.LungModel.AdultNormal();
             pausedEffortVal = -1.0;
             pausedEffortExpVal = -1.0;
             EXIT_REQUEST             = false;
@@ -141,7 +136,7 @@ namespace ASLConnector
 
         }
 
-        static void LocalDevice_OnLungModelChanged(Device device, AltaLor.SDK.Models.LungModel model)
+        static void LocalDevice_OnLungModelChanged(Device device, IngMar.SDK.Models.LungModel model)
         {
             MainHandler.ASLLogger.Log("Device Event", "Lung Model Changed");           
 
@@ -194,7 +189,7 @@ namespace ASLConnector
                     {
                         // A host whose address equals the peripheral server IP is treated as a
                         // serial connection; anything else is treated as TCP.
-                        if (foundDetails.IPAddress == AltaLor.SDK.FunctionClasses.Helpers_and_Utils.PeripheralHelper.ServerIP)
+                        if (foundDetails.IPAddress == IngMar.SDK.FunctionClasses.Helpers_and_Utils.PeripheralHelper.ServerIP)
                         {
                             foundDetails.ConnectionType = "Serial";
                         }
@@ -242,7 +237,7 @@ namespace ASLConnector
         {
             if (localDevice == null)
                 localDevice = new Device(null, MainHandler.BridgeClient.ManikinIPAddress.ToString())  
-                { DataRate = RATE_DIVIDER, DeviceType = AltaLor.SDK.Devices.Device.IslType.V2 };
+                { DataRate = RATE_DIVIDER, DeviceType = IngMar.SDK.Devices.Device.IslType.V2 };
 
             string ipOverride = null;
             bool deviceOverride = false;
@@ -424,7 +419,7 @@ namespace ASLConnector
                 {
                     MainHandler.ASLLogger.Log("ASLConnector RunSim", "Device seems to be null, rebuilding...");
                     localDevice = new Device(null, MainHandler.BridgeClient.ManikinIPAddress.ToString())
-                    { DataRate = RATE_DIVIDER, DeviceType = AltaLor.SDK.Devices.Device.IslType.V2 };
+                    { DataRate = RATE_DIVIDER, DeviceType = IngMar.SDK.Devices.Device.IslType.V2 };
                 }
                 catch
                 {
@@ -600,8 +595,8 @@ namespace ASLConnector
                             _bufferLivedata.AddRange(liveData);
 
                             // This must run before GetTidalVolume, which reads
-                            // BreathParsing.MinimumVolIndices as indices into _bufferLivedata.
-                            await BreathParsing.FastParseBreath(_bufferLivedata, _breathStartVolThreshold, _expStartVolumeThreshold, _endOfSim);
+                            // DataProcessor.MinimumVolIndices as indices into _bufferLivedata.
+                            await DataProcessor.FastParseBreath(_bufferLivedata, _breathStartVolThreshold, _expStartVolumeThreshold, _endOfSim);
 
                             try
                             {
@@ -650,7 +645,7 @@ namespace ASLConnector
                                 VarsForAnalysisList, 0);
 
                             var ValidBreathIndices = new ASLBreathIndices();
-                            ValidBreathIndices = await BreathParsing.GetBreathIndices(processedData.Data, 2, 2, -0.1, false,
+                            ValidBreathIndices = await DataProcessor.GetBreathIndices(processedData.Data, 2, 2, -0.1, false,
                                 VarsForAnalysisList[VarsForAnalysisList.Count() - 1].SamplePeriod);
 
 
@@ -669,10 +664,10 @@ namespace ASLConnector
                             }
 
                             var processedDataLiveData = await CreateProcessedData.ProcessData(await CreateProcessedData.ConvertmLtoL(_bufferLivedata),
-                                VarsForAnalysisList, 0);
+                                VarsForAnalysisList);
 
                             var ValidBreathIndicesLiveData = new ASLBreathIndices();
-                            ValidBreathIndicesLiveData = await BreathParsing.GetBreathIndices(processedDataLiveData.Data, 2, 2, -0.1, false,
+                            ValidBreathIndicesLiveData = await DataProcessor.GetBreathIndices(processedDataLiveData.Data, 2, 2, -0.1, false,
                                 VarsForAnalysisList[VarsForAnalysisList.Count() - 1].SamplePeriod);
 
                             if (processedDataLiveData != null && VarsForAnalysisList != null && VarsForAnalysisList.Count > 0)
@@ -800,7 +795,7 @@ namespace ASLConnector
         /// </summary>
         private static void GetTidalVolume(ushort NewValues, List<RawData> dataIn)
         {
-            if (BreathParsing.MinimumVolIndices.Count > 1)
+            if (DataProcessor.MinimumVolIndices.Count > 1)
             {
                 var newMinimumVolIdx = 0;
                 var newMinimumVol = 0.0;
@@ -813,9 +808,9 @@ namespace ASLConnector
                 {
                     // The last minimum applies to everything after it. Earlier ones apply only
                     // while the sample is older than the next minimum.
-                    if (newMinimumVolIdx == BreathParsing.MinimumVolIndices.Count - 1 || dataIn[i].Time < _bufferLivedata[BreathParsing.MinimumVolIndices[newMinimumVolIdx + 1]].Time)
+                    if (newMinimumVolIdx == DataProcessor.MinimumVolIndices.Count - 1 || dataIn[i].Time < _bufferLivedata[DataProcessor.MinimumVolIndices[newMinimumVolIdx + 1]].Time)
                     {
-                        newMinimumVol = _bufferLivedata[BreathParsing.MinimumVolIndices[newMinimumVolIdx]].TotalVolume;
+                        newMinimumVol = _bufferLivedata[DataProcessor.MinimumVolIndices[newMinimumVolIdx]].TotalVolume;
                         // Clamping a negative baseline to 0 means a baseline below zero never
                         // inflates the tidal volume.
                         if (newMinimumVol < 0) newMinimumVol = 0;
@@ -830,10 +825,10 @@ namespace ASLConnector
                     }
                 }
             }
-            else if (BreathParsing.MinimumVolIndices.Count > 0)
+            else if (DataProcessor.MinimumVolIndices.Count > 0)
             {
                 var minimumVolume = 0.0;
-                minimumVolume = _bufferLivedata[BreathParsing.MinimumVolIndices[0]].TotalVolume;
+                minimumVolume = _bufferLivedata[DataProcessor.MinimumVolIndices[0]].TotalVolume;
                 if (minimumVolume < 0) minimumVolume = 0;
 
                 for (var i = 0; i < (NewValues); i++)

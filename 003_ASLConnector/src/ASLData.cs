@@ -104,6 +104,7 @@ namespace ASLConnector
         public double Aux1 { get; set; }
         public double Aux2 { get; set; }
         public double OxygenSensor { get; set; }
+        public List<VarsForAnalysis> VarsForAnalysis { get; set; }
 
         public override string ToString()
         {

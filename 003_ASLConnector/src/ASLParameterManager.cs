@@ -442,18 +442,18 @@ namespace ASLConnector
         {
             // The file is written only in READYTOSTART or READYTOSTOP. In RUNNING the method waits
             // for the state to change. In any other state the upload is skipped without notice.
-            if (ASLConnector.State != ASL_Connector_Base.SimState.READYTOSTART &&
-                    ASLConnector.State != ASL_Connector_Base.SimState.READYTOSTOP)
+            if (ASLConnector.State != (byte)ASLConnector.StateEnum.CONNECTED &&
+                    ASLConnector.State != (byte)ASLConnector.StateEnum.SIMULATING)
             {
-                if (ASLConnector.State == ASL_Connector_Base.SimState.RUNNING)
+                if (ASLConnector.State == (byte)ASLConnector.StateEnum.INITIALIZESIMULATION)
                 {
                     // wait for sim to stop
-                    while (ASLConnector.State == ASL_Connector_Base.SimState.RUNNING) ;
+                    while (ASLConnector.State == (byte)ASLConnector.StateEnum.INITIALIZESIMULATION) ;
 
                     // After RUNNING ends, a state other than the two ready states abandons this
                     // upload.
-                    if (ASLConnector.State != ASL_Connector_Base.SimState.READYTOSTART &&
-                        ASLConnector.State != ASL_Connector_Base.SimState.READYTOSTOP)
+                    if (ASLConnector.State != (byte)ASLConnector.StateEnum.CONNECTED &&
+                        ASLConnector.State != (byte)ASLConnector.StateEnum.SIMULATING)
                     {
                         return;
                     }

@@ -1,15 +1,14 @@
 using ASLConnector;
-using ASLConnector.DataHandler;
+using static ASLConnector.DataHandler;
 using IngMar.SDK.DataModels.ASLData;
 using IngMar.SDK.DTO;
-using isl_interface;
+using ASLConnector.Models;
 using System;
 using System.CodeDom;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
-using System.Windows.Documents;
 
 namespace ASLConnector
 {
@@ -18,7 +17,7 @@ namespace ASLConnector
         /// <summary>
         /// MainHandler for breath-by-breath data
         /// </summary>
-        private static ToProcessHandler subscriptions = new ToProcessHandler((Int16)IngMar.SDK.Constants.BreathByBreathDataID.Count, Settings.BreathByBreathDataInfo);
+        private static ToProcessHandler subscriptions = new ToProcessHandler((byte)IngMar.SDK.Constants.BreathByBreathDataID.Count, Settings.BreathByBreathDataInfo);
         private static bool inspiration = true;
         private static bool expiration = false;
         private static bool checkPause = true;
@@ -757,29 +756,29 @@ namespace ASLConnector
             if (computation_needed)
             {
                 // Low-pass filtered flow
-                DataHandler.FilterData.Addvalue((Int16)IngMar.SDK.Constants.FilterData.FlowLowPass, 0);
+                DataHandler.FilterData.Addvalue((ushort)IngMar.SDK.Constants.FilterData.FlowLowPass, 0);
                 // Pause time
                 if (subscriptions.ToProcess[(Int16)IngMar.SDK.Constants.BreathByBreathDataID.TPause])
                 {
-                    DataHandler.FilterData.Addvalue((Int16)IngMar.SDK.Constants.FilterData.PauseTime, 0);
+                    DataHandler.FilterData.Addvalue((ushort)IngMar.SDK.Constants.FilterData.PauseTime, 0);
                 }
                 // Tidal Volume
                 if (subscriptions.ToProcess[(Int16)IngMar.SDK.Constants.BreathByBreathDataID.VInsp])
                 {
                     // To compute tidal volume (insp and exp)
-                    DataHandler.FilterData.Addvalue((Int16)IngMar.SDK.Constants.FilterData.V, 0);
+                    DataHandler.FilterData.Addvalue((ushort)IngMar.SDK.Constants.FilterData.V, 0);
                 }
                 // PIP
                 if (subscriptions.ToProcess[(Int16)IngMar.SDK.Constants.BreathByBreathDataID.PIP] || subscriptions.ToProcess[(Int16)IngMar.SDK.Constants.BreathByBreathDataID.Pressure] 
                     || subscriptions.ToProcess[(Int16)IngMar.SDK.Constants.BreathByBreathDataID.Pplat] || subscriptions.ToProcess[(Int16)IngMar.SDK.Constants.BreathByBreathDataID.PEEP])
                 {
                     // To find the peak pressure
-                    DataHandler.FilterData.Addvalue((Int16)IngMar.SDK.Constants.FilterData.P, 0);
+                    DataHandler.FilterData.Addvalue((ushort)IngMar.SDK.Constants.FilterData.P, 0);
                 }
                 // Breath rate
                 if (subscriptions.ToProcess[(Int16)IngMar.SDK.Constants.BreathByBreathDataID.F])
                 {
-                    DataHandler.FilterData.Addvalue((Int16)IngMar.SDK.Constants.FilterData.Time, 0);
+                    DataHandler.FilterData.Addvalue((ushort)IngMar.SDK.Constants.FilterData.Time, 0);
                 }
             }
         }

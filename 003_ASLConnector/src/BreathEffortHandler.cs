@@ -753,7 +753,7 @@ namespace ASLConnector
                 BreathEffortHandler.mutex.WaitOne();
                 // The path is relative to the working directory. If the breath folder is missing,
                 // DirectoryNotFoundException is thrown and logged.
-                var writer = new StreamWriter("breath\\current.in", false);
+                var writer = new StreamWriter("breath/current.in", false);
                 foreach (var t in PressureProfile)
                 {
                     writer.WriteLine(t.Pressure.ToString(CultureInfo.InvariantCulture));
@@ -782,7 +782,7 @@ namespace ASLConnector
                     mutex.ReleaseMutex();
                     return;
                 }
-                var writer = new StreamWriter("breath\\current.in", false);
+                var writer = new StreamWriter("breath/current.in", false);
                 foreach(var t in PressureProfile)
                 {
                     writer.WriteLine(t.Pressure.ToString());

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
-using ASLConnector.Data;
 using ASLConnector.Models;
 using IngMar.SDK;
 using ASLFileHandler;
@@ -121,7 +120,7 @@ namespace ASLConnector
         public static bool SetUpWriteRaw()
         {
             // Overwrites data.rwa with the header template, so each start begins a fresh raw file.
-            File.Copy("ASLdata\\header.rwa", "ASLdata\\data.rwa", true);
+            File.Copy("ASLdata/header.rwa", "ASLdata/data.rwa", true);
 
             return true;
         }
@@ -134,7 +133,7 @@ namespace ASLConnector
         /// </summary>
         public static void SetUpWriteFiltered(object sender, EventArgs e)
         {
-            StreamWriter file = new StreamWriter("ASLdata\\processed.rwa", false);
+            StreamWriter file = new StreamWriter("ASLdata/processed.rwa", false);
 
             string h = "";
 
@@ -157,7 +156,7 @@ namespace ASLConnector
 
         public static void SetUpWriteBreathByBreath(object sender, EventArgs e)
         {
-            StreamWriter file = new StreamWriter("ASLdata\\BreathByBreath.rwa", false);
+            StreamWriter file = new StreamWriter("ASLdata/BreathByBreath.rwa", false);
 
             string h = "";
 
@@ -182,7 +181,7 @@ namespace ASLConnector
         {
             int rows = array.GetLength(0);
             int columns = array.GetLength(1);
-            StreamWriter file = new StreamWriter("ASLdata\\data.rwa", true);
+            StreamWriter file = new StreamWriter("ASLdata/data.rwa", true);
 
             string linestring;
             for (int i = 0; i < rows; i++)
@@ -203,7 +202,7 @@ namespace ASLConnector
         {
             int rows = array.GetLength(0);
             int columns = array.GetLength(1);
-            StreamWriter file = new StreamWriter("ASLdata\\processed.rwa", true);
+            StreamWriter file = new StreamWriter("ASLdata/processed.rwa", true);
 
             string linestring;
             for (int i = 0; i < rows; i++)
@@ -221,7 +220,7 @@ namespace ASLConnector
         }
         public static void AppendedWriteBreathByBreath(object sender, NewBreathByBreathDataEventArgs e)
         {
-            StreamWriter file = new StreamWriter("ASLdata\\BreathByBreath.rwa", true);
+            StreamWriter file = new StreamWriter("ASLdata/BreathByBreath.rwa", true);
 
             string linestring = "";
             // Reads fixed positions 0 to 10, so both ToProcess and DataArray need at least 11
@@ -457,14 +456,14 @@ namespace ASLConnector
                 {
                     // We got here when we found one or more breaths
                     var processedData = await CreateProcessedData.ProcessData(
-                        data: await CreateProcessedData.ConvertmLtoL(rawData: RawBuffer),
-                        varsList: VarsForAnalysisList);
+                        data: await CreateProcessedData.ConvertmLtoL(buffer: RawBuffer),
+                        varsForAnalysis: VarsForAnalysisList);
                     var indices = await DataProcessor.GetBreathIndices(
-                        oo: processedData.Data,
-                        tSigDelay: 2,
-                        tTrigDelay: 2,
-                        minFlow: -0.1,
-                        computeAvgData: false,
+                        processedData: processedData.Data,
+                        BreathStartVolThreshold: 2,
+                        ExpStartVolumeThreshold: 2,
+                        EffortStartThreshold: -0.1,
+                        lastPoint: false,
                         samplePeriod: VarsForAnalysisList[VarsForAnalysisList.Count() - 1].SamplePeriod);
                     // Trims RawBuffer only when at least one volume maximum was found. The last
                     // maximum becomes index 0, so the breath still in progress stays for the next
@@ -486,7 +485,7 @@ namespace ASLConnector
             return true;
         }
 
-        public static async Task<bool> HandleData(IngMar.SDK.DataModels.ASLData.ASLProcessedData processedData, IngMar.SDK.DataModels.ASLData.ASLBreathIndices indices, List<IngMar.SDK.PipeLines.VarsForAnalysis> varsForAnalysis, IngMar.SDK.DTO.BreathByBreathDTO BBB = null, bool isFiltered = true)
+        public static async Task<bool> HandleData(ASLProcessedData processedData, ASLBreathIndices indices, List<VarsForAnalysis> varsForAnalysis, IngMar.SDK.DTO.BreathByBreathDTO BBB = null, bool isFiltered = true)
         {
             DataMutex.WaitOne();
             try
@@ -501,8 +500,7 @@ namespace ASLConnector
                     {
                         // Uses the sample period of the newest analysis entry; the Count > 0 check
                         // above guarantees that entry exists.
-                        var processedBBB = await IngMar.SDK.FunctionClasses.Helpers_and_Utils.Data_Processing.BreathByBreath.GetBreathByBreathData(processedData.Data, indices, varsForAnalysis.Last().SamplePeriod);
-                        BreathByBreathDataHandler.SendBreathByBreath(processedData.Data, processedBBB, indices);
+                        await BreathByBreathDataHandler.GetBreathByBreathData(processedData.Data, indices, varsForAnalysis.Last().SamplePeriod);
                     }
                 }
             }
@@ -645,20 +643,20 @@ namespace ASLConnector
             var conversionArray = new double[NewValues];
             // Body-temperature data is left unconverted. Any other value not listed in the switch
             // leaves an all-zero factor array, which zeroes the volume columns.
-            if (Settings.Conditions != (ushort)DataConditions.BodyTemp)
+            if (Settings.Conditions != (ushort)Settings.ConditionsEnum.AM)
             {
                 switch (Settings.Conditions)
                 {
-                    case (ushort)DataConditions.BTPS:
+                    case (ushort)Settings.ConditionsEnum.BTPS:
                         conversionArray = GetBTPSFactorArray(NewValues, DataArray);
                         break;
-                    case (ushort)DataConditions.STPD:
+                    case (ushort)Settings.ConditionsEnum.STPD:
                         conversionArray = GetSTPDFactorArray(NewValues, DataArray);
                         break;
-                    case (ushort)DataConditions.STPDT:
+                    case (ushort)Settings.ConditionsEnum.SPD_T20:
                         conversionArray = GetSPD_T20FactorArray(NewValues, DataArray);
                         break;
-                    case (ushort)DataConditions.ATPD:
+                    case (ushort)Settings.ConditionsEnum.ATPD:
                         conversionArray = GetATPDFactorArray(NewValues, DataArray);
                         break;
                 }

@@ -1,9 +1,6 @@
 using IngMar.SDK;
 using ASLFileHandler;
-using ASLFileHandler.Models;
 using Newtonsoft.Json;
-using isl_interface;
-using LaerdalBridgeClient;
 using System.Linq;
 using ASLConnector.Models;
 using System.Collections.Generic;

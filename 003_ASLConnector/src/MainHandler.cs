@@ -1,7 +1,7 @@
 using System.Reflection;
 using System.Runtime.InteropServices;
-using ASLConnector.ASLFileHandler;
-using ASLConnector.PipeConnector;
+using ASLFileHandler;
+using PipeConnector;
 using IngMar.SDK.Bridge;
 using Microsoft.Extensions.Configuration;
 using System.Diagnostics;
@@ -56,7 +56,7 @@ namespace ASLConnector
             // Clean-up; Dispose COM object pointer:
             try
             {
-                if (ASLConnector.State != ASLConnector.States.Unconnected)
+                if (ASLConnector.State != (byte)ASLConnector.StateEnum.UNCONNECTED)
                 {
                     ASLConnector.Disconnect(false);
                 }
@@ -109,7 +109,7 @@ namespace ASLConnector
 
             // This relative path resolves against the executable's folder because the current
             // directory was set just above.
-            ProcessStartInfo si = new ProcessStartInfo(".\\" + @"Bridge\LaerdalSimulatorBridge.exe");
+            ProcessStartInfo si = new ProcessStartInfo("./" + @"Bridge/LaerdalSimulatorBridge.exe");
             ASLLogger.Log("BRIDGE", "Looking for process at " + Path.GetFullPath(si.FileName));
             Process? process1 = Process.Start(si);
 
@@ -161,7 +161,7 @@ namespace ASLConnector
                 
                 // Handle Ctrl-C interrupt
                 _handler += Handler;
-                SetConsoleCtrlHandler(_handler, true);
+                if (OperatingSystem.IsWindows()) SetConsoleCtrlHandler(_handler, true);
 
                 // Read settings:
                 Settings.Read(Configuration);
@@ -273,7 +273,7 @@ namespace ASLConnector
 
         private static void BridgeClient_Error(object? sender, ErrorEventArgs e)
         {
-            System.Windows.MessageBox.Show("Error in Bridge: " + e.GetException().Message);
+            ASLLogger.Log("BRIDGE", "Error in Bridge: " + e.GetException().Message);
         }
 
         private static void Ad_UnhandledException(object sender, UnhandledExceptionEventArgs e)

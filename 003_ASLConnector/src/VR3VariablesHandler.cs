@@ -7,7 +7,7 @@ using System.Xml;
 using System.Xml.Serialization;
 
 
-using ASLConnector.ASLFileHandler;
+using ASLFileHandler;
 
 namespace ASLConnector
 {

@@ -109,7 +109,7 @@ namespace ASLFileHandler
 
         public override void MakeFromFile()
         {
-            MakeFromFile(path + @"\lung.ini");
+            MakeFromFile(path + "/lung.ini");
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace ASLFileHandler
             //take the mutex
             mutex.WaitOne();
             //create our writer
-            StreamWriter writer = new StreamWriter(path + "\\lung.ini", !overwrite);
+            StreamWriter writer = new StreamWriter(path + "/lung.ini", !overwrite);
 
             //determine if we override the file or not then add the header or not
             if (overwrite)
@@ -184,7 +184,7 @@ namespace ASLFileHandler
             mutex.WaitOne();
             try
             {
-                StreamReader reader = new StreamReader(path + "\\ASLident.txt");
+                StreamReader reader = new StreamReader(path + "/ASLident.txt");
                 _ident = reader.ReadToEnd().ToString();
                 // Keeps only characters 4 to 7 of the file. A file shorter than eight characters
                 // throws, and the catch leaves the ident null.
@@ -202,7 +202,7 @@ namespace ASLFileHandler
         {
             mutex.WaitOne();
             // false truncates the file, so it holds only the current ident and a line break.
-            StreamWriter writer = new StreamWriter(path + "\\ASLident.txt", false);
+            StreamWriter writer = new StreamWriter(path + "/ASLident.txt", false);
             writer.WriteLine(_ident);
             writer.Close();
             mutex.ReleaseMutex();
@@ -212,7 +212,7 @@ namespace ASLFileHandler
         {
             mutex.WaitOne();
             // File.Delete does not throw when the file is already absent.
-            File.Delete(path + "\\ASLident.txt");
+            File.Delete(path + "/ASLident.txt");
             mutex.ReleaseMutex();
         }
 

@@ -99,7 +99,7 @@ namespace ASLFileHandler
             mutex.ReleaseMutex();
         }
 
-        public void Log(string ClassName, string Message, string PID = null)
+        public void Log(string ClassName, string Message, string PID = null, bool logIt = true)
         {
             mutex.WaitOne();
 
@@ -116,8 +116,8 @@ namespace ASLFileHandler
             }
 
 
-            //if the logger does exist write to the file
-            if (_loggerName != null)
+            //if the logger does exist write to the file, unless the line is for the console only
+            if (_loggerName != null && logIt)
             {
                 // The file is opened and closed per message, so other writers can append between
                 // messages.

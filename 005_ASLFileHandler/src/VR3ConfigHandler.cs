@@ -242,7 +242,7 @@ namespace ASLFileHandler
         public void MakeFromFile(string File, bool DefaultDirectory)
         {
             //the file is taken from the scenarios directory
-            MakeFromFile(@"vars\scenarios\" + File);
+            MakeFromFile("vars/scenarios/" + File);
         }
 
         /// <summary>
@@ -252,13 +252,13 @@ namespace ASLFileHandler
         public void MakePartFromFile(string File, List<string> ModuleNames, bool DefaultDirectory)
         {
             //the file is taken from the scenarios directory
-            MakePartFromFile(@"vars\scenarios\" + File, ModuleNames);
+            MakePartFromFile("vars/scenarios/" + File, ModuleNames);
         }
 
         public void MakePartFromFile(List<string> ModuleNames)
         {
             //use the default vr3 file
-            MakePartFromFile(@"vars\ASl5000.vr3", ModuleNames);
+            MakePartFromFile("vars/ASl5000.vr3", ModuleNames);
         }
 
         /// <summary>
@@ -267,7 +267,7 @@ namespace ASLFileHandler
         public override void MakeFromFile()
         {
             //use the default vr3 file
-            MakeFromFile(@"vars\ASl5000.vr3");
+            MakeFromFile("vars/ASl5000.vr3");
         }
 
         /// <summary>
@@ -303,7 +303,7 @@ namespace ASLFileHandler
         {
             // Writes vars\CURRENT.VR3 relative to the working directory, not to the file the
             // modules were read from.
-            StreamWriter writer = new StreamWriter("vars" + @"\" + "CURRENT.VR3", !overwrite);
+            StreamWriter writer = new StreamWriter("vars" + "/" + "CURRENT.VR3", !overwrite);
 
             //determine if we override the file or not then add the header or not
             if (overwrite)
@@ -366,7 +366,7 @@ namespace ASLFileHandler
             diffHandler.Modules = new Dictionary<string, ModuleData>();
 
             //make the first handler from the file
-            handlerConfig.MakeFromFile(@"vars\scenarios\" + File);
+            handlerConfig.MakeFromFile("vars/scenarios/" + File);
 
             //for every module in the file
             foreach (var modulePair in handlerConfig.Modules)
@@ -415,7 +415,7 @@ namespace ASLFileHandler
             diffHandler.Modules = new Dictionary<string, ModuleData>();
 
             //make the first handler from the file
-            handlerConfig.MakePartFromFile(@"vars\scenarios\" + File, ModuleNames);
+            handlerConfig.MakePartFromFile("vars/scenarios/" + File, ModuleNames);
 
             //for every module in the file
             foreach (var ModuleName in ModuleNames)

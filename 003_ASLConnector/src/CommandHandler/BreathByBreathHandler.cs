@@ -19,7 +19,7 @@ namespace ASLConnector.CommandHandler
             get { return _header; }
         }
 
-        public BreathByBreathHandler(MainHandler Handler, int ThreadID) : base(Handler)
+        public BreathByBreathHandler(PipeConnector.ClientDataHandler.MainHandler Handler, int ThreadID) : base(Handler)
         {
             thread_id = ThreadID;
             Handler.CloseEvent += new EventHandler(CloseAction);

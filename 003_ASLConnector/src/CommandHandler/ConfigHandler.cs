@@ -16,7 +16,7 @@ namespace ASLConnector.CommandHandler
             get { return _header; }
         }
 
-        public ConfigHandler(MainHandler Handler, int ThreadID) : base(Handler)
+        public ConfigHandler(PipeConnector.ClientDataHandler.MainHandler Handler, int ThreadID) : base(Handler)
         {
             thread_id = ThreadID;
         }
@@ -87,7 +87,7 @@ namespace ASLConnector.CommandHandler
                     break;
             }
             MainHandler.ASLLogger.Log("ConfigHandler", "Setting Effor Profile");
-            ASLConnector.localDevice.iModel.EffortProfile = ASLParameterManager.VR3Handler.localModel.EffortProfile;
+            ASLConnector.localDevice.iModel.EffortProfile = MainHandler.Effort.PressureProfile;
         }
 
         private void DiffAgainst(string Config, List<string> ModuleNames)

@@ -19,7 +19,7 @@ namespace ASLConnector.CommandHandler
             get { return _header; }
         }
 
-        public FilteredHandler(MainHandler Handler, int ThreadID) : base(Handler)
+        public FilteredHandler(PipeConnector.ClientDataHandler.MainHandler Handler, int ThreadID) : base(Handler)
         {
             thread_id = ThreadID;
             Handler.CloseEvent += new EventHandler(CloseAction);

@@ -17,7 +17,7 @@ namespace ASLConnector.CommandHandler
 
         private bool alreadyConnected;
 
-        public LaerdalHandler(MainHandler Handler, int ThreadID) : base(Handler)
+        public LaerdalHandler(PipeConnector.ClientDataHandler.MainHandler Handler, int ThreadID) : base(Handler)
         {
             thread_id = ThreadID;
         }

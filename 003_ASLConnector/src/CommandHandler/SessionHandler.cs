@@ -1,9 +1,7 @@
-using ASLConnector.SimDataHandler;
 using PipeConnector.ClientDataHandler;
 using PipeConnector;
 using System;
 using System.Linq;
-using PainSim;
 using System.Net;
 using System.Threading;
 
@@ -24,7 +22,7 @@ namespace ASLConnector.CommandHandler
 			get { return _header; }
 		}
 
-		public SessionHandler(MainHandler Handler, int ThreadID) : base(Handler)
+		public SessionHandler(PipeConnector.ClientDataHandler.MainHandler Handler, int ThreadID) : base(Handler)
 		{
 			thread_id = ThreadID;
 		}
@@ -71,7 +69,7 @@ namespace ASLConnector.CommandHandler
 				case "simulate":        // Start the simulation
 					// Resuming comes first: a paused run may still own a live run thread, and the
 					// alive check below would otherwise treat the command as a no-op.
-					if (ASLConnector.State == ConnectionState.paused)
+					if (ASLConnector.State == (byte)ASLConnector.StateEnum.PAUSED)
 					{
 						ASLConnector.ResumeSim();
 						MainHandler.ASLLogger.Log("SessionControl", $"simulation was resumed");
@@ -107,7 +105,7 @@ namespace ASLConnector.CommandHandler
 						MainHandler.ASLLogger.Log("SessionControl", $"simulation paused");
 						// The paused state is set only after PauseSim reports success, so a failed
 						// pause leaves the state unchanged.
-						ASLConnector.State = ConnectionState.paused;
+						ASLConnector.State = (byte)ASLConnector.StateEnum.PAUSED;
 					}
 					else
 						MainHandler.ASLLogger.Log("SessionControl", $"pause invoked but ASL is in the wrong state: NOP");

@@ -6,7 +6,7 @@ namespace ASLConnector.CommandHandler
 	// A handler that splits incoming data into commands before executing them
 	public abstract class SpecificCommandHandler : SpecificHandler
 	{
-		public SpecificCommandHandler(MainHandler Handler) : base(Handler) { }
+		public SpecificCommandHandler(PipeConnector.ClientDataHandler.MainHandler Handler) : base(Handler) { }
 
 		public override void GetData(string Data)
 		{
