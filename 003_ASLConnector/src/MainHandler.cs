@@ -21,6 +21,7 @@ namespace ASLConnector
         static bool exiting = false;
         public static Thread? ASLRunThread;
         public static LaerdalBridgeClient? BridgeClient;
+        public static VolumesHandler? Volumes;
         public static BreathEffortHandler Effort = new BreathEffortHandler();
         #endregion
 

@@ -76,7 +76,7 @@ namespace StyleLibrary
         /// Dependency Property
         /// </summary>
         public static readonly DependencyProperty ImageSrcProperty =
-            DependencyProperty.Register("ImageSrc", typeof(string), typeof(ImageSelector), new PropertyMetadata(default_src));
+            DependencyProperty.Register("ImageSrc", typeof(string), typeof(ImageSelector), new PropertyMetadata(default_src, null, OnCoerceImageSrc));
 
         /// <summary>
         /// Gets or sets the ImageSrc property.

@@ -39,10 +39,12 @@ namespace ASLConnector.CommandHandler
                             if (result)
                             {
                                 alreadyConnected = true;
+                                // The manikin volumes follow the simulation from the first connect on.
+                                MainHandler.Volumes ??= new VolumesHandler(MainHandler.BridgeClient);
                             }
                             return;
                         });
-                        newThread.SetApartmentState(System.Threading.ApartmentState.STA);
+                        if (OperatingSystem.IsWindows()) newThread.SetApartmentState(System.Threading.ApartmentState.STA);
                         newThread.Start();
 
                     }
@@ -52,8 +54,9 @@ namespace ASLConnector.CommandHandler
                     }
                     break;
                 case "subscribetype:":
-                    MainHandler.ASLLogger.Log("LaerdalHandler", "A plugin on thread [" + thread_id + "] subscribed to manikin type.");                    
-                    
+                    MainHandler.ASLLogger.Log("LaerdalHandler", "A plugin on thread [" + thread_id + "] subscribed to manikin type.");
+                    MainHandler.BridgeClient.ManikinTypeChange += SendManikinType;
+                    MainHandler.BridgeClient.ManikinStateChange += SendManikinState;
                     break;
                 default:
                     MainHandler.ASLLogger.Log("LaerdalHandler", "Client on thread[" + thread_id + "] called an unknown command " + Commands[0]);

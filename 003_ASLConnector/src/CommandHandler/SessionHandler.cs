@@ -48,21 +48,21 @@ namespace ASLConnector.CommandHandler
 					// Reports run on their own STA thread so the pipe reader is not held while the
 					// device status is read and sent.
 					var t1 = new Thread(SessionAnnouncement);
-					t1.SetApartmentState(ApartmentState.STA);
+					if (OperatingSystem.IsWindows()) t1.SetApartmentState(ApartmentState.STA);
 					t1.Start();
 					break;
 
 				case "getdevice":	// Get device data
 					MainHandler.ASLLogger.Log("SessionControl", $"Device change invoked from thread [{thread_id}]");
 					var t2 = new Thread(GetDeviceData);
-					t2.SetApartmentState(ApartmentState.STA);
+					if (OperatingSystem.IsWindows()) t2.SetApartmentState(ApartmentState.STA);
 					t2.Start();
 					break;
 
 				case "connect":		// Achieve the connection
 					MainHandler.ASLLogger.Log("SessionControl", $"connect invoked from thread [{thread_id}]");
 					var t3 = new Thread(ASLConnect);
-					t3.SetApartmentState(ApartmentState.STA);
+					if (OperatingSystem.IsWindows()) t3.SetApartmentState(ApartmentState.STA);
 					t3.Start();
 					break;
 
@@ -90,7 +90,7 @@ namespace ASLConnector.CommandHandler
 						// The run thread is stored in MainHandler so a later "simulate" can tell
 						// whether a run is still alive.
 						MainHandler.ASLRunThread = new Thread(() => ASLConnector.RunSim());
-						MainHandler.ASLRunThread.SetApartmentState(ApartmentState.MTA);
+						if (OperatingSystem.IsWindows()) MainHandler.ASLRunThread.SetApartmentState(ApartmentState.MTA);
 						MainHandler.ASLRunThread.Start();
 					}
 					else
@@ -182,7 +182,7 @@ namespace ASLConnector.CommandHandler
 		{
 			// Reports are device label, tab, value, tab; the label stays "No Device" until a
 			// connect succeeds.
-			OnSend(new DataEventArgs(device + "\t" + ASLConnector.localDevice.Status.ToString() + "\t"));
+			OnSend(new DataEventArgs(device + "\t" + ASLConnector.State.ToString() + "\t"));
 
 		}
 
