@@ -636,6 +636,8 @@ namespace ASLConnector
                                 MainHandler.ASLLogger.Log("DATA DEBUG", "An error occurred in Vt Calc: " + Ex.Message);
                             }
 
+                            DataHandler.HandleRawBatch(liveData);
+
                             // Vars come from the first sample of the batch. An empty list here
                             // makes the SamplePeriod lookup below throw, which ends the loop
                             // through the outer catch.

@@ -747,12 +747,12 @@ namespace ASLConnector
                b.Add(0);
          }
 
-         // Points Count-6 to Count-2 average the first 2i-1 values of b, so the windows shrink
-         // from 11 to 3 values.
+         // Points Count-6 to Count-2 average the last 2i-1 values of b, so the windows shrink
+         // from 11 to 3 values, each centred on point Count-i.
          for (int i = 6; i > 1; i--)
          {
             if (data.Count - i >=0)
-               tmp[data.Count - i] = b.GetRange(0, i * 2 - 1).Average();
+               tmp[data.Count - i] = b.GetRange(11 - (i * 2 - 1), i * 2 - 1).Average();
          }
 
          // The last point is extrapolated from the two before it. For example, tmp[Count-3] = 7

@@ -850,6 +850,32 @@ namespace ASLConnector
         public static void HandleFilteredData(object sender, NewContinousDataEventArgs e)
         {
             OnNewFilteredData(e);
+            // The recording holds the subscribed columns, in the order its header names them.
+            var columns = FilterData.DataInfo.Select(di => di.ValueNumber).ToArray();
+            var rows = new double[e.DataArray.GetLength(0), columns.Length];
+            for (int i = 0; i < rows.GetLength(0); i++)
+                for (int j = 0; j < columns.Length; j++)
+                    rows[i, j] = e.DataArray[i, columns[j]];
+            AppendedWriteFiltered(rows);
+        }
+
+        /// <summary>
+        /// Hands a batch of device samples to the raw subscribers and the raw recording, one row
+        /// per sample in Settings.RawEnum order.
+        /// </summary>
+        public static void HandleRawBatch(List<RawData> batch)
+        {
+            var rows = new double[batch.Count, Settings.RawValues];
+            for (int i = 0; i < batch.Count; i++)
+            {
+                var d = batch[i];
+                double[] row = { d.Time, d.AirwayPressure, d.MusclePressure, d.TrachealPressure, d.Chamber1Volume, d.Chamber2Volume,
+                    d.TotalVolume, d.Chamber1Pressure, d.Chamber2Pressure, d.BreathFileNumber, d.TidalVolume, d.Aux1, d.Aux2, d.OxygenSensor };
+                for (int j = 0; j < row.Length; j++)
+                    rows[i, j] = row[j];
+            }
+            OnNewRawData(new NewContinousDataEventArgs(rows, (ushort)batch.Count));
+            AppendedWriteRaw(rows);
         }
         public static void HandleBreathByBreathData(object sender, NewBreathByBreathDataEventArgs e)
         {

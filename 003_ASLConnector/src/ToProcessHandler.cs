@@ -226,7 +226,10 @@ namespace ASLConnector
         {
             DataHandler.DataMutex.WaitOne();
             // Removing a thread that is not subscribed does nothing.
-            _dependants[ValueNumber].Remove(ThreadID);
+            if (_dependants[ValueNumber].Remove(ThreadID))
+            {
+                RemoveFromOrder(ThreadID, (byte)ValueNumber);
+            }
             if (_dependants[ValueNumber].Count == 0 && _toProcess[ValueNumber])
             {
                 _toProcess[ValueNumber] = false;

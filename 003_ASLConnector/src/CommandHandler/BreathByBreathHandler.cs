@@ -84,7 +84,7 @@ namespace ASLConnector.CommandHandler
             MainHandler.ASLLogger.Log("BreathByBreathHandler", "Client on thread [" + thread_id + "] subscribed/unsubscribed to/from signal: " + subscribed);
             if (Subscribed)
             {
-                if (DataToSend(DataHandler.BreathByBreathData.ToProcess))
+                if (subscriptions.Count > 0) // this client's own values, not those of other clients
                 {
                     if (!breathbybreath_subscription)
                     {

@@ -112,7 +112,7 @@ namespace ASLConnector.CommandHandler
             if (Subscribed)
             {
                 MainHandler.ASLLogger.Log("FilteredHandlerX", "Filtered change found.");
-                if (DataToSend(DataHandler.FilterData.ToProcess))
+                if (subscriptions.Count > 0) // this client's own channels: others may keep the filter running
                 {
                     MainHandler.ASLLogger.Log("FilteredHandlerX", $"DataToSend was {DataToSend(DataHandler.FilterData.ToProcess)}...");
                     if (!filtered_subscription)
