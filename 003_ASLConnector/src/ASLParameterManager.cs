@@ -537,11 +537,11 @@ namespace ASLConnector
             byte index = 0;
             while (Value > Array[index])
             {
-                index++;
                 if (index + 1 == Array.Count())
                 {
                     return index;
                 }
+                index++;
             }
             if(index == 0) {
                 return index;

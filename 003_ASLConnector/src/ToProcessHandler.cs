@@ -277,6 +277,7 @@ namespace ASLConnector
                     _neededColumns--;
                 }
             }
+            _orders.Remove(ThreadID);
             OnChangeEvent(EventArgs.Empty);
             DataHandler.DataMutex.ReleaseMutex();
         }

@@ -22,9 +22,11 @@ namespace PipeConnector
                 try {
                     string data = in_stream.ReadString();
                     OnNewData(new NewDataEventArgs(data));
-                } catch (Exception e) when (e is not OverflowException) {
-                    // A closed pipe reads a negative length (OverflowException): that ends the loop,
-                    // so the server thread can recover the connection (ServerThread.ThreadTask).
+                } catch (OverflowException) {
+                    // A closed pipe reads a negative length: the connection is lost.
+                    Kill();
+                } catch (Exception) {
+
                 }
             }
         }

@@ -1,0 +1,157 @@
+using ASLFileHandler;
+using LaerdalSimulatorAPI;
+using PipeConnector.ClientDataHandler;
+using ConfigHandler = PipeConnector.ClientDataHandler.ConfigHandler;
+
+namespace Tests;
+
+/// <summary>
+/// One test per command family, each against its own start of the built ASLConnector program (see
+/// AslProgram), driven through the PipeConnector client. The program serves the same pipe names as
+/// PipeTests' in-process server, hence the shared collection.
+/// </summary>
+[Collection("Pipes")]
+public class ProgramTests
+{
+    [Fact]
+    public void Server_CloseIsAcknowledgedAndTheProgramExitsAfterTheLastClientLeft()
+    {
+        using var app = new AslProgram();
+        app.Connect();
+        app.WaitFor(() => app.Stdout.Contains("Client 'ProgramTests' connected"), "the program to log the client");
+
+        double seconds = app.CloseAndWaitForExit(30);   // asserts "Server:\nACK" and exit code 0
+
+        Assert.InRange(seconds, 5, 30);                  // it idles ~10 s after the last client left
+        Assert.Contains("Closing application.", app.Stdout);
+    }
+
+    [Fact]
+    public void Session_ConnectReportsStatesAndTheDeviceLabel_WaveformToggleComesBack()
+    {
+        using var app = new AslProgram();
+        var session = new SessionHandler(app.Connect());
+
+        session.Announce();
+        app.WaitFor(() => app.Received.Any(m => m.StartsWith("Session:\n")), "the announcement's state report");
+        session.Connect();
+        app.WaitFor(() => session.Device.StartsWith("ALM - ") && session.State == (byte)SessionHandler.StateEnum.CONNECTED,
+            "the device label with state 2 (CONNECTED)");
+        Assert.Contains(app.Received, m => m.StartsWith("Session:\nALM - ") && m.EndsWith("\t2\t"));
+        Assert.Contains(app.Received, m => m.StartsWith("Session:\n") && m.EndsWith("\t1\t"));   // CONNECTING on the way
+        Assert.Equal("Connected", session.StateString);
+
+        session.updateShowAllWaveforms("True");
+        session.ShowAllWaveforms = false;                // only the server's answer can set it again
+        session.GetWaveformOption();
+        app.WaitFor(() => session.ShowAllWaveforms, "ShowAllWaveforms True from the program");
+        Assert.Contains("Session:\nShowAllWaveforms\tTrue\t", app.Received);
+
+        session.updateShowAllWaveforms("False");         // also puts the stored setting back
+        session.GetWaveformOption();
+        app.WaitFor(() => app.Received.Contains("Session:\nShowAllWaveforms\tFalse\t"), "ShowAllWaveforms False from the program");
+        app.CloseAndWaitForExit();
+    }
+
+    [Fact]
+    public void Parameter_SubscribeSendsValueTypeUnit_SetIsPushedBack_BadValueAndUnknownModuleAreLogged()
+    {
+        using var app = new AslProgram();
+        var parameter = new ParameterHandler(app.Connect());
+        static int RatePushes(AslProgram a) => a.Received.Count(m => m.StartsWith("Parameter:\n(spont_breath)\tbreathing_rate\t"));
+
+        parameter.Subscribe("(spont_breath)", new[] { "breathing_rate" }, true);
+        VariableData rate = parameter.Modules["(spont_breath)"].Variables["breathing_rate"];
+        app.WaitFor(() => rate.Value != null, "the subscription's current value");
+        Assert.Equal(("12", "(float)", "(bpm)"), (rate.Value, rate.Type, rate.Unit));
+
+        parameter.Set("(spont_breath)", new[] { "breathing_rate" }, new[] { "20" });
+        app.WaitFor(() => rate.Value == "20", "the new value pushed back");
+
+        parameter.Set("(spont_breath)", new[] { "breathing_rate" }, new[] { "abc" });
+        app.WaitFor(() => app.Stdout.Contains("Value abc for variable breathing_rate could not be parsed"), "the parse error in the log");
+        // A later answer on the same connection: anything the bad set had pushed would have come before it.
+        parameter.Subscribe("(spont_breath)", new[] { "spont_insp_pressure" }, true);
+        app.WaitFor(() => parameter.Modules["(spont_breath)"].Variables["spont_insp_pressure"].Value == "8", "the second subscription");
+        Assert.Equal("20", rate.Value);
+        Assert.Equal(2, RatePushes(app));                // the subscription and the good set only
+
+        parameter.Subscribe("(no_such_module)", new[] { "x" }, true);
+        app.WaitFor(() => app.Stdout.Contains("Module (no_such_module)was not found"), "the unknown module in the log");
+        Assert.DoesNotContain(app.Received, m => m.Contains("(no_such_module)"));
+        app.CloseAndWaitForExit();
+    }
+
+    [Fact]
+    public void Config_DiffAgainstAndVerboseReadOfAScenario()
+    {
+        using var app = new AslProgram();
+        var config = new ConfigHandler(app.Connect());
+        static string Value(Dictionary<string, ModuleData> modules, string module, string variable) => modules[module].Variables[variable].Value;
+
+        // Against the start-up configuration (vars/ASl5000.vr3) the scenario differs: the current values come back.
+        var before = app.Within(() => config.DiffAgainst("Asthma.vr3"), "DiffAgainst");
+        // The client raises each message on its own pool thread, so lines may land just after "complete".
+        app.WaitFor(() => Value(before, "(lung_model)", "r_trachea_in") == "5" && Value(before, "(spont_breath)", "spont_insp_pressure") == "8",
+            "the differing variables with their current values");
+        Assert.Equal(("5", "50", "12"), (Value(before, "(lung_model)", "r_trachea_out"), Value(before, "(lung_model)", "c_right_s0_a1"),
+            Value(before, "(spont_breath)", "breathing_rate")));
+        Assert.False(before["(lung_model)"].Variables.ContainsKey("c_left_s0_a1"));   // 50 in both
+
+        var read = app.Within(() => config.GetConfigFile("Asthma.vr3", true), "GetConfigFile");
+        app.WaitFor(() => Value(read, "(lung_model)", "r_trachea_in") == "20" && Value(read, "(spont_breath)", "breathing_rate") == "20",
+            "the (lung_model) and (spont_breath) blocks");
+        Assert.Equal(new[] { "(lung_model)", "(spont_breath)" }, read.Keys.Order());
+        Assert.Equal(("25", "30", "12"), (Value(read, "(lung_model)", "r_trachea_out"), Value(read, "(lung_model)", "c_right_s0_a1"),
+            Value(read, "(spont_breath)", "spont_insp_pressure")));
+        app.WaitFor(() => app.Received.Count(m => m == "Config:\ncomplete") == 2, "two completes");
+
+        // The scenario is now the current configuration: nothing differs.
+        var after = app.Within(() => config.DiffAgainst("Asthma.vr3"), "DiffAgainst");
+        Assert.Empty(after);
+        app.CloseAndWaitForExit();
+    }
+
+    [Fact]
+    public void PneumoThorax_InflateReachesTheLungdll()
+    {
+        using var app = new AslProgram();
+        var pneumo = new PneumoHandler(app.Connect());
+
+        pneumo.InflateRight();
+        app.WaitFor(() => app.Stderr.Contains("Lungdll: LungDLLDecompressRight"), "the Lungdll's right decompress");
+        pneumo.InflateLeft();
+        app.WaitFor(() => app.Stderr.Contains("Lungdll: LungDLLDecompressLeft"), "the Lungdll's left decompress");
+        Assert.Contains("PneumoThorax:\tright activated", app.Stdout);
+        app.CloseAndWaitForExit();
+    }
+
+    [Fact]
+    public void Laerdal_ConnectGivesManikinStateAndType_UnknownCommandIsLogged()
+    {
+        string previous = Environment.GetEnvironmentVariable("SAPS_ManikinServerName");
+        Environment.SetEnvironmentVariable("SAPS_ManikinServerName", "SimMan1");
+        try
+        {
+            using var app = new AslProgram(("BRIDGE_MANIKIN_TYPE", "SimBaby"));
+            var main = app.Connect();
+            var laerdal = new LaerdalHandler();
+            main.AssignSpecificHandler(laerdal);
+
+            laerdal.SubscribeType();
+            laerdal.InvokeConnection();
+            app.WaitFor(() => laerdal.ManikinState == (byte)LaerdalHandler.ManikinStateEnum.CONNECTED && laerdal.ManikinType == ManikinNameEnum.SimBaby,
+                "ManikinState 2 and ManikinType SimBaby");
+            Assert.Contains("invoked connection with Laerdal manikin server SimMan1", app.Stdout);
+            Assert.Equal("Connected", laerdal.ManikinStateString);
+
+            laerdal.Disconnect();                        // "disconnect:" is not a command the program knows
+            app.WaitFor(() => app.Stdout.Contains("called an unknown command disconnect:"), "the unknown command in the log");
+            app.CloseAndWaitForExit();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SAPS_ManikinServerName", previous);
+        }
+    }
+}

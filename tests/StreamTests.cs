@@ -1,0 +1,139 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using ASLConnector;
+using ASLBreathIndices = ASLConnector.Models.ASLBreathIndices;
+using PipeConnector.ClientDataHandler;
+
+namespace Tests;
+
+/// <summary>Simulation data reaching a subscribed client of the running program.</summary>
+[Collection("Pipes")]
+public class StreamTests
+{
+    [Fact]
+    public void StreamsFollowTheLungModelAreRecordedAndStopWhenUnsubscribed()
+    {
+        using var program = new AslProgram();
+        var main = program.Connect();
+        var session = new SessionHandler(main);
+        var parameter = new ParameterHandler(main);
+        var breathByBreath = new BreathByBreathHandler(main);
+        var filtered = new FilteredHandler(main);
+        var raw = new RawHandler(main);
+        var rates = new ConcurrentQueue<double>();
+        var volumes = new ConcurrentQueue<double>();
+        int filteredRows = 0, rawRows = 0;
+        breathByBreath.NewDataEvent += (s, e) => { rates.Enqueue(e.Data["BreathRate"][0]); volumes.Enqueue(e.Data["TidalVolume"][0]); };
+        filtered.NewDataEvent += (s, e) =>
+        {
+            Assert.Equal(new[] { "Time", "TotalVolume" }, e.Data.Keys);
+            Interlocked.Add(ref filteredRows, e.NewValues);
+        };
+        raw.NewDataEvent += (s, e) => Interlocked.Add(ref rawRows, e.Data["TotalVolume"].Count(v => v > 0));
+
+        session.Connect();
+        program.WaitFor(() => session.Device.StartsWith("ALM - ") && session.State == 2, "the connected device");
+        session.Simulate();
+        breathByBreath.Subscribe(new[] { "BreathRate", "TidalVolume" });
+        filtered.Subscribe(new[] { "Time", "TotalVolume" });
+        raw.Subscribe(new[] { "Time", "TotalVolume" });
+
+        program.WaitFor(() => rates.Count >= 2, "two breaths at the file's 12/min", 30);
+        Assert.All(rates, rate => Assert.InRange(rate, 11, 13));
+        Assert.All(volumes, volume => Assert.InRange(volume, 0.2, 1.5));   // L
+        Assert.True(filteredRows > 0 && rawRows > 0, "no Filtered or Raw rows");
+        string data = Path.Combine(AppContext.BaseDirectory, "ASLdata");
+        Assert.True(File.ReadAllLines(Path.Combine(data, "data.rwa")).Length > 2, "no raw recording");
+        Assert.True(File.ReadAllLines(Path.Combine(data, "processed.rwa")).Length > 2, "no filtered recording");
+        Assert.StartsWith("TidalVolume\tBreathRate\t", File.ReadAllText(Path.Combine(data, "BreathByBreath.rwa")));
+
+        parameter.Set("(spont_breath)", new[] { "breathing_rate" }, new[] { "20" });
+        rates.Clear();
+        program.WaitFor(() => rates.Count(rate => rate >= 19 && rate <= 21) >= 2, "two breaths at 20/min", 30);
+
+        filtered.Subscribe(new[] { "Time", "TotalVolume" });   // naming them again unsubscribes
+        Thread.Sleep(1000);
+        int before = filteredRows;
+        Thread.Sleep(2000);
+        Assert.Equal(before, filteredRows);
+
+        session.EndSimulation();
+        program.WaitFor(() => session.State == 2, "connected again after the end", 15);
+        program.CloseAndWaitForExit();
+    }
+}
+
+/// <summary>The rules the streams rest on, in-process.</summary>
+public class StreamRulesTests
+{
+    public StreamRulesTests() => AslStatics.Ensure();
+
+    [Fact]
+    public async Task BreathByBreathOfAKnownTrace()
+    {
+        // Two 4 s breaths at 0.01 s: 1.5 s inspiration to 500 mL, 2.5 s expiration, airway pressure 5
+        var data = Enumerable.Range(0, 801).Select(i =>
+        {
+            int t = i % 400;
+            double volume = t <= 150 ? 500 * Math.Sin(Math.PI / 2 * t / 150) : 500 * Math.Exp(-(t - 150) / 50.0);
+            return new ProcessedData { Time = i * 0.01, TotalVolume = volume, AirwayPressure = 5 };
+        }).ToList();
+        var indices = new ASLBreathIndices();
+        indices.StartPatInspEffort.AddRange(new[] { -1, -1 });
+        indices.StartInsp.AddRange(new[] { 0, 400 });
+        indices.VolMax.AddRange(new[] { 150, 550 });
+        indices.StartExp.AddRange(new[] { 150, 550 });
+        indices.EndExp.AddRange(new[] { 400, 800 });
+        var breaths = new List<double[]>();
+        NewBreathByBreathDataEventHandler record = (s, e) => breaths.Add((double[])e.DataArray.Clone());
+        BreathByBreathDataHandler.NewDataEvent += record;
+        try { await BreathByBreathDataHandler.GetBreathByBreathData(data, indices, 0.01); }
+        finally { BreathByBreathDataHandler.NewDataEvent -= record; }
+
+        Assert.Equal(2, breaths.Count);
+        foreach (var values in breaths)
+        {
+            Assert.Equal(15, values[(int)Settings.BreathByBreathEnum.BREATHRATE]);
+            Assert.Equal(0.5, values[(int)Settings.BreathByBreathEnum.TIDALVOLUME], 3);
+            Assert.Equal(0.6, values[(int)Settings.BreathByBreathEnum.ITOERATIO], 3);
+            Assert.Equal(5, values[(int)Settings.BreathByBreathEnum.PEEP], 3);
+            Assert.Equal(5, values[(int)Settings.BreathByBreathEnum.PIP], 3);
+        }
+    }
+
+    static readonly Type Connector = typeof(ASLConnector.ASLConnector);
+    static ASLProcessedData Call(string method, ASLProcessedData data)
+    {
+        var task = (Task)Connector.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { data });
+        task.GetAwaiter().GetResult();
+        return (task as Task<ASLProcessedData>)?.Result;
+    }
+    static ASLProcessedData Samples(double from, int count) =>
+        new(Enumerable.Range(0, count).Select(i => new ProcessedData { Time = from + i * 0.01, TotalVolume = 100 }).ToList());
+
+    [Fact]
+    public void SmoothAndDownsampleKeepsItsSpacingAcrossBatches()
+    {
+        var times = new List<double>();
+        double next = 1000;
+        foreach (int count in new[] { 50, 37, 70, 16 })
+        {
+            var output = Call("SmoothAndDownsample", Samples(next, count));
+            times.AddRange(output.Data.Select(d => d.Time).Where(t => t >= 1000));
+            next += count * 0.01;
+        }
+        Assert.True(times.Count >= 8);
+        Assert.All(times.Zip(times.Skip(1), (a, b) => b - a), step => Assert.Equal(0.16, step, 6));
+    }
+
+    [Fact]
+    public void WriteLastWindowWithFewerThan20SamplesOverwritesOnlyTheTail()
+    {
+        var window = (ASLProcessedData)Connector.GetField("lastWindow", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Call("WriteLastWindow", Samples(0.01, 25));
+        Assert.Equal(Enumerable.Range(6, 20).Select(t => (double)t), window.Data.Select(d => Math.Round(d.Time * 100)));
+        Call("WriteLastWindow", Samples(2, 5));
+        Assert.Equal(Enumerable.Range(6, 15).Select(t => (double)t).Concat(Enumerable.Range(200, 5).Select(t => (double)t)),
+            window.Data.Select(d => Math.Round(d.Time * 100)));
+    }
+}
