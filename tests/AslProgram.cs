@@ -101,6 +101,13 @@ sealed class AslProgram : IDisposable
         return elapsed;
     }
 
+    /// <summary>Closes the client's pipes without the protocol close, as a plug-in that dies would.</summary>
+    public void DropClient()
+    {
+        client.Kill();
+        closed = true;
+    }
+
     public void Dispose()
     {
         if (client != null && !closed) try { client.Kill(); } catch { }

@@ -27,6 +27,19 @@ public class ProgramTests
     }
 
     [Fact]
+    public void Server_AClientThatDropsWithoutTheCloseIsRecoveredAndTheProgramExits()
+    {
+        using var app = new AslProgram();
+        app.Connect();
+        app.WaitFor(() => app.Stdout.Contains("Client 'ProgramTests' connected"), "the program to log the client");
+
+        app.DropClient();
+
+        app.WaitFor(() => app.Stdout.Contains("Client disconnected unexpectedly"), "the program to notice the lost client");
+        app.WaitFor(() => app.Stdout.Contains("Closing application."), "the program to close", 30);
+    }
+
+    [Fact]
     public void Session_ConnectReportsStatesAndTheDeviceLabel_WaveformToggleComesBack()
     {
         using var app = new AslProgram();
