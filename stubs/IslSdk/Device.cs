@@ -77,7 +77,7 @@ namespace IngMar.SDK.Devices
     public class Device
     {
         public enum DeviceStates { NOTCONNECTED, CONNECTED, RUNNING, SIMULATIONENDED, DATAREADY, TIMEDOUT, DISCONNECTED }
-        public enum IslType { V1, V2 }
+        public enum IslType { V2 }
 
         public event LungModelChangedHandler OnLungModelChanged;
 
