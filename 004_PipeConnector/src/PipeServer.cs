@@ -135,13 +135,13 @@ namespace PipeConnector
                 GlobalLogger.Log("PipeServer", "Waiting for client connect...");
             }
             
+            // Wait for the first connection to start the other servers
+            ConnectedEvent += new ConnectedEventHandler(NewConnection);
+
             // Spawn first server that waits for a connection
             ServerThread server = new ServerThread();
             servers.Add(new Thread(new ThreadStart(server.ThreadTask)));
             servers[servers.Count - 1].Start();
-            
-            // Wait for the first connection to start the other servers
-            ConnectedEvent += new ConnectedEventHandler(NewConnection);
             Thread.Sleep(250);
 
             // Wait while there are open servers or we need to keep one open at minimum
