@@ -48,11 +48,10 @@ public class ProgramTests
         session.Announce();
         app.WaitFor(() => app.Received.Any(m => m.StartsWith("Session:\n")), "the announcement's state report");
         session.Connect();
-        app.WaitFor(() => session.Device.StartsWith("ALM - ") && session.State == (byte)SessionHandler.StateEnum.CONNECTED,
+        // The client hands each message to the thread pool, so the handler's last state may be an earlier message's.
+        app.WaitFor(() => app.Received.Any(m => m.StartsWith("Session:\nALM - ") && m.EndsWith("\t2\t")),
             "the device label with state 2 (CONNECTED)");
-        Assert.Contains(app.Received, m => m.StartsWith("Session:\nALM - ") && m.EndsWith("\t2\t"));
         Assert.Contains(app.Received, m => m.StartsWith("Session:\n") && m.EndsWith("\t1\t"));   // CONNECTING on the way
-        Assert.Equal("Connected", session.StateString);
 
         session.updateShowAllWaveforms("True");
         session.ShowAllWaveforms = false;                // only the server's answer can set it again
@@ -105,18 +104,16 @@ public class ProgramTests
         // Against the start-up configuration (vars/ASl5000.vr3) the scenario differs: the current values come back.
         var before = app.Within(() => config.DiffAgainst("Asthma.vr3"), "DiffAgainst");
         // The client raises each message on its own pool thread, so lines may land just after "complete".
-        app.WaitFor(() => Value(before, "(lung_model)", "r_trachea_in") == "5" && Value(before, "(spont_breath)", "spont_insp_pressure") == "8",
-            "the differing variables with their current values");
-        Assert.Equal(("5", "50", "12"), (Value(before, "(lung_model)", "r_trachea_out"), Value(before, "(lung_model)", "c_right_s0_a1"),
-            Value(before, "(spont_breath)", "breathing_rate")));
+        app.WaitFor(() => (Value(before, "(lung_model)", "r_trachea_in"), Value(before, "(lung_model)", "r_trachea_out"),
+            Value(before, "(lung_model)", "c_right_s0_a1"), Value(before, "(spont_breath)", "breathing_rate"),
+            Value(before, "(spont_breath)", "spont_insp_pressure")) == ("5", "5", "50", "12", "8"), "the differing variables with their current values");
         Assert.False(before["(lung_model)"].Variables.ContainsKey("c_left_s0_a1"));   // 50 in both
 
         var read = app.Within(() => config.GetConfigFile("Asthma.vr3", true), "GetConfigFile");
-        app.WaitFor(() => Value(read, "(lung_model)", "r_trachea_in") == "20" && Value(read, "(spont_breath)", "breathing_rate") == "20",
-            "the (lung_model) and (spont_breath) blocks");
+        app.WaitFor(() => (Value(read, "(lung_model)", "r_trachea_in"), Value(read, "(lung_model)", "r_trachea_out"),
+            Value(read, "(lung_model)", "c_right_s0_a1"), Value(read, "(spont_breath)", "breathing_rate"),
+            Value(read, "(spont_breath)", "spont_insp_pressure")) == ("20", "25", "30", "20", "12"), "the (lung_model) and (spont_breath) blocks");
         Assert.Equal(new[] { "(lung_model)", "(spont_breath)" }, read.Keys.Order());
-        Assert.Equal(("25", "30", "12"), (Value(read, "(lung_model)", "r_trachea_out"), Value(read, "(lung_model)", "c_right_s0_a1"),
-            Value(read, "(spont_breath)", "spont_insp_pressure")));
         app.WaitFor(() => app.Received.Count(m => m == "Config:\ncomplete") == 2, "two completes");
 
         // The scenario is now the current configuration: nothing differs.
@@ -153,10 +150,10 @@ public class ProgramTests
 
             laerdal.SubscribeType();
             laerdal.InvokeConnection();
-            app.WaitFor(() => laerdal.ManikinState == (byte)LaerdalHandler.ManikinStateEnum.CONNECTED && laerdal.ManikinType == ManikinNameEnum.SimBaby,
+            // The client hands each message to the thread pool, so the handler's last value may be an earlier message's.
+            app.WaitFor(() => app.Received.Contains("Laerdal:\nManikinState:\t2\t") && app.Received.Contains("Laerdal:\nManikinType:\tSimBaby\t"),
                 "ManikinState 2 and ManikinType SimBaby");
             Assert.Contains("invoked connection with Laerdal manikin server SimMan1", app.Stdout);
-            Assert.Equal("Connected", laerdal.ManikinStateString);
 
             laerdal.Disconnect();                        // "disconnect:" is not a command the program knows
             app.WaitFor(() => app.Stdout.Contains("called an unknown command disconnect:"), "the unknown command in the log");

@@ -32,7 +32,7 @@ public class StreamTests
         raw.NewDataEvent += (s, e) => Interlocked.Add(ref rawRows, e.Data["TotalVolume"].Count(v => v > 0));
 
         session.Connect();
-        program.WaitFor(() => session.Device.StartsWith("ALM - ") && session.State == 2, "the connected device");
+        program.WaitFor(() => program.Received.Any(m => m.StartsWith("Session:\nALM - ") && m.EndsWith("\t2\t")), "the connected device");
         session.Simulate();
         breathByBreath.Subscribe(new[] { "BreathRate", "TidalVolume" });
         filtered.Subscribe(new[] { "Time", "TotalVolume" });
@@ -58,7 +58,7 @@ public class StreamTests
         Assert.Equal(before, filteredRows);
 
         session.EndSimulation();
-        program.WaitFor(() => session.State == 2, "connected again after the end", 15);
+        program.WaitFor(() => program.Stdout.Contains("Run Sim complete."), "the simulation to end", 15);
         program.CloseAndWaitForExit();
     }
 }
