@@ -124,3 +124,14 @@ sealed class AslProgram : IDisposable
         process.Dispose();
     }
 }
+
+/// <summary>Puts the program's config file, where the session commands store their settings, back as it was.</summary>
+sealed class StoredSettings : IDisposable
+{
+    readonly string file = Path.Combine(AppContext.BaseDirectory, "ASLConnector.dll.config");
+    readonly string found;
+
+    public StoredSettings() => found = File.ReadAllText(file);
+
+    public void Dispose() => File.WriteAllText(file, found);
+}

@@ -40,7 +40,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void Session_ConnectReportsStatesAndTheDeviceLabel_WaveformToggleComesBack()
+    public void Session_ConnectReportsStatesAndTheDeviceLabel()
     {
         using var app = new AslProgram();
         var session = new SessionHandler(app.Connect());
@@ -52,17 +52,28 @@ public class ProgramTests
         app.WaitFor(() => app.Received.Any(m => m.StartsWith("Session:\nALM - ") && m.EndsWith("\t2\t")),
             "the device label with state 2 (CONNECTED)");
         Assert.Contains(app.Received, m => m.StartsWith("Session:\n") && m.EndsWith("\t1\t"));   // CONNECTING on the way
-
-        session.updateShowAllWaveforms("True");
-        session.ShowAllWaveforms = false;                // only the server's answer can set it again
-        session.GetWaveformOption();
-        app.WaitFor(() => session.ShowAllWaveforms, "ShowAllWaveforms True from the program");
-        Assert.Contains("Session:\nShowAllWaveforms\tTrue\t", app.Received);
-
-        session.updateShowAllWaveforms("False");         // also puts the stored setting back
-        session.GetWaveformOption();
-        app.WaitFor(() => app.Received.Contains("Session:\nShowAllWaveforms\tFalse\t"), "ShowAllWaveforms False from the program");
         app.CloseAndWaitForExit();
+    }
+
+    [Fact]
+    public void Session_AStoredSettingComesBackAndIsReadBackAfterARestart()
+    {
+        using var settings = new StoredSettings();
+        using (var app = new AslProgram())
+        {
+            var session = new SessionHandler(app.Connect());
+            session.updateShowAllWaveforms("True");
+            session.GetWaveformOption();
+            app.WaitFor(() => app.Received.Contains("Session:\nShowAllWaveforms\tTrue\t"), "ShowAllWaveforms True from the program");
+            app.CloseAndWaitForExit();
+        }
+        using (var app = new AslProgram())
+        {
+            var session = new SessionHandler(app.Connect());
+            session.GetWaveformOption();
+            app.WaitFor(() => app.Received.Contains("Session:\nShowAllWaveforms\tTrue\t"), "the stored True read back at start-up");
+            app.CloseAndWaitForExit();
+        }
     }
 
     [Fact]

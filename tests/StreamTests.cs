@@ -61,6 +61,52 @@ public class StreamTests
         program.WaitFor(() => program.Stdout.Contains("Run Sim complete."), "the simulation to end", 15);
         program.CloseAndWaitForExit();
     }
+
+    [Fact]
+    public void FilteredVolumesFollowTheChosenConversion()
+    {
+        using var settings = new StoredSettings();      // updateConversion stores its choice
+        using var program = new AslProgram();
+        var main = program.Connect();
+        var session = new SessionHandler(main);
+        var filtered = new FilteredHandler(main);
+        var rows = new ConcurrentQueue<(double Time, double Pressure, double Volume)>();
+        filtered.NewDataEvent += (s, e) =>
+        {
+            for (int i = 0; i < e.NewValues; i++)
+                rows.Enqueue((e.Data["Time"][i], e.Data["AirwayPressure"][i], e.Data["TotalVolume"][i]));
+        };
+        session.Connect();
+        program.WaitFor(() => program.Received.Any(m => m.StartsWith("Session:\nALM - ") && m.EndsWith("\t2\t")), "the connected device");
+        session.Simulate();
+        filtered.Subscribe(new[] { "Time", "AirwayPressure", "TotalVolume" });
+
+        // The peak of the first whole breath (5 s at 12/min) that starts a second after the switch.
+        (double Pressure, double Volume) PeakAfter(string conditions)
+        {
+            session.updateConversion(conditions);
+            double from = rows.Max(r => r.Time) + 1;
+            program.WaitFor(() => rows.Any(r => r.Time > from + 5.5), $"a breath under {conditions}", 20);
+            var peak = rows.Where(r => r.Time > from && r.Time <= from + 5).MaxBy(r => r.Volume);
+            return (peak.Pressure, peak.Volume);
+        }
+        program.WaitFor(() => !rows.IsEmpty, "Filtered rows");
+        var btps = PeakAfter("BTPS");
+        var stpd = PeakAfter("STPD");
+        var measured = PeakAfter("AM");
+
+        // The device stand-in reports 22 °C and 101.325 kPa; the factors in mmHg and kelvin.
+        double barometric = 101.325 * 7.500615613, ambient = 273.15 + 22;
+        double Absolute(double pressure) => pressure * 0.73555912101 + barometric;
+        double btpsFactor = Absolute(btps.Pressure) / (barometric - 47) * 310.15 / ambient;
+        double stpdFactor = Absolute(stpd.Pressure) * 273.15 / (ambient * 760);
+        Assert.InRange(stpd.Volume / btps.Volume, 0.8, 0.85);
+        Assert.Equal(stpdFactor / btpsFactor, stpd.Volume / btps.Volume, 3);
+        Assert.Equal(btps.Volume / btpsFactor, measured.Volume, 0);
+        session.EndSimulation();
+        program.WaitFor(() => program.Stdout.Contains("Run Sim complete."), "the simulation to end", 15);
+        program.CloseAndWaitForExit();
+    }
 }
 
 /// <summary>The rules the streams rest on, in-process.</summary>

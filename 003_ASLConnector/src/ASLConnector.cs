@@ -644,7 +644,7 @@ namespace ASLConnector
                             var VarsForAnalysisList = liveData[0].VarsForAnalysis ?? new List<VarsForAnalysis>();
                             var processedData = await CreateProcessedData.ProcessDataRealtime(
                                 await CreateProcessedData.ConvertmLtoL(liveData),
-                                VarsForAnalysisList, 0);
+                                VarsForAnalysisList, Settings.Conditions);
 
                             var ValidBreathIndices = new ASLBreathIndices();
                             ValidBreathIndices = await DataProcessor.GetBreathIndices(processedData.Data, 2, 2, -0.1, false,

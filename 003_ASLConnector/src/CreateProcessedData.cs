@@ -351,6 +351,7 @@ namespace ASLConnector
 
          // The ventilator values are derived from the smoothed TotalVolume and TotalFlow.
          GetVentParams(processedData, vars);
+         PerformVolumeConversions(processedData, Settings.Conditions);
          
          return new ASLProcessedData(processedData);
       }
@@ -555,11 +556,32 @@ namespace ASLConnector
       }
 
       /// <summary>
-      /// Allocates one factor slot per sample. processedData is not modified here.
+      /// Converts volumes and flows in place to the chosen Settings.ConditionsEnum. AM leaves the data
+      /// as measured; a value not listed leaves all-zero factors, as DataHandler.CalculateVolumeAsMeasured does.
       /// </summary>
       private static void PerformVolumeConversions(List<ProcessedData> processedData, ushort volumeConversion)
       {
          double[] conversionFactor = new double[processedData.Count()];
+         if (volumeConversion == (ushort)Settings.ConditionsEnum.AM)
+         {
+            return;
+         }
+         switch (volumeConversion)
+         {
+            case (ushort)Settings.ConditionsEnum.BTPS:
+               conversionFactor = GetBTPSFactorArray(processedData);
+               break;
+            case (ushort)Settings.ConditionsEnum.STPD:
+               conversionFactor = GetSTPDFactorArray(processedData);
+               break;
+            case (ushort)Settings.ConditionsEnum.SPD_T20:
+               conversionFactor = GetSPD_T20FactorArray(processedData);
+               break;
+            case (ushort)Settings.ConditionsEnum.ATPD:
+               conversionFactor = GetATPDFactorArray(processedData);
+               break;
+         }
+         ApplyConversion(conversionFactor, processedData);
       }
 
       /// <summary>

@@ -129,8 +129,11 @@ namespace ASLConnector
             ASLLogger.Log("ASLConnector", "Connected with message " + (Message ?? "FAIL"));
 
             // The file is optional. When it is missing, Settings.Read gets null strings, which
-            // convert to 0 or false.
-            IConfiguration Configuration = new ConfigurationBuilder().AddJsonFile("appsettings.json", true, true).Build();
+            // convert to 0 or false. The settings that Settings.UpdateValue stored in appSettings
+            // are added last, so they take the JSON values' place.
+            var stored = System.Configuration.ConfigurationManager.AppSettings;
+            IConfiguration Configuration = new ConfigurationBuilder().AddJsonFile("appsettings.json", true, true)
+                .AddInMemoryCollection(stored.AllKeys.Select(key => new KeyValuePair<string, string>(key, stored[key]))).Build();
 
             AppDomain.CurrentDomain.UnhandledException +=  Ad_UnhandledException;
 

@@ -8,8 +8,9 @@ using System.Xml.Serialization;
 namespace ASLConnector
 {
     /// <summary>
-    /// Read takes values from the JSON configuration. The property setters write each change to the
-    /// executable's appSettings through UpdateValue.
+    /// Read takes values from the configuration MainHandler builds: the JSON file, with the stored
+    /// appSettings over it. The property setters write each change to the executable's appSettings
+    /// through UpdateValue.
     /// </summary>
     public static class Settings
     {
