@@ -90,8 +90,8 @@ namespace DiseaseStateConfigurator
                 abbr = variableSource.First(v => v.VariableID == val).Modules.Name;
             }
             catch {
-                // Falls back to the first variable's module. This throws too if the list is empty.
-                abbr = variableSource.First().Modules.Name;
+                // No module is shown for an ID that matches no variable.
+                abbr = string.Empty;
             }
                        
             object out_val = abbr;

@@ -170,7 +170,10 @@ namespace DiseaseStateConfigurator
                     patientTypeStatesViewSource.Source = States;
                 }
             }
-            else if (e.RemovedItems[0] is PatientTypes)
+            // Only a row the grid has deleted (its entity is marked Deleted in the current
+            // context) counts as a removal; a plain deselection, or the old rows dropped when
+            // Refresh replaces the source, do not.
+            else if (e.RemovedItems[0] is PatientTypes && entities.Entry(e.RemovedItems[0]).State == EntityState.Deleted)
             {
                 foreach (PatientTypes item in e.RemovedItems)
                 {
@@ -208,9 +211,9 @@ namespace DiseaseStateConfigurator
                 // States_collection_CollectionChanged and ask again for every state.
                 type.States.CollectionChanged -= States_collection_CollectionChanged;
                 // Children go first: every state, and each state's parameters, is marked deleted
-                // before the type itself.
+                // before the type itself. A type that keeps an immutable state stays.
                 RemoveStates(type, true);
-                entities.PatientTypes.Remove(type);
+                if (type.States.Count == 0) entities.PatientTypes.Remove(type);
                 // Reattached so later edits to this collection are still observed.
                 type.States.CollectionChanged += States_collection_CollectionChanged;
             }
@@ -232,7 +235,7 @@ namespace DiseaseStateConfigurator
                     {
                         type.States.CollectionChanged -= States_collection_CollectionChanged;
                         RemoveStates(type, true);
-                        entities.PatientTypes.Remove(type);
+                        if (type.States.Count == 0) entities.PatientTypes.Remove(type);
                         type.States.CollectionChanged += States_collection_CollectionChanged;
                     }
                 }
@@ -240,7 +243,7 @@ namespace DiseaseStateConfigurator
                 {
                     type.States.CollectionChanged -= States_collection_CollectionChanged;
                     RemoveStates(type, true);
-                    entities.PatientTypes.Remove(type);
+                    if (type.States.Count == 0) entities.PatientTypes.Remove(type);
                     type.States.CollectionChanged += States_collection_CollectionChanged;
                 }
             }
@@ -272,20 +275,21 @@ namespace DiseaseStateConfigurator
             {
                 if (RemoveDialog())
                 {
-                    // Always takes index 0 until the list is empty, because each removal shrinks
-                    // the collection. An immutable state is left in place and would keep Count
-                    // above 0.
-                    while (Type.States.Count > 0)
+                    // Each removal shrinks the collection, so the index moves on only past an
+                    // immutable state, which is left in place.
+                    int i = 0;
+                    while (Type.States.Count > i)
                     {
-                        RemoveState(Type.States[0], true);
+                        if (Type.States[i].Immutable == 0) RemoveState(Type.States[i], true); else i++;
                     }
                 }
             }
             else
             {
-                while (Type.States.Count > 0)
+                int i = 0;
+                while (Type.States.Count > i)
                 {
-                    RemoveState(Type.States[0], true);
+                    if (Type.States[i].Immutable == 0) RemoveState(Type.States[i], true); else i++;
                 }
             }
         }
@@ -427,8 +431,15 @@ namespace DiseaseStateConfigurator
                     // screen.
                     Refresh();
                 }
-                catch (DbEntityValidationException)
-                {}
+                catch (DbEntityValidationException ex)
+                {
+                    // Nothing was saved; the edits stay on screen to be corrected.
+                    string message = "";
+                    foreach (DbEntityValidationResult entry in ex.EntityValidationErrors)
+                        foreach (DbValidationError error in entry.ValidationErrors)
+                            message += error.ErrorMessage + "\n";
+                    MessageBox.Show(message, "Changes not saved", MessageBoxButton.OK);
+                }
             }
         }
 

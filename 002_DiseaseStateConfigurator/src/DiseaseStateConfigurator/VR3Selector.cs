@@ -140,13 +140,13 @@ namespace DiseaseStateConfigurator
                 int i = dlg.FileName.LastIndexOf("\\");
                 string filepath = dlg.FileName.Substring(0, i);
                 string filename = dlg.FileName.Substring(i + 1, dlg.FileName.Length - i - 1);
-                // Exact string comparison; a difference in letter case counts as another folder
-                // and leads to a copy.
-                if (filepath != ASLFileHandler.PathHandler.Path + @"\vars\scenarios")
+                // Folder names are compared without regard to letter case, so a file picked in
+                // scenarios itself is never copied onto itself.
+                if (!string.Equals(filepath, ASLFileHandler.PathHandler.Path + @"\vars\scenarios", StringComparison.OrdinalIgnoreCase))
                 {
-                    // This does not overwrite: picking a file whose name already exists in
-                    // scenarios from another folder throws.
-                    System.IO.File.Copy(dlg.FileName, ASLFileHandler.PathHandler.Path + @"\vars\scenarios\" + filename);
+                    // A file of the same name already in scenarios is replaced, so the model used
+                    // is the one picked.
+                    System.IO.File.Copy(dlg.FileName, ASLFileHandler.PathHandler.Path + @"\vars\scenarios\" + filename, true);
                 }
                 // Only the bare file name is stored; coercion then checks that it exists in
                 // scenarios.

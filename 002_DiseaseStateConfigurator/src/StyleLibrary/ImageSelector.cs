@@ -187,13 +187,13 @@ namespace StyleLibrary
                 // least 0.
                 string filepath = dlg.FileName.Substring(0, i);
                 string filename = dlg.FileName.Substring(i + 1, dlg.FileName.Length - i - 1);
-                // This is an exact string comparison. A different letter case or a trailing
-                // backslash counts as a different folder, and the file is copied again.
-                if (filepath != startupPath + "\\Images")
+                // Folder names are compared without regard to letter case, so a file picked in
+                // Images itself is never copied onto itself.
+                if (!string.Equals(filepath, startupPath + "\\Images", StringComparison.OrdinalIgnoreCase))
                 {
-                    // File.Copy without overwrite throws if a file with that name already exists
-                    // in Images. This happens when the same name is picked from another folder.
-                    File.Copy(dlg.FileName, startupPath + "\\Images\\" + filename);
+                    // A file of the same name already in Images is replaced, so the image shown
+                    // is the one picked.
+                    File.Copy(dlg.FileName, startupPath + "\\Images\\" + filename, true);
                 }
                 // Stored as a relative path with a forward slash, which the Image binding resolves
                 // against the application.
