@@ -440,6 +440,12 @@ namespace DiseaseStateConfigurator
                             message += error.ErrorMessage + "\n";
                     MessageBox.Show(message, "Changes not saved", MessageBoxButton.OK);
                 }
+                catch (System.Data.Entity.Infrastructure.DbUpdateException ex)
+                {
+                    // The database refused the changes, for example a parameter row with no
+                    // variable chosen; nothing was saved.
+                    MessageBox.Show(ex.GetBaseException().Message, "Changes not saved", MessageBoxButton.OK);
+                }
             }
         }
 
