@@ -150,176 +150,192 @@ namespace ASLConnector
                 return false;
             }
 
-            // The state is published before the slow discovery steps, so listeners see CONNECTING
-            // for the whole attempt.
-            ManikinState = (int)LLEAPConnector.ManikinStateEnum.CONNECTING;
-            MainHandler.ASLLogger.Log("LLEAPConnector", "Connecting", null);
-
-            manikin = Tools.CreateManikin(null, null);
-
-            manikin.SetParameterListName("asl");
-
-            manikin.Initialize();
-
-            // This stays empty when no source yields an address, and that empty string is still
-            // passed to Connect.
-            String LLEAP_IP = "";
-            bool staticIpSet = false;
-            ManikinInfo server = null;
-
-
-            //Check for a static Ip address file
-            if (File.Exists(IpAddressFile))
+            try
             {
-                MainHandler.ASLLogger.Log("LLEAPConnector", "IP address file found.", null);
-                try
+                // The state is published before the slow discovery steps, so listeners see CONNECTING
+                // for the whole attempt.
+                ManikinState = (int)LLEAPConnector.ManikinStateEnum.CONNECTING;
+                MainHandler.ASLLogger.Log("LLEAPConnector", "Connecting", null);
+
+                manikin = Tools.CreateManikin(null, null);
+
+                manikin.SetParameterListName("asl");
+
+                manikin.Initialize();
+
+                // This stays empty when no source yields an address, and that empty string is still
+                // passed to Connect.
+                String LLEAP_IP = "";
+                bool staticIpSet = false;
+                ManikinInfo server = null;
+
+
+                //Check for a static Ip address file
+                if (File.Exists(IpAddressFile))
                 {
-                    // An empty file is rejected up front, so the address check below runs only on
-                    // a file with content.
-                    if (new FileInfo(IpAddressFile).Length > 0)
-                        using (StreamReader reader = new StreamReader(IpAddressFile))
-                        {
-                            LLEAP_IP = reader.ReadLine();
-                            IPAddress results;
-                            // Requiring exactly four dot-separated parts limits the file to dotted
-                            // IPv4 addresses. IPAddress.TryParse alone also accepts IPv6 and short
-                            // forms such as "10.1".
-                            if (LLEAP_IP.Split('.').Length != 4 || !IPAddress.TryParse(LLEAP_IP, out results))
-                            {
-                                MainHandler.ASLLogger.Log("LLEAPConnector", "Invalid static IP file. Aborting", null);
-                                LLEAP_IP = "";
-                            }
-                            else
-                            {
-                                staticIpSet = true;
-                                MainHandler.ASLLogger.Log("LLEAPConnector", LLEAP_IP + " is a valid IP.", null);
-                            }
-                        }
-                    else
+                    MainHandler.ASLLogger.Log("LLEAPConnector", "IP address file found.", null);
+                    try
                     {
-                        MainHandler.ASLLogger.Log("LLEAPConnector", "staticIP.txt file is empty!", null);
+                        // An empty file is rejected up front, so the address check below runs only on
+                        // a file with content.
+                        if (new FileInfo(IpAddressFile).Length > 0)
+                            using (StreamReader reader = new StreamReader(IpAddressFile))
+                            {
+                                LLEAP_IP = reader.ReadLine();
+                                IPAddress results;
+                                // Requiring exactly four dot-separated parts limits the file to dotted
+                                // IPv4 addresses. IPAddress.TryParse alone also accepts IPv6 and short
+                                // forms such as "10.1".
+                                if (LLEAP_IP.Split('.').Length != 4 || !IPAddress.TryParse(LLEAP_IP, out results))
+                                {
+                                    MainHandler.ASLLogger.Log("LLEAPConnector", "Invalid static IP file. Aborting", null);
+                                    LLEAP_IP = "";
+                                }
+                                else
+                                {
+                                    staticIpSet = true;
+                                    MainHandler.ASLLogger.Log("LLEAPConnector", LLEAP_IP + " is a valid IP.", null);
+                                }
+                            }
+                        else
+                        {
+                            MainHandler.ASLLogger.Log("LLEAPConnector", "staticIP.txt file is empty!", null);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        MainHandler.ASLLogger.Log("LLEAPConnector", "Error reading staticIP.txt: " + e.Message, null);
                     }
                 }
-                catch (Exception e)
+
+                //If connection with static IP failed, try to get a list of available manikin servers
+
+                if (!staticIpSet)
                 {
-                    MainHandler.ASLLogger.Log("LLEAPConnector", "Error reading staticIP.txt: " + e.Message, null);
+                    manikin.StartDiscovery();
+                    // Discovery replies arrive asynchronously, so the list is read only after a fixed
+                    // 5 second wait. Servers that answer later are not seen on this attempt.
+                    Thread.Sleep(5000);
+
+                    IEnumerable<ManikinInfo> discoveryList = manikin.GetDiscoveryList();
+                    if (discoveryList == null)
+                    {
+                        MainHandler.ASLLogger.Log("LLEAPConnector", "No manikin server discovered. Aborting", null);
+                        ManikinState = (int)LLEAPConnector.ManikinStateEnum.UNCONNECTED;
+                        mutex.ReleaseMutex();
+                        return false;
+                    }
+
+
+                    StringBuilder builder1 = new StringBuilder("Discovery List: ");
+                    int count = 1;
+                    foreach (var srv in discoveryList)
+                    {
+                        builder1.Append( "\t" +count.ToString() + ") **" + srv.ComputerName+ "**");
+                        count++;
+                    }
+                    MainHandler.ASLLogger.Log("LLEAPConnector", builder1.ToString(), null);
+
+                    // An exact, case-insensitive name match is tried first, so a precise hit always
+                    // wins over the looser substring fallback below.
+                    server = discoveryList.FirstOrDefault(server1 => server1.ComputerName.ToLower().Equals(manikinName.ToLower()));
+
+                    // This is a fallback for an old SDK bug. Avoid using this because this could connect to ResusAnne w/ the name of Anne and vice versa
+                    if (server == null)
+                    {
+                        // This matches in either direction. For example, "Anne" matches a server
+                        // called "ResusAnne", and "ResusAnne" matches a server called "Anne".
+                        server = discoveryList.FirstOrDefault(server1 => server1.ComputerName.ToLower().Contains(manikinName.ToLower()) || manikinName.ToLower().Contains(server1.ComputerName.ToLower()));
+                    }
+
+                    if (server != null)
+                    {
+                        // Only the first advertised address of the chosen server is used.
+                        LLEAP_IP = server.AddressList.First().Item1.ToString();
+                    }
                 }
-            }
 
-            //If connection with static IP failed, try to get a list of available manikin servers
-
-            if (!staticIpSet)
-            {
-                manikin.StartDiscovery();
-                // Discovery replies arrive asynchronously, so the list is read only after a fixed
-                // 5 second wait. Servers that answer later are not seen on this attempt.
-                Thread.Sleep(5000);
-
-                IEnumerable<ManikinInfo> discoveryList = manikin.GetDiscoveryList();
-                if (discoveryList == null)
+                //Fallback for connecting through legacy devices if the server wasn't on the list
+                if (server == null && !staticIpSet)
                 {
-                    MainHandler.ASLLogger.Log("LLEAPConnector", "No manikin server discovered. Aborting", null);
+                    // Only alive data received within the last 5000 ms is considered. The loop does
+                    // not stop at a match, so the last matching sender's IP is used.
+                    IEnumerable<AliveData> aliveData = ClientFacade.sGet().GetServerAliveDataNoOlderThan(5000d);
+                    foreach (AliveData data in aliveData)
+                    {
+                        StringBuilder builder = new StringBuilder("LegacyConnection\n");
+                        builder.Append("Sender: " + data.mSender + "\n");
+                        builder.Append("IP: " + data.mIP);
+
+                        // Here the sender name must equal manikinName exactly, with case, unlike the
+                        // discovery lookup.
+                        if (data.mIP.Split('.').Length == 4 && manikinName == data.mSender) {
+                            LLEAP_IP = data.mIP;
+                        }
+
+                        MainHandler.ASLLogger.Log("LLEAPConnector", builder.ToString(), null);
+                    }
+
+                }
+
+
+
+                ManikinName = manikinName;
+
+                MainHandler.ASLLogger.Log("LLEAPConnector", "Try to connect to mannikin server: " + ManikinName + " w" +
+                                                            "ith IP: " + LLEAP_IP, null);
+
+                // LostConnection is registered here as the callback for a dropped link. A non-shutdown
+                // loss triggers an automatic reconnect with the same name.
+                bool isConnected = manikin.Connect(LLEAP_IP, LostConnection);
+
+                if (!isConnected)
+                {
+                    MainHandler.ASLLogger.Log("LLEAPConnector", "Couldn't connect to server. Aborting", null);
+                    ManikinState = (int)LLEAPConnector.ManikinStateEnum.UNCONNECTED;
                     mutex.ReleaseMutex();
                     return false;
                 }
 
+                MainHandler.ASLLogger.Log("LLEAPConnector", "Successfully connected to server.", null);
 
-                StringBuilder builder1 = new StringBuilder("Discovery List: ");
-                int count = 1;
-                foreach (var srv in discoveryList)
+                _connected = true;
+                ManikinState = (int)LLEAPConnector.ManikinStateEnum.CONNECTED;
+
+                try
                 {
-                    builder1.Append( "\t" +count.ToString() + ") **" + srv.ComputerName+ "**");
-                    count++;
+                    ManikinType = manikin.GetManikinType();
+                    MainHandler.ASLLogger.Log("LLEAPConnector", "Detected manikin type as " + ManikinType, null);
                 }
-                MainHandler.ASLLogger.Log("LLEAPConnector", builder1.ToString(), null);
-
-                // An exact, case-insensitive name match is tried first, so a precise hit always
-                // wins over the looser substring fallback below.
-                server = discoveryList.FirstOrDefault(server1 => server1.ComputerName.ToLower().Equals(manikinName.ToLower()));
-
-                // This is a fallback for an old SDK bug. Avoid using this because this could connect to ResusAnne w/ the name of Anne and vice versa
-                if (server == null)
+                catch (Exception)
                 {
-                    // This matches in either direction. For example, "Anne" matches a server
-                    // called "ResusAnne", and "ResusAnne" matches a server called "Anne".
-                    server = discoveryList.FirstOrDefault(server1 => server1.ComputerName.ToLower().Contains(manikinName.ToLower()) || manikinName.ToLower().Contains(server1.ComputerName.ToLower()));
+                    manikin.StopDiscovery();
+                    ManikinType = ManikinNameEnum.UNKNOWN;
+                    // The connection cannot be used, so it is closed and Connected cleared.
+                    Disconnect();
+                    mutex.ReleaseMutex();
+                    return false;
                 }
 
-                if (server != null)
-                {
-                    // Only the first advertised address of the chosen server is used.
-                    LLEAP_IP = server.AddressList.First().Item1.ToString();
-                }
+                // The handlers are rebuilt on every successful connect, so they always wrap the
+                // current manikin instance.
+                Variables = new SharedVariablesHandler(manikin);
+                Volumes = new VolumesHandler(manikin);
+
+
+
+                mutex.ReleaseMutex();
+                return true;
             }
-
-            //Fallback for connecting through legacy devices if the server wasn't on the list
-            if (server == null && !staticIpSet)
+            catch (Exception e)
             {
-                // Only alive data received within the last 5000 ms is considered. The loop does
-                // not stop at a match, so the last matching sender's IP is used.
-                IEnumerable<AliveData> aliveData = ClientFacade.sGet().GetServerAliveDataNoOlderThan(5000d);
-                foreach (AliveData data in aliveData)
-                {
-                    StringBuilder builder = new StringBuilder("LegacyConnection\n");
-                    builder.Append("Sender: " + data.mSender + "\n");
-                    builder.Append("IP: " + data.mIP);
-
-                    // Here the sender name must equal manikinName exactly, with case, unlike the
-                    // discovery lookup.
-                    if (data.mIP.Split('.').Length == 4 && manikinName == data.mSender) {
-                        LLEAP_IP = data.mIP;
-                    }
-
-                    MainHandler.ASLLogger.Log("LLEAPConnector", builder.ToString(), null);
-                }
-
-            }
-
-
-
-            ManikinName = manikinName;
-
-            MainHandler.ASLLogger.Log("LLEAPConnector", "Try to connect to mannikin server: " + ManikinName + " w" +
-                                                        "ith IP: " + LLEAP_IP, null);
-
-            // LostConnection is registered here as the callback for a dropped link. A non-shutdown
-            // loss triggers an automatic reconnect with the same name.
-            bool isConnected = manikin.Connect(LLEAP_IP, LostConnection);
-
-            if (!isConnected)
-            {
-                MainHandler.ASLLogger.Log("LLEAPConnector", "Couldn't connect to server. Aborting", null);
+                // A failure of the manikin library ends the attempt like the failures above: the
+                // state goes back to UNCONNECTED and the mutex is released.
+                MainHandler.ASLLogger.Log("LLEAPConnector", "Error connecting to manikin server: " + e.Message, null);
+                ManikinState = (int)LLEAPConnector.ManikinStateEnum.UNCONNECTED;
                 mutex.ReleaseMutex();
                 return false;
             }
-
-            MainHandler.ASLLogger.Log("LLEAPConnector", "Successfully connected to server.", null);
-
-            _connected = true;
-            ManikinState = (int)LLEAPConnector.ManikinStateEnum.CONNECTED;
-
-            try
-            {
-                ManikinType = manikin.GetManikinType();
-                MainHandler.ASLLogger.Log("LLEAPConnector", "Detected manikin type as " + ManikinType, null);
-            }
-            catch (Exception)
-            {
-                manikin.StopDiscovery();
-                ManikinType = ManikinNameEnum.UNKNOWN;
-                mutex.ReleaseMutex();
-                return false;
-            }
-
-            // The handlers are rebuilt on every successful connect, so they always wrap the
-            // current manikin instance.
-            Variables = new SharedVariablesHandler(manikin);
-            Volumes = new VolumesHandler(manikin);
-
-
-
-            mutex.ReleaseMutex();
-            return true;
         }
 
         //This function is called when theconnection to the manikin server is lost
@@ -331,6 +347,8 @@ namespace ASLConnector
 
             if (shutdown) {
                 MainHandler.ASLLogger.Log("LLEAPConnector", "Lost connection to mannikin" + ManikinName + " because the server shut down. Close LLEAP connector", null);
+                ManikinState = (int)LLEAPConnector.ManikinStateEnum.UNCONNECTED;
+                Close();
             }
             else
             {
@@ -368,6 +386,7 @@ namespace ASLConnector
             ManikinState = (int)LLEAPConnector.ManikinStateEnum.DISCONNECTING;
             MainHandler.ASLLogger.Log("LLEAPConnector", "Disconnecting from mannikin server " + ManikinName, null);
             manikin.Disconnect();
+            _connected = false;
             ManikinState = (int)LLEAPConnector.ManikinStateEnum.UNCONNECTED;
         }
 
