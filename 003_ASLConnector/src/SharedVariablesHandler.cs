@@ -52,6 +52,12 @@ namespace ASLConnector
         /// </summary>
         private bool wasOneCompartment = false;
         /// <summary>
+        /// Whether a left or right pneumothorax is active, so a level change while active keeps
+        /// the values saved on activation.
+        /// </summary>
+        private bool pneumothoraxLeftActive = false;
+        private bool pneumothoraxRightActive = false;
+        /// <summary>
         /// Zero means no obstruction is active and the next obstruction change must snapshot the
         /// current values.
         /// </summary>
@@ -254,7 +260,8 @@ namespace ASLConnector
         private byte laerdalBreathsToWait = 0;
 
         /// <summary>
-        /// Names of LLEAP-side handlers whose next invocation must be skipped. See OmitNext.
+        /// Names of LLEAP-side handlers whose next invocation must be skipped. See OmitNext. The
+        /// handlers run on the timer and on ASL threads, so every access locks the list.
         /// </summary>
         private List<string> omitNextLLEAPUpdate = new List<string>();
         private bool lungModelHooked = false;
@@ -334,7 +341,8 @@ namespace ASLConnector
 
         #region"LLEAPConnector functions"
         /// <summary>
-        /// SetLLEAPVars runs before any handler is attached. lungModelHooked stops a second
+        /// SetLLEAPVars runs once every handler is attached, so the echoes of its writes use up
+        /// the omits it queues. lungModelHooked stops a second
         /// Connected state from attaching every handler twice, which would run each sync twice per
         /// change.
         /// </summary>
@@ -343,7 +351,6 @@ namespace ASLConnector
             if(lungModelHooked == false)
             {
                 MainHandler.ASLLogger.Log("SharedVarsHandler", "Lung model wasn't hooked, hook it");
-                SetLLEAPVars();
                 airwayLungResistanceLeftPercent.ValueChanged += this.airwayLungResistanceLeftPercent_ValueChanged;
                 airwayLungResistanceRightPercent.ValueChanged += this.airwayLungResistanceRightPercent_ValueChanged;
                 lungCompliancePercent.ValueChanged += this.lungCompliancePercent_ValueChanged;
@@ -362,6 +369,7 @@ namespace ASLConnector
                 ASLParameterManager.GetVariable("(lung_model)", "one_compartment").SendEvent += this.compartment_ValueChanged;
                 ASLParameterManager.GetVariable("(lung_model)", "in_equal_out_parameters").SendEvent += this.inEqOut_ValueChanged;
                 ASLParameterManager.GetVariable("(spont_breath)", "spont_insp_pressure").SendEvent += this.inspPressure_ValueChanged;
+                SetLLEAPVars();
 
                 lungModelHooked = true;
             }
@@ -414,10 +422,13 @@ namespace ASLConnector
         /// </summary>
         private void inspPressure_ValueChanged(object sender, EventArgs e)
         {
-            if(omitNextLLEAPUpdate.Contains("inspPressure_ValueChanged"))
+            lock (omitNextLLEAPUpdate)
             {
-                omitNextLLEAPUpdate.Remove("inspPressure_ValueChanged");
-                return;
+                if (omitNextLLEAPUpdate.Contains("inspPressure_ValueChanged"))
+                {
+                    omitNextLLEAPUpdate.Remove("inspPressure_ValueChanged");
+                    return;
+                }
             }
             if (ASLParameterManager.GetDouble("(spont_breath)", "spont_insp_pressure") == 0)
             {
@@ -449,6 +460,7 @@ namespace ASLConnector
                 airwayLungResistanceLeftPercent.Value = Z;
                 OmitNext("airwayLungResistanceRightPercent_ValueChanged");
                 airwayLungResistanceRightPercent.Value = Z;
+                OmitNext("lungCompliancePercent_ValueChanged");
                 lungCompliancePercent.Value = ConvertToLLEAPLungCompliance(Y);
             }
             else
@@ -461,10 +473,11 @@ namespace ASLConnector
                 airwayLungResistanceLeftPercent.Value = ConvertToLLEAPLungResistance(X1);
                 OmitNext("airwayLungResistanceRightPercent_ValueChanged");
                 airwayLungResistanceRightPercent.Value = ConvertToLLEAPLungResistance(X2);
+                OmitNext("lungCompliancePercent_ValueChanged");
                 lungCompliancePercent.Value = ConvertToLLEAPLungCompliance((Y1 + Y2) / 2);
             }
-            breathsPerMinute.Value = ASLParameterManager.GetInt("(spont_breath)", "breathing_rate");
             OmitNext("breathsPerMinute_ValueChanged");
+            breathsPerMinute.Value = ASLParameterManager.GetInt("(spont_breath)", "breathing_rate");
         }
         #endregion
 
@@ -577,9 +590,12 @@ namespace ASLConnector
         /// </summary>
         private void OmitNext(string Handler)
         {
-            if (!omitNextLLEAPUpdate.Contains(Handler))
+            lock (omitNextLLEAPUpdate)
             {
-                omitNextLLEAPUpdate.Add(Handler);
+                if (!omitNextLLEAPUpdate.Contains(Handler))
+                {
+                    omitNextLLEAPUpdate.Add(Handler);
+                }
             }
         }
         #region leftresistancefunctions
@@ -599,10 +615,13 @@ namespace ASLConnector
                     return;
                 }
             }
-            if(omitNextLLEAPUpdate.Contains("airwayLungResistanceLeftPercent_ValueChanged"))
+            lock (omitNextLLEAPUpdate)
             {
+                if (omitNextLLEAPUpdate.Contains("airwayLungResistanceLeftPercent_ValueChanged"))
+                {
                     omitNextLLEAPUpdate.Remove("airwayLungResistanceLeftPercent_ValueChanged");
-                return;
+                    return;
+                }
             }
             BeginSet();
             string Value;
@@ -620,7 +639,7 @@ namespace ASLConnector
                 {
                     OmitNext("airwayLungResistanceLeftPercent_ValueChanged");
                     OmitNext("airwayLungResistanceRightPercent_ValueChanged");
-                    SetVR3Value("(lung_model)", "r_trachea_out", Value, r_trachea_in_ValueChanged);
+                    SetVR3Value("(lung_model)", "r_trachea_out", Value, null);
 
                     MainHandler.ASLLogger.Log("LLEAPConnector", "LLEAP set value: " + Value + " to variable: r_trachea_out from module (lung_model)");
                 }
@@ -637,7 +656,7 @@ namespace ASLConnector
 
                 if (!inEqOut)
                 {
-                    SetVR3Value("(lung_model)", "r_left_out", Value, r_left_in_ValueChanged);
+                    SetVR3Value("(lung_model)", "r_left_out", Value, null);
 
                     MainHandler.ASLLogger.Log("LLEAPConnector", "LLEAP set value: " + Value + " to variable: r_left_out from module (lung_model)");
                 }
@@ -673,10 +692,13 @@ namespace ASLConnector
                     return;
                 }
             }
-            if (omitNextLLEAPUpdate.Contains("airwayLungResistanceRightPercent_ValueChanged"))
+            lock (omitNextLLEAPUpdate)
             {
-                omitNextLLEAPUpdate.Remove("airwayLungResistanceRightPercent_ValueChanged");
-                return;
+                if (omitNextLLEAPUpdate.Contains("airwayLungResistanceRightPercent_ValueChanged"))
+                {
+                    omitNextLLEAPUpdate.Remove("airwayLungResistanceRightPercent_ValueChanged");
+                    return;
+                }
             }
             BeginSet();
             string Value;
@@ -691,7 +713,7 @@ namespace ASLConnector
                 {
                     OmitNext("airwayLungResistanceLeftPercent_ValueChanged");
                     OmitNext("airwayLungResistanceRightPercent_ValueChanged");
-                    SetVR3Value("(lung_model)", "r_trachea_out", Value, r_trachea_in_ValueChanged);
+                    SetVR3Value("(lung_model)", "r_trachea_out", Value, null);
 
                     MainHandler.ASLLogger.Log("LLEAPConnector", "LLEAP set value: " + Value + " to variable: r_trachea_out from module (lung_model)");
                 }
@@ -709,7 +731,7 @@ namespace ASLConnector
 
                 if (!inEqOut)
                 {
-                    SetVR3Value("(lung_model)", "r_right_out", Value, r_right_in_ValueChanged);
+                    SetVR3Value("(lung_model)", "r_right_out", Value, null);
 
                     MainHandler.ASLLogger.Log("LLEAPConnector", "LLEAP set value: " + Value + " to variable: r_right_out from module (lung_model)");
                 }
@@ -734,10 +756,13 @@ namespace ASLConnector
                     return;
                 }
             }
-            if (omitNextLLEAPUpdate.Contains("lungCompliancePercent_ValueChanged"))
+            lock (omitNextLLEAPUpdate)
             {
-                omitNextLLEAPUpdate.Remove("lungCompliancePercent_ValueChanged");
-                return;
+                if (omitNextLLEAPUpdate.Contains("lungCompliancePercent_ValueChanged"))
+                {
+                    omitNextLLEAPUpdate.Remove("lungCompliancePercent_ValueChanged");
+                    return;
+                }
             }
 
             if(oneCompartment)
@@ -762,10 +787,13 @@ namespace ASLConnector
         /// </summary>
         private void breathsPerMinute_ValueChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (omitNextLLEAPUpdate.Contains("breathsPerMinute_ValueChanged"))
+            lock (omitNextLLEAPUpdate)
             {
-                omitNextLLEAPUpdate.Remove("breathsPerMinute_ValueChanged");
-                return;
+                if (omitNextLLEAPUpdate.Contains("breathsPerMinute_ValueChanged"))
+                {
+                    omitNextLLEAPUpdate.Remove("breathsPerMinute_ValueChanged");
+                    return;
+                }
             }
             if (breathsPerMinute.Value == 0)
             {
@@ -782,7 +810,7 @@ namespace ASLConnector
                 {
                     //set it back to what it was before
                     OmitNext("inspPressure_ValueChanged");
-                    SetVR3Value("(spont_breath)", "spont_insp_pressure", prevInspPercent.ToString(), null);
+                    SetVR3Value("(spont_breath)", "spont_insp_pressure", prevInspPercent.ToString(CultureInfo.InvariantCulture), null);
                 }
                                 
                 SetVR3Value("(spont_breath)", "breathing_rate", breathsPerMinute.Value.ToString(), breathing_rate_ValueChanged);
@@ -828,7 +856,7 @@ namespace ASLConnector
 
                 if (!inEqOut)
                 {
-                    SetVR3Value("(lung_model)", "r_trachea_out", rTracheaIn, r_trachea_in_ValueChanged);
+                    SetVR3Value("(lung_model)", "r_trachea_out", rTracheaOut, null);
                     OmitNext("airwayLungResistanceLeftPercent_ValueChanged");
                     OmitNext("airwayLungResistanceRightPercent_ValueChanged");
                 }
@@ -836,7 +864,7 @@ namespace ASLConnector
 
                 SetVR3Value("(lung_model)", "c_left_s0_a1", cLeft, c_ValueChanged);
                 OmitNext("lungCompliancePercent_ValueChanged");
-                SetVR3Value("(lung_model)", "c_right_s0_a1", cLeft, c_ValueChanged);
+                SetVR3Value("(lung_model)", "c_right_s0_a1", cRight, c_ValueChanged);
 
                 EndSet();
                 MainHandler.ASLLogger.Log("LLEAPConnector", "Airway obstruction deactvated, previous breath parameter values have been restored");
@@ -856,7 +884,7 @@ namespace ASLConnector
                 BeginSet();
                 if (!inEqOut)
                 {
-                    SetVR3Value("(lung_model)", "r_trachea_out", R, r_trachea_in_ValueChanged);
+                    SetVR3Value("(lung_model)", "r_trachea_out", R, null);
                     OmitNext("airwayLungResistanceLeftPercent_ValueChanged");
                     OmitNext("airwayLungResistanceRightPercent_ValueChanged");
                 }
@@ -881,8 +909,9 @@ namespace ASLConnector
             //ASL Simulink: is from true to false: true sets no leakage, false leaks one-compartment lung out into the air.
             
             BeginSet();
-            if (PneumothoraxLeft)
+            if (PneumothoraxLeft && !pneumothoraxLeftActive)
             {
+                pneumothoraxLeftActive = true;
                 if(oneCompartment)
                 {
                     ASLParameterManager.Set("(lung_model)", "one_compartment", false);
@@ -907,8 +936,9 @@ namespace ASLConnector
                 MainHandler.ASLLogger.Log("LLEAPConnector", "Left pneumothorax activated");
                 
             }
-            else
+            else if (!PneumothoraxLeft)
             {  
+                pneumothoraxLeftActive = false;
                 OmitNext("lungCompliancePercent_ValueChanged");
                 SetVR3Value("(lung_model)", "c_left_s0_a1", cLeft, c_ValueChanged);
                 if (wasOneCompartment)
@@ -928,8 +958,9 @@ namespace ASLConnector
         private void pneumoThoraxRight_ValueChanged(object sender, PropertyChangedEventArgs e)
         {
             BeginSet();
-            if (PneumothoraxRight)
+            if (PneumothoraxRight && !pneumothoraxRightActive)
             {
+                pneumothoraxRightActive = true;
                 if (oneCompartment)
                 {
                     ASLParameterManager.Set("(lung_model)", "one_compartment", false);
@@ -952,8 +983,9 @@ namespace ASLConnector
                 MainHandler.ASLLogger.Log("LLEAPConnector", "Right pneumothorax activated");
 
             }
-            else
+            else if (!PneumothoraxRight)
             {
+                pneumothoraxRightActive = false;
                 OmitNext("lungCompliancePercent_ValueChanged");
                 SetVR3Value("(lung_model)", "c_right_s0_a1", cRight, c_ValueChanged);
                 if (wasOneCompartment)
@@ -1048,6 +1080,7 @@ namespace ASLConnector
         /// </summary>
         private void breathing_rate_ValueChanged(object sender, EventArgs args)
         {
+            OmitNext("breathsPerMinute_ValueChanged");
             if(ASLParameterManager.GetDouble("(spont_breath)", "spont_insp_pressure") == 0)
             {
                 breathsPerMinute.Value = 0;
@@ -1057,17 +1090,17 @@ namespace ASLConnector
                 breathsPerMinute.Value = ASLParameterManager.GetInt("(spont_breath)", "breathing_rate");
 
             }
-
-            OmitNext("breathsPerMinute_ValueChanged");
         }
 
         /// <summary>
-        /// Both resistance writes happen while oneCompartment still holds the previous mode, so any
-        /// handler they trigger converts using the old mode.
+        /// Both resistance writes are preceded by OmitNext, so the zeroed LLEAP values are not sent
+        /// back to ASL as resistances.
         /// </summary>
         private void compartment_ValueChanged(object sender, EventArgs e)
         {
+            OmitNext("airwayLungResistanceLeftPercent_ValueChanged");
             airwayLungResistanceLeftPercent.Value = 0;
+            OmitNext("airwayLungResistanceRightPercent_ValueChanged");
             airwayLungResistanceRightPercent.Value = 0;
             oneCompartment = ASLParameterManager.GetBool("(lung_model)", "one_compartment");
         }
