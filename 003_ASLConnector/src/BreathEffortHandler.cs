@@ -160,7 +160,6 @@ namespace ASLConnector
                 if (!mutex.WaitOne(1000))
                 {
                     GlobalLogger.Log("BEH2 DEBUG", "SE Wait Failed!");
-                    mutex.ReleaseMutex();
                     return;
                 }
                 var breathData = new List<Data>();
@@ -235,7 +234,7 @@ namespace ASLConnector
                     });
                 }
 
-                var holdtime = breathData[51].Pressure;
+                var holdtime = breathData.ElementAtOrDefault(51)?.Pressure;
                 percent += secs;
                 secs = _inspRelease / 100.0 * secPerBreath;
                 t2 = 1.0 / (secs * 4.0);
@@ -344,14 +343,13 @@ namespace ASLConnector
         /// </summary>
         public void FirstOrderEffort()
         {
+            if (!mutex.WaitOne(1000))
+            {
+                GlobalLogger.Log("BEH2 DEBUG", "FOE Wait Failed!");
+                return;
+            }
             try
             {
-                if (!mutex.WaitOne(1000))
-                {
-                    GlobalLogger.Log("BEH2 DEBUG", "FOE Wait Failed!");
-                    mutex.ReleaseMutex();
-                    return;
-                }
                 _pressureProfile = new List<Data>();
                 if (_rate == 0)
                 {
@@ -511,14 +509,13 @@ namespace ASLConnector
         /// </summary>
         public void SecondOrderEffort()
         {
+            if (!mutex.WaitOne(1000))
+            {
+                GlobalLogger.Log("BEH2 DEBUG", "SOE Wait Failed!");
+                return;
+            }
             try
             {
-                if (!mutex.WaitOne(1000))
-                {
-                    GlobalLogger.Log("BEH2 DEBUG", "SOE Wait Failed!");
-                    mutex.ReleaseMutex();
-                    return;
-                }
                 _pressureProfile = new List<Data>();
                 if (_rate == 0)
                 {
@@ -774,14 +771,13 @@ namespace ASLConnector
         /// </summary>
         public void Write()
         {
+            if (!mutex.WaitOne(1000))
+            {
+                GlobalLogger.Log("BEH2 DEBUG", "WRITE Wait Failed!");
+                return;
+            }
             try
             {
-                if (!mutex.WaitOne(1000))
-                {
-                    GlobalLogger.Log("BEH2 DEBUG", "WRITE Wait Failed!");
-                    mutex.ReleaseMutex();
-                    return;
-                }
                 var writer = new StreamWriter("breath/current.in", false);
                 foreach(var t in PressureProfile)
                 {
