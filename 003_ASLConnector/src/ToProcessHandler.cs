@@ -153,33 +153,38 @@ namespace ASLConnector
             // run while it is still held.
             DataHandler.DataMutex.WaitOne();
 
-            // A repeated request from the same thread changes nothing.
-            if (!_dependants[ValueNumber].Contains(ThreadID))
+            try
             {
-                _dependants[ValueNumber].Add(ThreadID);
-                if (!_toProcess[ValueNumber])
+                // A repeated request from the same thread changes nothing.
+                if (!_dependants[ValueNumber].Contains(ThreadID))
                 {
-                    _toProcess[ValueNumber] = true;
-                    _dataInfo.Add(new DataInfo(_fullDataInfo.name[ValueNumber],
-                                   _fullDataInfo.unit[ValueNumber],
-                                   (byte)ValueNumber));
-                    // Sorting by value number keeps column order the same as the order in which
-                    // the filter writes columns. The map is then rebuilt from that order.
-                    _dataInfo = _dataInfo.OrderBy(x => x.ValueNumber).ToList();
-
-                    for (byte i = 0; i < _dataInfo.Count; i++)
+                    _dependants[ValueNumber].Add(ThreadID);
+                    if (!_toProcess[ValueNumber])
                     {
-                        PositionMap[_dataInfo[i].ValueNumber] = i;
-                    }
-                    _neededColumns++;
-                    OnChangeEvent(EventArgs.Empty);
-                }
-                // Recorded only for a new thread-value pair, so each order holds a value once per
-                // thread.
-                AddToOrder(ThreadID, (byte)ValueNumber);
-            }
+                        _toProcess[ValueNumber] = true;
+                        _dataInfo.Add(new DataInfo(_fullDataInfo?.name[ValueNumber],
+                                       _fullDataInfo?.unit[ValueNumber],
+                                       (byte)ValueNumber));
+                        // Sorting by value number keeps column order the same as the order in which
+                        // the filter writes columns. The map is then rebuilt from that order.
+                        _dataInfo = _dataInfo.OrderBy(x => x.ValueNumber).ToList();
 
-            DataHandler.DataMutex.ReleaseMutex();
+                        for (byte i = 0; i < _dataInfo.Count; i++)
+                        {
+                            PositionMap[_dataInfo[i].ValueNumber] = i;
+                        }
+                        _neededColumns++;
+                        OnChangeEvent(EventArgs.Empty);
+                    }
+                    // Recorded only for a new thread-value pair, so each order holds a value once per
+                    // thread.
+                    AddToOrder(ThreadID, (byte)ValueNumber);
+                }
+            }
+            finally
+            {
+                DataHandler.DataMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -190,31 +195,37 @@ namespace ASLConnector
         public void Addvalues(byte[] ValueNumbers, int ThreadID)
         {
             DataHandler.DataMutex.WaitOne();
-            for (byte i = 0; i < ValueNumbers.Length; i++)
+            try
             {
-                byte new_val_nr = ValueNumbers[i];
-                if (!_dependants[new_val_nr].Contains(ThreadID))
+                for (byte i = 0; i < ValueNumbers.Length; i++)
                 {
-                    _dependants[new_val_nr].Add(ThreadID);
-                    if (!_toProcess[new_val_nr])
+                    byte new_val_nr = ValueNumbers[i];
+                    if (!_dependants[new_val_nr].Contains(ThreadID))
                     {
-                        _toProcess[new_val_nr] = true;
-                        _dataInfo.Add(new DataInfo(_fullDataInfo.name[new_val_nr],
-                                        _fullDataInfo.unit[new_val_nr],
-                                        (byte)new_val_nr));
-                        _dataInfo = _dataInfo.OrderBy(x => x.ValueNumber).ToList();
-                        for (byte j = 0; j < _dataInfo.Count; j++)
+                        _dependants[new_val_nr].Add(ThreadID);
+                        if (!_toProcess[new_val_nr])
                         {
-                            PositionMap[_dataInfo[j].ValueNumber] = j;
+                            _toProcess[new_val_nr] = true;
+                            _dataInfo.Add(new DataInfo(_fullDataInfo?.name[new_val_nr],
+                                            _fullDataInfo?.unit[new_val_nr],
+                                            (byte)new_val_nr));
+                            _dataInfo = _dataInfo.OrderBy(x => x.ValueNumber).ToList();
+                            for (byte j = 0; j < _dataInfo.Count; j++)
+                            {
+                                PositionMap[_dataInfo[j].ValueNumber] = j;
+                            }
+                            _neededColumns++;
                         }
-                        _neededColumns++;
+                        AddToOrder(ThreadID, new_val_nr);
                     }
-                    AddToOrder(ThreadID, new_val_nr);
                 }
+                // Raised once per batch, even when no value was newly added.
+                OnChangeEvent(EventArgs.Empty);
             }
-            // Raised once per batch, even when no value was newly added.
-            OnChangeEvent(EventArgs.Empty);
-            DataHandler.DataMutex.ReleaseMutex();
+            finally
+            {
+                DataHandler.DataMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -225,29 +236,35 @@ namespace ASLConnector
         public void RemoveValue(ushort ValueNumber, int ThreadID)
         {
             DataHandler.DataMutex.WaitOne();
-            // Removing a thread that is not subscribed does nothing.
-            if (_dependants[ValueNumber].Remove(ThreadID))
+            try
             {
-                RemoveFromOrder(ThreadID, (byte)ValueNumber);
-            }
-            if (_dependants[ValueNumber].Count == 0 && _toProcess[ValueNumber])
-            {
-                _toProcess[ValueNumber] = false;
-                // Columns after the removed one shift left by one. This must run before the
-                // removed entry is set to -1, because the comparison reads its old position.
-                for (int i = 0; i < _positionMap.Length; i++)
+                // Removing a thread that is not subscribed does nothing.
+                if (_dependants[ValueNumber].Remove(ThreadID))
                 {
-                    if (_positionMap[i] > _positionMap[ValueNumber])
-                    {
-                        _positionMap[i]--;
-                    }
+                    RemoveFromOrder(ThreadID, (byte)ValueNumber);
                 }
-                _dataInfo.RemoveAll(x => x.ValueNumber == ValueNumber);
-                _positionMap[ValueNumber] = -1;
-                _neededColumns--;
-                OnChangeEvent(EventArgs.Empty);
+                if (_dependants[ValueNumber].Count == 0 && _toProcess[ValueNumber])
+                {
+                    _toProcess[ValueNumber] = false;
+                    // Columns after the removed one shift left by one. This must run before the
+                    // removed entry is set to -1, because the comparison reads its old position.
+                    for (int i = 0; i < _positionMap.Length; i++)
+                    {
+                        if (_positionMap[i] > _positionMap[ValueNumber])
+                        {
+                            _positionMap[i]--;
+                        }
+                    }
+                    _dataInfo.RemoveAll(x => x.ValueNumber == ValueNumber);
+                    _positionMap[ValueNumber] = -1;
+                    _neededColumns--;
+                    OnChangeEvent(EventArgs.Empty);
+                }
             }
-            DataHandler.DataMutex.ReleaseMutex();
+            finally
+            {
+                DataHandler.DataMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -258,28 +275,34 @@ namespace ASLConnector
         {
             // Processes every value in turn, so positions are shifted again after each removal.
             DataHandler.DataMutex.WaitOne();
-            for (int i = 0; i < _dependants.Length; i++)
+            try
             {
-                _dependants[i].Remove(ThreadID);
-                if (_dependants[i].Count == 0 && _toProcess[i])
+                for (int i = 0; i < _dependants.Length; i++)
                 {
-                    _toProcess[i] = false;
-                    for (int j = 0; j < _positionMap.Length; j++)
+                    _dependants[i].Remove(ThreadID);
+                    if (_dependants[i].Count == 0 && _toProcess[i])
                     {
-                        if (_positionMap[j] > _positionMap[i])
+                        _toProcess[i] = false;
+                        for (int j = 0; j < _positionMap.Length; j++)
                         {
-                            _positionMap[j]--;
+                            if (_positionMap[j] > _positionMap[i])
+                            {
+                                _positionMap[j]--;
+                            }
                         }
-                    }
 
-                    _dataInfo.RemoveAll(x => x.ValueNumber == i);
-                    _positionMap[i] = -1;
-                    _neededColumns--;
+                        _dataInfo.RemoveAll(x => x.ValueNumber == i);
+                        _positionMap[i] = -1;
+                        _neededColumns--;
+                    }
                 }
+                _orders.Remove(ThreadID);
+                OnChangeEvent(EventArgs.Empty);
             }
-            _orders.Remove(ThreadID);
-            OnChangeEvent(EventArgs.Empty);
-            DataHandler.DataMutex.ReleaseMutex();
+            finally
+            {
+                DataHandler.DataMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
