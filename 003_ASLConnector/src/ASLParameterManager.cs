@@ -169,11 +169,15 @@ namespace ASLConnector
                     if (Variable.Type == "(float)")
                     {
                         //First remove the step that was required by the previous change, as this is old information
-                        StepsPerChangeData old = stepsPerChangeList.Find(var => var.Variable == Variable);
-                        // A new target replaces a ramp still in progress. The new ramp starts from
-                        // the variable's current, partly stepped value.
-                        if(old != null) {
-                            stepsPerChangeList.Remove(old);
+                        // The list is shared with the timer thread, so each change to it is locked.
+                        lock (stepsPerChangeList)
+                        {
+                            StepsPerChangeData old = stepsPerChangeList.Find(var => var.Variable == Variable);
+                            // A new target replaces a ramp still in progress. The new ramp starts from
+                            // the variable's current, partly stepped value.
+                            if(old != null) {
+                                stepsPerChangeList.Remove(old);
+                            }
                         }
                         //Decide no often we want to change the parameter
                         byte stepsPerChange = GetByte("(lung_model)", "steps_per_change");
@@ -190,7 +194,10 @@ namespace ASLConnector
                             // carries part of the change. The remaining steps are applied on later
                             // timer expiries.
                             stepsPerChangeData.SetNextStep();
-                            stepsPerChangeList.Add(stepsPerChangeData);
+                            lock (stepsPerChangeList)
+                            {
+                                stepsPerChangeList.Add(stepsPerChangeData);
+                            }
                         }
                         // The upload starts the lock timer. The ramp only advances in
                         // UploadVR3AfterLock, so without an upload here the ramp would not
@@ -396,14 +403,17 @@ namespace ASLConnector
 
             //Else start a bunch of timer manually to set the next step and then update
             BeginSet();
-            for (byte i = 0; i < stepsPerChangeList.Count; i++)
+            lock (stepsPerChangeList)
             {
-                // False means the ramp has reached its target, or the entry had nothing left to
-                // do.
-                if (!stepsPerChangeList[i].SetNextStep())
+                for (int i = 0; i < stepsPerChangeList.Count; i++)
                 {
-                    //Steps is done, remove from list
-                    stepsPerChangeList.Remove(stepsPerChangeList[i]);
+                    // False means the ramp has reached its target, or the entry had nothing left to
+                    // do.
+                    if (!stepsPerChangeList[i].SetNextStep())
+                    {
+                        //Steps is done, remove from list; the next entry moves to i
+                        stepsPerChangeList.Remove(stepsPerChangeList[i--]);
+                    }
                 }
             }
             // EndSet() calls UpdatdeVR3(), but the timer is still enabled at this point. That call
@@ -469,16 +479,14 @@ namespace ASLConnector
             //Calculate changes
             AdjustIductance();
 
-            // write the VR3 file contents
-            VR3Handler.WriteFull();
-
             // make sure that the Lung isn't being uploaded
             // to at the same time
             BreathEffortHandler.mutex.WaitOne();
 
             try
             {
-                // lock
+                // write the VR3 file contents
+                VR3Handler.WriteFull();
             }
             finally
             {
