@@ -110,8 +110,6 @@ namespace ASLConnector
                 // break on timeout
                 if (results == 0)
                 {
-                    // Release lock before the exception is thrown
-                    mutex.ReleaseMutex();
                     // The message includes the task's enum name, looked up from its numeric id.
                     throw new ArgumentException("LungDLL Task " + ((TaskEnum)Task_Id).ToString() + " timed out");
                 }
@@ -119,14 +117,9 @@ namespace ASLConnector
                 // break on error
                 if (results == 65535)
                 {
-                    // Release lock before the exception is thrown
-                    mutex.ReleaseMutex();
                     throw new ArgumentException("LungDLL Task " + ((TaskEnum)Task_Id).ToString() 
                         + " ended with fatal error!");
                 }
-
-                // free mutex
-                mutex.ReleaseMutex();
 
                 // return
                 return results;
@@ -137,6 +130,11 @@ namespace ASLConnector
                 // as "still pending".
                 Console.WriteLine("Exception found: " + e.Message);
                 return 0;
+            }
+            finally
+            {
+                // free mutex, also when the native call throws
+                mutex.ReleaseMutex();
             }
         }
 
