@@ -164,7 +164,8 @@ namespace ASLConnector
                     foreach (var resIP in resp.IPAddresses)
                     {
                         // Prefers an address beginning with "192" over the host's primary one.
-                        // foundIp remembers it across hosts and overrides the final result.
+                        // foundIp keeps it for the host that offers the service and overrides the
+                        // final result.
                         if (resIP.StartsWith("192"))
                         {
                             foundDetails.IPAddress = resIP;
@@ -197,10 +198,13 @@ namespace ASLConnector
                         {
                             foundDetails.ConnectionType = "Tcp";
                         }
+                        break;
                     }
                     else
                     {
                         foundDetails.IPAddress = "";
+                        foundIp = "";
+                        foundService = false;
                         continue;
                     }
                 }
@@ -638,10 +642,11 @@ namespace ASLConnector
 
                             DataHandler.HandleRawBatch(liveData);
 
-                            // Vars come from the first sample of the batch. An empty list here
-                            // makes the SamplePeriod lookup below throw, which ends the loop
-                            // through the outer catch.
-                            var VarsForAnalysisList = liveData[0].VarsForAnalysis ?? new List<VarsForAnalysis>();
+                            // Vars come from the first sample of the batch that carries them. A
+                            // batch where none does gives an empty list, which makes the
+                            // SamplePeriod lookup below throw and ends the loop through the outer
+                            // catch.
+                            var VarsForAnalysisList = liveData.FirstOrDefault(d => d.VarsForAnalysis?.Count > 0)?.VarsForAnalysis ?? new List<VarsForAnalysis>();
                             var processedData = await CreateProcessedData.ProcessDataRealtime(
                                 await CreateProcessedData.ConvertmLtoL(liveData),
                                 VarsForAnalysisList, Settings.Conditions);
@@ -747,16 +752,13 @@ namespace ASLConnector
                         liveData = null;
                     }
                 }
-                _bufferLivedata.Clear();
             }
             catch (Exception ex)
             {
-                if(!AlreadyNotifiedNoData)
-                {
-                    MainHandler.ASLLogger.Log("DATA DEBUG", "An error occurred in RunSim: " + ex.Message);
-                    AlreadyNotifiedNoData = true;
-                }
+                MainHandler.ASLLogger.Log("DATA DEBUG", "An error occurred in RunSim: " + ex.Message);
+                AlreadyNotifiedNoData = true;
             }
+            _bufferLivedata.Clear();
 
             // runOnce is never set in this method, so ResetValues is not reached from here.
             if (runOnce)
@@ -1407,7 +1409,7 @@ namespace ASLConnector
                 }
                 else //not the last value. 
                 {
-                    if (iPCVer < iASLVer) // we have an upgrade
+                    if (iPCVer != iASLVer) // the first differing part decides
                         break;
                     else if (downgrade) // PC was higher but we previously met higher ASL
                         break;
