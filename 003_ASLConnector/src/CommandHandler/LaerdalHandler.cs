@@ -28,7 +28,7 @@ namespace ASLConnector.CommandHandler
             switch (Commands[0])
             {
                 case "connect:":
-                    MainHandler.ASLLogger.Log("LaerdalHandler", "Client on thread[" + thread_id + "] invoked connection with Laerdal manikin server " + Commands[1]);
+                    MainHandler.ASLLogger.Log("LaerdalHandler", "Client on thread[" + thread_id + "] invoked connection with Laerdal manikin server " + (Commands.Length > 1 ? Commands[1] : null));
                     try
                     {
                         System.Threading.Thread newThread = new System.Threading.Thread(() => {

@@ -338,8 +338,9 @@ namespace ASLConnector.CommandHandler
                                 // Below 1 the lung goes passive and effort is saved; between 1 and
                                 // 3 the rate is raised to 3, so 2 becomes 3.
                                 if (doubleValue < 1)
-                                {  // set spont effort to zero
-                                    prevEffort = ASLConnector.localDevice.CurrentModel.SimplifiedLungModel.Effort;
+                                {  // set spont effort to zero; a second passive rate keeps the effort saved by the first
+                                    if (!wasPassive)
+                                        prevEffort = ASLConnector.localDevice.CurrentModel.SimplifiedLungModel.Effort;
                                     ASLConnector.localDevice.CurrentModel.SimplifiedLungModel.Effort = 0;
                                     wasPassive = true;
                                 }

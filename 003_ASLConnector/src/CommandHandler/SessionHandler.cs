@@ -131,13 +131,15 @@ namespace ASLConnector.CommandHandler
 
 				case "updateConversion":          // User wants to change the conversion
 					MainHandler.ASLLogger.Log("SessionControl", $"updateConversion invoked from thread [{thread_id}]");
-					// Needs a second token, or indexing throws. If parsing fails, e is the enum
-					// default and that value is still written to Conditions.
-					Enum.TryParse(Commands[1], out Settings.ConditionsEnum e);
-					Settings.Conditions = (ushort)e;
+					// Without a second token, or with a name that is no conversion, Conditions
+					// stays as it was.
+					if (Commands.Length > 1 && Enum.TryParse(Commands[1], out Settings.ConditionsEnum e))
+						Settings.Conditions = (ushort)e;
 					break;
 
 				case "updateManikinPresent":          // User wants to change manikinPresent
+					if (Commands.Length < 2)
+						break;
 					MainHandler.ASLLogger.Log("SessionControl", $"updateManikinPresent invoked from thread [{thread_id}]. Set to {Commands[1]}");
 					// Convert.ToBoolean accepts only "True" or "False" in any case; other text
 					// throws FormatException.
@@ -145,6 +147,8 @@ namespace ASLConnector.CommandHandler
 					break;
 
 				case "updateShowAllWaveforms":          // User wants to change showAllWaveforms
+					if (Commands.Length < 2)
+						break;
 					MainHandler.ASLLogger.Log("SessionControl", $"updateShowAllWaveforms invoked from thread [{thread_id}]. Set to {Commands[1]}");
 					Settings.ShowAllWaveforms = Convert.ToBoolean(Commands[1]);
 					break;
