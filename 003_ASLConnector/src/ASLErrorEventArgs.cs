@@ -10,12 +10,12 @@ namespace ASLConnector
 		private readonly string _status;
 		private readonly string _options;
 
-		public string Message { get; }
-		public string Status { get; }
+		public string Message => _message;
+		public string Status => _status;
 		/// <summary>
 		/// Each property matches the constructor argument of the same name.
 		/// </summary>
-		public string Options { get; }
+		public string Options => _options;
 
 		private ASLErrorEventArgs(string Message, string Status, string Options)
 		{

@@ -48,10 +48,9 @@ namespace ASLConnector
         public const double ASL_ZERO_OBSTRUCTION_COMPLIANCE = 50;
         public const double ASL_FULL_OBSTRUCTION_COMPLIANCE = 5;
         /// <summary>
-        /// A falling line, 0 to 100 onto 50 to 3: -0.47*100 + 50 = 3, just below the listed full
-        /// value of 5.
+        /// A falling line, 0 to 100 onto 50 to 5: -0.45*100 + 50 = 5.
         /// </summary>
-        public const double M_OC = -0.47;
+        public const double M_OC = -0.45;
         public const double B_OC = 50;
     }
 

@@ -209,7 +209,10 @@ namespace ASLConnector
                     ASLConnector.EndSim();
                     if (ASLRunThread is not null && !ASLRunThread.Join(1000))
                     {
+                        // .NET 5 and later have no Thread.Abort; there Environment.Exit below ends the thread.
+#if NETFRAMEWORK
                         ASLRunThread?.Abort();
+#endif
                     }
 
                 }

@@ -50,8 +50,8 @@ namespace ASLConnector
         {
             string NewConfig = XmlTools.ToXmlString(Variables);
 
-            StreamReader sr = new StreamReader("ASLConnector.exe.config");
-            StreamWriter sw = new StreamWriter("ASLConnector.exe.config.new");
+            using StreamReader sr = new StreamReader("ASLConnector.exe.config");
+            using StreamWriter sw = new StreamWriter("ASLConnector.exe.config.new");
 
             //write until string has reached start tag
             string current = sr.ReadLine();
