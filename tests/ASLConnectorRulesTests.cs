@@ -116,6 +116,30 @@ public class ASLParameterManagerRulesTests
         // 1000/10 + 1000/10 = 200 is past the last row (100): row 5 at column 1.5 is (0.1 + 0.035) / 2
         Assert.Equal("0.0675", Inductance("7.5", "10", "10"));
     }
+
+    [Fact]
+    public void AnUploadWritesTheFileOnlyOnceTheLungLockIsFree()
+    {
+        var timer = (System.Timers.Timer)typeof(ASLParameterManager).GetField("lock_timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        for (int waited = 0; timer.Enabled && waited < 10000; waited += 50) Thread.Sleep(50);   // so this call uploads at once
+        var state = typeof(ASLConnector.ASLConnector).GetProperty("State");
+        string file = Path.Combine("vars", "CURRENT.VR3");
+        File.Delete(file);
+        state.SetValue(null, (byte)ASLConnector.ASLConnector.StateEnum.CONNECTED);
+        try
+        {
+            Task upload;
+            using (new HeldMutex(BreathEffortHandler.mutex))
+            {
+                upload = Task.Run(ASLParameterManager.UpdatdeVR3);
+                Thread.Sleep(500);
+                Assert.False(File.Exists(file));   // the effort profile is being written meanwhile
+            }
+            Assert.True(upload.Wait(5000));
+            Assert.True(File.Exists(file));
+        }
+        finally { state.SetValue(null, (byte)ASLConnector.ASLConnector.StateEnum.UNCONNECTED); }
+    }
 }
 
 public class BreathEffortRulesTests
@@ -149,6 +173,30 @@ public class BreathEffortRulesTests
         var effort = new BreathEffortHandler { Rate = 0 };
         Assert.Equal(2560, effort.PressureProfile.Count);
         Assert.All(effort.PressureProfile, d => { Assert.Equal(0, d.Pressure); Assert.Equal(0, d.Time); });
+    }
+
+    [Fact]
+    public void AFastBreathWithAShortRiseAndHoldIsStillBuilt()
+    {
+        // rate 240: 128 samples, of which rise and hold take the first 41
+        var effort = new BreathEffortHandler { Rate = 240 };
+        Assert.Equal(128, effort.PressureProfile.Count);
+        Assert.Equal(-5, effort.PressureProfile.Min(d => d.Pressure));
+    }
+
+    [Fact]
+    public void WhenTheLockIsHeldElsewhereTheProfileIsLeftAndNothingThrows()
+    {
+        var effort = new BreathEffortHandler { Rate = 30 };
+        var profile = effort.PressureProfile;
+        using (new HeldMutex(BreathEffortHandler.mutex))
+        {
+            Assert.Null(Record.Exception(() => effort.Rate = 20));   // each waits one second
+            Assert.Null(Record.Exception(effort.FirstOrderEffort));
+            Assert.Null(Record.Exception(effort.SecondOrderEffort));
+            Assert.Null(Record.Exception(() => effort.Write()));
+        }
+        Assert.Same(profile, effort.PressureProfile);
     }
 }
 
@@ -245,6 +293,36 @@ public class ToProcessHandlerRulesTests
         Assert.Equal(1, handler.NeededColumns);
         Assert.Equal(new byte[] { 0 }, handler.ReturnOrder(2));
         Assert.Throws<KeyNotFoundException>(() => handler.ReturnOrder(1));   // no order is left for thread 1
+    }
+
+    [Fact]
+    public void WithoutNamesAndUnitsValuesAreStillAdded()
+    {
+        var handler = new ToProcessHandler(7, null);
+        handler.Addvalue(4, 1);
+        handler.Addvalues(new byte[] { 2 }, 1);
+        Assert.Equal(new short[] { -1, -1, 0, -1, 1, -1, -1 }, handler.PositionMap);
+        Assert.Equal(new byte[] { 4, 2 }, handler.ReturnOrder(1, true));
+        Assert.All(handler.DataInfo, d => Assert.Null(d.Name));
+    }
+
+    [Fact]
+    public void AChangeThatThrowsLeavesTheDataLockFree()
+    {
+        var handler = NewHandler();
+        Assert.Throws<IndexOutOfRangeException>(() => handler.Addvalue(7, 1));   // values run 0 to 6
+        handler.ChangeEvent += (s, e) => throw new InvalidOperationException();
+        Assert.Throws<InvalidOperationException>(() => handler.Addvalue(3, 1));
+        Assert.Throws<InvalidOperationException>(() => handler.RemoveAll(1));
+        bool free = false;
+        var dataThread = new Thread(() =>
+        {
+            free = DataHandler.DataMutex.WaitOne(1000);
+            if (free) DataHandler.DataMutex.ReleaseMutex();
+        });
+        dataThread.Start();
+        dataThread.Join();
+        Assert.True(free);
     }
 }
 
