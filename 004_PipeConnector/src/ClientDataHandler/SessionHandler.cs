@@ -39,10 +39,10 @@ namespace PipeConnector.ClientDataHandler
             UNCONNECTED = 0, //********* Should NOT be changed ************
             CONNECTING = 1, //********* Should NOT be changed ************
             CONNECTED = 2, //********* Should NOT be changed ************
-            SIMULATING = 3, //********* Should NOT be changed ************
-            PAUSED = 4, //********* Should NOT be changed ************
-            INITIALIZESIMULATION = 5, //********* Should NOT be changed ************
-            SIMULATIONSTARTED = 6, //********* Should NOT be changed ************
+            INITIALIZESIMULATION = 3, //********* Should NOT be changed ************
+            SIMULATIONSTARTED = 4, //********* Should NOT be changed ************
+            SIMULATING = 5, //********* Should NOT be changed ************
+            PAUSED = 6, //********* Should NOT be changed ************
             STOPSIMULATING = 7, //********* Should NOT be changed ************
             DISCONNECTING = 8, //********* Should NOT be changed ************
             WAITING = 9 //********* Should NOT be changed ************
