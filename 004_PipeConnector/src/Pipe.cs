@@ -19,11 +19,13 @@ namespace PipeConnector
         
         public void ReadData() {
             while (!closing) {
+                string data = null;
                 try {
-                    string data = in_stream.ReadString();
+                    data = in_stream.ReadString();
                     OnNewData(new NewDataEventArgs(data));
-                } catch (OverflowException) {
-                    // A closed pipe reads a negative length: the connection is lost.
+                } catch (Exception e) when (data == null && (e is OverflowException || e is EndOfStreamException)) {
+                    // A closed pipe reads a negative length, or ends inside a message: the connection is lost.
+                    // An exception from a handler, after a whole message was read, leaves it open.
                     Kill();
                 } catch (Exception) {
 

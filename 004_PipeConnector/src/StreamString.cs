@@ -22,7 +22,8 @@ namespace PipeConnector
             len += ioStream.ReadByte();
 
             byte[] inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            // A message may arrive in several pieces; a pipe that ends inside it throws EndOfStreamException.
+            ioStream.ReadExactly(inBuffer, 0, len);
 
             return streamEncoding.GetString(inBuffer);
         }
