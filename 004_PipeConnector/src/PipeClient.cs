@@ -21,7 +21,8 @@ namespace PipeConnector {
         public override event NewDataEventHandler NewDataEvent;
         protected override void OnNewData(NewDataEventArgs e) {
 
-            Delegate[] invocationList = NewDataEvent.GetInvocationList();
+            // With no handler subscribed the message has no one to go to.
+            Delegate[] invocationList = NewDataEvent?.GetInvocationList() ?? Array.Empty<Delegate>();
             for (int i = 0; i < invocationList.Count(); ++i) {
                 NewDataEventHandler handler = (NewDataEventHandler)invocationList[i];
 
@@ -116,8 +117,7 @@ namespace PipeConnector {
 
                 closing = true;
 
-                out_stream.WriteString("Server:\nclose");
-
+                // The acknowledgement handler is in place before the server can answer.
                 this.NewDataEvent += (object sender, NewDataEventArgs e) => {
                     int nl = e.Data.IndexOf("\n");
 
@@ -135,6 +135,8 @@ namespace PipeConnector {
                         GlobalLogger.Log("PipeConnector", "Client " + clientName + " successfully closed connecction with ASLConnector.");
                     }
                 };
+
+                out_stream.WriteString("Server:\nclose");
             }
         }
 

@@ -150,8 +150,10 @@ namespace PipeConnector
                     if (servers[i] != null) {
                         if (servers[i].Join(250)) {
                             GlobalLogger.Log("PipeServer", "thread '" + servers[i].Name + "', with thread-ID [" + servers[i].ManagedThreadId + "] finished");
-                            servers[i] = null;
-                            servers.Remove(servers[i]);
+                            lock (servers) {
+                                servers[i] = null;
+                                servers.Remove(servers[i]);
+                            }
                         }
                     }
                 }
@@ -168,8 +170,11 @@ namespace PipeConnector
                 mincount = 2;
                 // Spawn a new server to accept multiple clients
                 ServerThread server = new ServerThread();
-                servers.Add(new Thread(new ThreadStart(server.ThreadTask)));
-                servers[servers.Count - 1].Start();
+                // Run removes finished threads from the same list meanwhile.
+                lock (servers) {
+                    servers.Add(new Thread(new ThreadStart(server.ThreadTask)));
+                    servers[servers.Count - 1].Start();
+                }
             }
         }
 

@@ -67,6 +67,7 @@ namespace PipeConnector.ClientDataHandler
             foreach (KeyValuePair<string, SpecificHandler> pair in subscribers) {
                 pair.Value.SendEvent -= new System.EventHandler<DataEventArgs>(SendData);
             }
+            data_pipe.NewDataEvent -= new NewDataEventHandler(DataSwitcher);
             this.subscribers = null;
         }
 
