@@ -57,6 +57,21 @@ public class ClientHandlerTests
     }
 
     [Fact]
+    public void SessionStatesAreTheServersStateBytes()
+    {
+        var session = new SessionHandler(main);
+        foreach (var (state, server, label) in new[] {
+            (SessionHandler.StateEnum.INITIALIZESIMULATION, ASLConnector.ASLConnector.StateEnum.INITIALIZESIMULATION, "Starting"),
+            (SessionHandler.StateEnum.SIMULATIONSTARTED, ASLConnector.ASLConnector.StateEnum.SIMULATIONSTARTED, "Started"),
+            (SessionHandler.StateEnum.SIMULATING, ASLConnector.ASLConnector.StateEnum.SIMULATING, "Simulating"),
+            (SessionHandler.StateEnum.PAUSED, ASLConnector.ASLConnector.StateEnum.PAUSED, "Paused") })
+        {
+            pipe.Receive("Session:\nASL5000\t" + (byte)server + "\t");
+            Assert.Equal(((byte)state, label), (session.State, session.StateString));
+        }
+    }
+
+    [Fact]
     public void NumericHandlerParsesRowsIncludingCommaDecimals()
     {
         var filtered = new FilteredHandler(main);
@@ -76,6 +91,15 @@ public class ClientHandlerTests
         Assert.Equal(new[] { 1.5, 3.25 }, got.Data["Pressure"]);
         Assert.Equal(new[] { -2.0, 40.0 }, got.Data["Flow"]);
         Assert.Equal(1, filtered.GetPosition("Flow"));
+
+        // the server turns a channel sent again off, and adds a new one after the others
+        filtered.Subscribe(new[] { "Flow" });
+        pipe.Receive("Filtered:\n1.5\n");
+        Assert.Equal(new[] { "Pressure" }, got.Data.Keys);
+        filtered.Subscribe(new[] { "Volume", "Flow" });
+        pipe.Receive("Filtered:\n1.5\t0.5\t-2\n");
+        Assert.Equal(new[] { 0.5, -2.0 }, new[] { got.Data["Volume"][0], got.Data["Flow"][0] });
+        Assert.Equal(2, filtered.GetPosition("Flow"));
     }
 
     [Fact]
@@ -98,6 +122,14 @@ public class ClientHandlerTests
 
         vars["compliance"].Value = "40";
         Assert.Equal("Parameter:\nset (lung_model) compliance 40", pipe.Sent().Last());
+
+        // a batch sends each variable once, with its last value
+        parameters.BeginSet();
+        vars["compliance"].Value = "45";
+        vars["resistance"].Value = "8";
+        vars["compliance"].Value = "50";
+        parameters.EndSet();
+        Assert.Equal(new[] { "Parameter:\nbeginset (lung_model) compliance 50 resistance 8 ", "Parameter:\nendset" }, pipe.Sent().TakeLast(2));
     }
 
     [Fact]

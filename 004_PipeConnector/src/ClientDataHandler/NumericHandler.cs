@@ -38,7 +38,8 @@ namespace PipeConnector.ClientDataHandler
             string msg = "";
             foreach (string s in _dataFields) {
                 msg += s + " ";
-                _position.Add(s);
+                // The server turns a channel sent again off, and keeps the others' order.
+                if (!_position.Remove(s)) _position.Add(s);
             }
             OnSend(new DataEventArgs(msg));
         }

@@ -283,9 +283,8 @@ namespace PipeConnector.ClientDataHandler
                 {
                     to_send_modules.Add(variableData.Module, new Dictionary<string,string>());
                 }
-                // Dictionary.Add throws on a duplicate key, so each variable can be queued only
-                // once per batch.
-                to_send_modules[variableData.Module].Add(variableData.Variable, variableData.Value);
+                // A variable changed again within the batch keeps its latest value.
+                to_send_modules[variableData.Module][variableData.Variable] = variableData.Value;
             }
             else
             {
