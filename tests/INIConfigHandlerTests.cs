@@ -43,7 +43,7 @@ public class INIConfigHandlerTests
         Assert.Null(new INIConfigHandler(dir.Path).Ident);            // too short
 
         var handler = new INIConfigHandler(dir.Path) { Ident = "4321" };
-        Assert.Equal("4321" + Environment.NewLine, File.ReadAllText(identFile));
+        Assert.Equal("4321", new INIConfigHandler(dir.Path).Ident);   // the written file reads back
         handler.Ident = null;
         Assert.False(File.Exists(identFile));
     }

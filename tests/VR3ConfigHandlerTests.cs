@@ -49,6 +49,17 @@ public class VR3ConfigHandlerTests
     }
 
     [Fact]
+    public void AReadClosesTheFileAlsoWhenAValueFailsToParse()
+    {
+        using var dir = new TempDir();
+        string good = dir.Write("a.vr3", Vr3()), bad = dir.Write("b.vr3", Vr3(rate: "fast"));
+        new VR3ConfigHandler().MakeFromFile(good);
+        Assert.Throws<FormatException>(() => new VR3ConfigHandler().MakeFromFile(bad));
+        foreach (string file in new[] { good, bad })
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();   // throws while a reader still has it open
+    }
+
+    [Fact]
     public void MakePartFromFileUpdatesOnlyTheListedModulesInPlace()
     {
         using var dir = new TempDir();

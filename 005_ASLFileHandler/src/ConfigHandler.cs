@@ -373,10 +373,10 @@ namespace ASLFileHandler
                 // alone, then the value, then the unit. Example: "(spont_breath)  Rate  (float)
                 // breathing_rate = 12 (bpm)" gives "(spont_breath)", "Rate", "(float)",
                 // "breathing_rate", "12", "(bpm)". This do-while first steps past the '(' itself.
-                // A row with no ')' after it runs past the end and throws IndexOutOfRangeException
-                // instead of returning null.
+                // A row with no ')' after it returns null.
                 pointer++;
-            } while (Row[pointer] != ')');
+            } while (pointer < Row.Length && Row[pointer] != ')');
+            if (pointer >= Row.Length) return null;
 
             //the parenthesis are kept
             int length = pointer - start;
@@ -432,9 +432,10 @@ namespace ASLFileHandler
             do
             {
                 // The type keeps its parentheses, e.g. "(float)". The search starts after the '('
-                // and throws if no ')' follows.
+                // and returns null if no ')' follows.
                 pointer++;
-            } while (Row[pointer] != ')');
+            } while (pointer < Row.Length && Row[pointer] != ')');
+            if (pointer >= Row.Length) return null;
 
             //the parenthesis are kept
             length = pointer - start;
@@ -450,7 +451,7 @@ namespace ASLFileHandler
             do
             {
                 // Steps past the type ')' and any blanks. The name then runs up to '=', and a row
-                // with no '=' throws in that scan.
+                // with no '=' returns null.
                 pointer++;
             } while (Row[pointer] == ' ' || Row[pointer] == '\t');
 
@@ -458,7 +459,8 @@ namespace ASLFileHandler
             start = pointer;
 
             //increment the pointer until the equal is met, we do it as we don't care what we actually met, we want the equal symbol
-            while (Row[pointer] != '=') pointer++;
+            while (pointer < Row.Length && Row[pointer] != '=') pointer++;
+            if (pointer >= Row.Length) return null;
 
             //we need the base length of the string
             length = pointer - start;
@@ -534,9 +536,10 @@ namespace ASLFileHandler
                 //increment the pointer until the parenthesis is closed
                 do
                 {
-                    // The unit keeps its parentheses. A '(' with no ')' after it throws.
+                    // The unit keeps its parentheses. A '(' with no ')' after it returns null.
                     pointer++;
-                } while (Row[pointer] != ')');
+                } while (pointer < Row.Length && Row[pointer] != ')');
+                if (pointer >= Row.Length) return null;
 
                 //the parenthesis are kept
                 length = pointer - start;

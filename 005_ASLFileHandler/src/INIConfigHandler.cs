@@ -57,52 +57,58 @@ namespace ASLFileHandler
             //take and open the mutex
             mutex.WaitOne();
             //create the reader
-            StreamReader reader = new StreamReader(path);
-
-            //make empty the modules
-            Modules = new Dictionary<string, ModuleData>();
-
-            //when Row will be null reader has read the whole file, every line is parsed and added to its module
-
-            string Row;
-            string[] ParsingResut;
-
-            string type, name, value, unit;
-
-            do
+            StreamReader reader = null;
+            try
             {
-                Row = reader.ReadLine();
-                if (Row == null)
+                reader = new StreamReader(path);
+
+                //make empty the modules
+                Modules = new Dictionary<string, ModuleData>();
+
+                //when Row will be null reader has read the whole file, every line is parsed and added to its module
+
+                string Row;
+                string[] ParsingResut;
+
+                string type, name, value, unit;
+
+                do
                 {
-                    break;
-                }
-                ParsingResut = RowParser(Row);
-                // Empty rows, comment rows and rows without a module are skipped.
-                if (ParsingResut == null) continue;
+                    Row = reader.ReadLine();
+                    if (Row == null)
+                    {
+                        break;
+                    }
+                    ParsingResut = RowParser(Row);
+                    // Empty rows, comment rows and rows without a module are skipped.
+                    if (ParsingResut == null) continue;
 
-                // Every kept row must parse to all six fields; a shorter result throws
-                // IndexOutOfRangeException here.
-                type = ParsingResut[2];
-                name = ParsingResut[3];
-                value = ParsingResut[4];
-                unit = ParsingResut[5];
-                //if the module name is not yet in the module dictionary add it, should do this only at the first line of a module
-                if (!Modules.ContainsKey(ParsingResut[0]))
-                {
-                    // Rows of one module need not be contiguous, since later rows join the
-                    // existing entry. A repeated variable name within one module makes AddVariable
-                    // throw.
-                    Modules.Add(ParsingResut[0], new ModuleData());
-                }
+                    // Every kept row must parse to all six fields; a shorter result throws
+                    // IndexOutOfRangeException here.
+                    type = ParsingResut[2];
+                    name = ParsingResut[3];
+                    value = ParsingResut[4];
+                    unit = ParsingResut[5];
+                    //if the module name is not yet in the module dictionary add it, should do this only at the first line of a module
+                    if (!Modules.ContainsKey(ParsingResut[0]))
+                    {
+                        // Rows of one module need not be contiguous, since later rows join the
+                        // existing entry. A repeated variable name within one module makes AddVariable
+                        // throw.
+                        Modules.Add(ParsingResut[0], new ModuleData());
+                    }
 
-                //we now know for sure that the module is in the module dictionary so add the name variable and its datas to it
-                Modules[ParsingResut[0]].AddVariable(name, new VariableData(type, unit, value, ParsingResut[0], name));
+                    //we now know for sure that the module is in the module dictionary so add the name variable and its datas to it
+                    Modules[ParsingResut[0]].AddVariable(name, new VariableData(type, unit, value, ParsingResut[0], name));
 
-            } while (true);
-
-            //close the reader and release the mutex
-            reader.Close();
-            mutex.ReleaseMutex();
+                } while (true);
+            }
+            finally
+            {
+                //close the reader and release the mutex, also when a row fails to parse
+                reader?.Close();
+                mutex.ReleaseMutex();
+            }
 
             #endregion
         }
@@ -186,10 +192,10 @@ namespace ASLFileHandler
             {
                 StreamReader reader = new StreamReader(path + "/ASLident.txt");
                 _ident = reader.ReadToEnd().ToString();
+                reader.Close();
                 // Keeps only characters 4 to 7 of the file. A file shorter than eight characters
                 // throws, and the catch leaves the ident null.
                 _ident = _ident.Substring(4, 4);
-                reader.Close();
             }
             catch
             {
@@ -201,9 +207,10 @@ namespace ASLFileHandler
         public void WriteIdentFile()
         {
             mutex.WaitOne();
-            // false truncates the file, so it holds only the current ident and a line break.
+            // false truncates the file, so it holds only the current ident and a line break. The
+            // reader takes the ident from characters 4 to 7, so four blanks go before it.
             StreamWriter writer = new StreamWriter(path + "/ASLident.txt", false);
-            writer.WriteLine(_ident);
+            writer.WriteLine("    " + _ident);
             writer.Close();
             mutex.ReleaseMutex();
         }

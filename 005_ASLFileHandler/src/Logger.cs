@@ -33,7 +33,7 @@ namespace ASLFileHandler
                 {
                     mutex = new Mutex(false, "GlobalASL500Logger");
                 }
-                else if (!Mutex.TryOpenExisting("WaitForASLConnector", out mutex))
+                else if (!Mutex.TryOpenExisting("GlobalASL500Logger", out mutex))
                 {
                     var CurrentUserRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
 

@@ -24,7 +24,7 @@ namespace ASLFileHandler
 
         public static void Init()
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\ASLConnector.exe");
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\ASLConnector.exe");
             // A missing key or value throws here, before Accessible is set, so Accessible stays
             // false on failure.
             _path = key.GetValue("Path").ToString();

@@ -101,8 +101,8 @@ namespace ASLFileHandler
                 SetVariable("(float)", "(percent)", "0", "(spont_breath)", "exp_hold");
                 SetVariable("(float)", "(percent)", "0", "(spont_breath)", "exp_release");
             }
-            //open the stream reader to the vr3 file
-            StreamReader reader = new StreamReader(Directory);
+            //open the stream reader to the vr3 file, closed when the method ends or throws
+            using StreamReader reader = new StreamReader(Directory);
 
             //define variable for arrays like module/variable type/variable name/variable value/unit
             string line;
