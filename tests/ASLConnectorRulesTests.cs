@@ -237,6 +237,30 @@ public class BreathParsingRulesTests
         Assert.Equal(new[] { 150, 450, 750 }, indices.StartExp);
         Assert.Equal(new[] { 300, 600, 900 }, indices.EndExp);
     }
+
+    [Fact]
+    public async Task GetBreathIndicesFindsAnEffortThatStartsBeforeInspiration()
+    {
+        // the muscle pulls from 20 samples before each volume trough
+        static double EarlyEffort(int i) => (i + 20) % Period < Period / 2 ? -8 * Math.Sin(2 * Math.PI * ((i + 20) % Period) / Period) : 0;
+        var data = Enumerable.Range(0, Samples).Select(i => new ProcessedData { Time = i / 100.0, TotalVolume = Volume(i), MusclePressure = EarlyEffort(i) }).ToList();
+        var indices = await DataProcessor.GetBreathIndices(data, 2, 2, -0.1, false, 0.01);
+        Assert.Equal(new[] { 300, 600 }, indices.StartInsp.Skip(1));
+        // the first breath's effort began before the trace did
+        Assert.Equal(new[] { false, true, true }, indices.PatientEffortDetected);
+        Assert.Equal(new[] { 280, 580 }, indices.StartPatInspEffort.Skip(1));
+    }
+
+    [Fact]
+    public async Task FastParseBreathAtTheEndOfTheSimulationClosesTheLastPeak()
+    {
+        // a later chunk, ending just after a peak that has not fallen far enough to be confirmed
+        var raw = Enumerable.Range(0, 453).Select(i => new RawData { Time = 10 + i / 100.0, TotalVolume = Volume(i) }).ToList();
+        await DataProcessor.FastParseBreath(raw, 4, 4, true);
+        Assert.Equal(0, raw[0].TotalVolume);
+        Assert.Equal(new[] { 150, 450 }, DataProcessor.MaximumVolIndices);
+        Assert.Equal(new[] { 300 }, DataProcessor.MinimumVolIndices);
+    }
 }
 
 public class ToProcessHandlerRulesTests

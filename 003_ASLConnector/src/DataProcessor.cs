@@ -38,7 +38,8 @@ namespace ASLConnector
         {
 
             // Raising the first sample above the breath-start threshold lets the detector start in
-            // its Max state without special cases. The same is done at the end of the simulation.
+            // its Max state without special cases. At the end of the simulation the last sample is
+            // set to the same low value, so the final peak is closed.
             if (buffer[0].Time == 0) //if its the first elemnet, ignore the breath start vol threshold offset
             {
                 if(buffer[0].TotalVolume < 0)
@@ -49,11 +50,11 @@ namespace ASLConnector
             }
             if(_endOfSim)
             {
-                if(buffer[0].TotalVolume < 0)
+                if(buffer[buffer.Count - 1].TotalVolume < 0)
                 {
-                    buffer[0].TotalVolume = 0;
+                    buffer[buffer.Count - 1].TotalVolume = 0;
                 }
-                buffer[0].TotalVolume = BreathStartVolThreshold + 1; //just reduces the need to consider edge conditions
+                buffer[buffer.Count - 1].TotalVolume = BreathStartVolThreshold + 1; //just reduces the need to consider edge conditions
 
             }
 
@@ -635,8 +636,10 @@ namespace ASLConnector
             {
 
                 int StartPEChange = StartInspIndices[i];
-                int EndPEChange = VolMaxIndices[i];
-                bool CheckEnd = true;
+                // VolMaxIndices[i] is the peak after this inspiration, so the earlier breath's peak
+                // is entry i - 1; before the first breath the walk may go back to the trace start.
+                int EndPEChange = i > 0 ? VolMaxIndices[i - 1] : 0;
+                bool CheckEnd = false;
                 bool PECBelowLower = false;
                 bool PECAboveLower = false;
                 bool PECBreakCondition = true;
@@ -705,7 +708,7 @@ namespace ASLConnector
                     if (PECChangeCondition)
                     {
 
-                        CheckEnd = PECBreakCondition;
+                        CheckEnd = false;
                     }
                     else
                     {
@@ -721,31 +724,31 @@ namespace ASLConnector
                             double Startforloop = 1;
 
                             double PECStepStart = (PECForLoop[1]) - (PECForLoop[0]) + (PECForLoop[0]);
-                            int PECLength = NewDegree - 1;
+                            int PECLength = NewDegree - 2;
                             double PECStepEnd = (PECForLoop[PECLength]) - (PECForLoop[PECLength - 1]) + (PECForLoop[PECLength]);
 
                             double[] PECDiff = new double[PECChangeDegree];
 
                             /* DIFF Function Adapted from EasyDSP
                              */
-                            PECDiff[0] = 0.0 * Startforloop * ((PECForLoop[1]) - (PECStepStart));
-                            PECDiff[PECChangeDegree - 1] = 0.0 * Startforloop * (PECStepEnd - (PECForLoop[PECChangeDegree - 2]));
+                            PECDiff[0] = 0.5 * Startforloop * ((PECForLoop[1]) - (PECStepStart));
+                            PECDiff[PECChangeDegree - 1] = 0.5 * Startforloop * (PECStepEnd - (PECForLoop[PECChangeDegree - 2]));
 
                             for (int j = 1; j < (PECChangeDegree - 1); j++)
                             {
-                                PECDiff[j] = 0.0 * Startforloop * ((PECForLoop[j + 1]) - (PECForLoop[j - 1]));
+                                PECDiff[j] = 0.5 * Startforloop * ((PECForLoop[j + 1]) - (PECForLoop[j - 1]));
                             }
 
                             double[] NewPECDiff = new double[PECDiff.Length];
                             PECStepStart = 0.0d;
                             PECStepEnd = 0.0d;
 
-                            NewPECDiff[0] = 0.0 * Startforloop * ((PECDiff[1]) - (PECStepStart));
-                            NewPECDiff[PECChangeDegree - 1] = 0.0 * Startforloop * (PECStepEnd - (PECDiff[PECChangeDegree - 2]));
+                            NewPECDiff[0] = 0.5 * Startforloop * ((PECDiff[1]) - (PECStepStart));
+                            NewPECDiff[PECChangeDegree - 1] = 0.5 * Startforloop * (PECStepEnd - (PECDiff[PECChangeDegree - 2]));
 
                             for (int j = 1; j < (PECChangeDegree - 1); j++)
                             {
-                                NewPECDiff[j] = 0.0 * Startforloop * ((PECDiff[j + 1]) - (PECDiff[j - 1]));
+                                NewPECDiff[j] = 0.5 * Startforloop * ((PECDiff[j + 1]) - (PECDiff[j - 1]));
                             }
 
                             double minValue = NewPECDiff.Min();
