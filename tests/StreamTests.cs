@@ -147,6 +147,110 @@ public class StreamRulesTests
         }
     }
 
+    static readonly FieldInfo ManikinPresent = typeof(Settings).GetField("_manikinPresent", BindingFlags.NonPublic | BindingFlags.Static);
+
+    /// <summary>Two 4 s breaths at 0.01 s as in BreathByBreathOfAKnownTrace; airway pressure peaks at 8 half a second in.</summary>
+    static List<ProcessedData> TwoBreaths(Func<int, double> musclePressure, Func<int, double> airwayPressure, Func<int, double> flow) =>
+        Enumerable.Range(0, 801).Select(i =>
+        {
+            int t = i % 400;
+            double volume = t <= 150 ? 500 * Math.Sin(Math.PI / 2 * t / 150) : 500 * Math.Exp(-(t - 150) / 50.0);
+            return new ProcessedData { Time = i * 0.01, TotalVolume = volume, MusclePressure = musclePressure(i), AirwayPressure = airwayPressure(i), TotalFlow = flow(i) };
+        }).ToList();
+    static ASLBreathIndices TwoBreathIndices(int effort0, int effort1)
+    {
+        var indices = new ASLBreathIndices();
+        indices.StartPatInspEffort.AddRange(new[] { effort0, effort1 });
+        indices.StartInsp.AddRange(new[] { 0, 400 });
+        indices.VolMax.AddRange(new[] { 150, 550 });
+        indices.StartExp.AddRange(new[] { 150, 550 });
+        indices.EndExp.AddRange(new[] { 400, 800 });
+        return indices;
+    }
+    static List<double[]> Record(Action run)
+    {
+        var breaths = new List<double[]>();
+        NewBreathByBreathDataEventHandler record = (s, e) => breaths.Add((double[])e.DataArray.Clone());
+        BreathByBreathDataHandler.NewDataEvent += record;
+        try { run(); }
+        finally { BreathByBreathDataHandler.NewDataEvent -= record; }
+        return breaths;
+    }
+
+    [Fact]
+    public void SpontaneousBreathWithAManikin()
+    {
+        // The patient pulls over the first second of each inspiration and again over the last 0.3 s
+        // of expiration, where the airway pressure drops from 5 to 2; the flow is 5 in the first
+        // breath and 10 in the second.
+        var data = TwoBreaths(i => i % 400 < 100 || i % 400 >= 370 ? -3 : 0,
+                              i => i % 400 >= 370 ? 2 : i % 400 == 50 ? 8 : 5,
+                              i => i < 400 ? 5 : 10);
+        ManikinPresent.SetValue(null, true);
+        List<double[]> breaths;
+        try { breaths = Record(() => BreathByBreathDataHandler.GetBreathByBreathData(data, TwoBreathIndices(0, 400), 0.01).GetAwaiter().GetResult()); }
+        finally { ManikinPresent.SetValue(null, false); }
+
+        Assert.Equal(2, breaths.Count);
+        // a spontaneous breath takes its PEEP before the patient's pull, not at the end of expiration
+        Assert.All(breaths, values => Assert.Equal(5, values[(int)Settings.BreathByBreathEnum.PEEP], 3));
+        // the peak pressure is compensated with the flow at the peak of each breath's own inspiration
+        static double Compensated(double flow) => 8 + 0.004 * flow * flow + 0.0397 * flow;
+        Assert.Equal(Compensated(5), breaths[0][(int)Settings.BreathByBreathEnum.PIP], 6);
+        Assert.Equal(Compensated(10), breaths[1][(int)Settings.BreathByBreathEnum.PIP], 6);
+    }
+
+    [Fact]
+    public void SendBreathByBreathGivesEachBreathItsOwnPIP()
+    {
+        var data = TwoBreaths(i => 0, i => i == 50 ? 8 : i == 450 ? 12 : 5, i => 0);
+        var dto = new IngMar.SDK.DTO.BreathByBreathDTO();
+        dto.Mechanics.AddRange(Enumerable.Range(1, 9).Select(v => new IngMar.SDK.DTO.BreathByBreathDTO.Mechanic { Value = v }));
+        var breaths = Record(() => BreathByBreathDataHandler.SendBreathByBreath(data, new() { dto, dto }, TwoBreathIndices(-1, -1)));
+        Assert.Equal(new[] { 8.0, 12.0 }, breaths.Select(values => values[(int)Settings.BreathByBreathEnum.PIP]));
+    }
+
+    [Fact]
+    public void StreamingBreathByBreathRunsOnAfterFullResetAndReportsThePeakPressure()
+    {
+        const int Client = 77;
+        var filter = DataHandler.FilterData;
+        foreach (var value in new[] { IngMar.SDK.Constants.BreathByBreathDataID.F, IngMar.SDK.Constants.BreathByBreathDataID.VInsp,
+                                      IngMar.SDK.Constants.BreathByBreathDataID.PIP, IngMar.SDK.Constants.BreathByBreathDataID.TPause })
+            BreathByBreathDataHandler.Subscriptions.Addvalue((ushort)value, Client);
+        try
+        {
+            // Filtered rows of three breaths at 0.01 s: 0.2 s at a flow of 30, a 0.1 s pause, 0.2 s at -30;
+            // airway pressure 5. Each breath is reported when the next inspiration starts.
+            var rows = new double[150, filter.NeededColumns];
+            double volume = 0;
+            for (int i = 0; i < 150; i++)
+            {
+                int t = i % 50;
+                double flow = t < 20 ? 30 : t < 30 ? 0 : -30;
+                volume += flow / 60 * 0.01 * 1000;
+                void Set(IngMar.SDK.Constants.FilterData column, double value) => rows[i, filter.PositionMap[(int)column]] = value;
+                Set(IngMar.SDK.Constants.FilterData.Time, i * 0.01);
+                Set(IngMar.SDK.Constants.FilterData.P, 5);
+                Set(IngMar.SDK.Constants.FilterData.V, volume);
+                Set(IngMar.SDK.Constants.FilterData.PauseTime, 0);
+                Set(IngMar.SDK.Constants.FilterData.FlowLowPass, flow);
+            }
+            BreathByBreathDataHandler.FullReset();      // a reset while the client stays subscribed
+            var breaths = Record(() => BreathByBreathDataHandler.DoBreathByBreathData(rows));
+
+            Assert.Equal(2, breaths.Count);
+            Assert.All(breaths, values => Assert.Equal(120, values[(int)Settings.BreathByBreathEnum.BREATHRATE]));
+            // the device stand-in is emulated: its PIP is the peak of the compensated pressure
+            Assert.All(breaths, values => Assert.Equal(5 + 0.004 * 30 * 30 + 0.0397 * 30, values[(int)Settings.BreathByBreathEnum.PIP], 6));
+        }
+        finally
+        {
+            BreathByBreathDataHandler.Subscriptions.RemoveAll(Client);
+            filter.RemoveAll(0);                         // the filtered columns the breath values asked for
+        }
+    }
+
     static readonly Type Connector = typeof(ASLConnector.ASLConnector);
     static ASLProcessedData Call(string method, ASLProcessedData data)
     {

@@ -104,11 +104,11 @@ namespace ASLConnector
         }
 
         /// <summary>
-        /// The manikin type is always set to "Adult", whatever the event carries.
+        /// Takes the age group ("Adult", "Baby", ...) of the manikin the bridge reports.
         /// </summary>
         private static void LLEAPConnector_ManikinTypeChange(object? sender, EventArgs e)
         {
-            manikinType = "Adult";
+            manikinType = MainHandler.BridgeClient.ManikinAge;
             MainHandler.ASLLogger.Log("BreathbyBreath", "Manikin type is " + manikinType, null);
         }
 
@@ -208,11 +208,12 @@ namespace ASLConnector
         }
         /// <summary>
         /// Mechanics entries are read by fixed position: 0 plateau, 1 rate, 2 and 3 the two phase
-        /// times used for the ratio, 5 volume, 8 PEEP. GetPIP reads the static _i and _indices, so
-        /// it uses the breath index left by the last GetBreathByBreathData run.
+        /// times used for the ratio, 5 volume, 8 PEEP. The DTOs follow the breaths of indices in
+        /// order, so GetPIP reads breath _i of indices for the _i-th DTO.
         /// </summary>
         public static void SendBreathByBreath(List<ProcessedData> processedData, List<BreathByBreathDTO> breathByBreathData, ASLBreathIndices indices)
         {
+            _i = 0;
             foreach (BreathByBreathDTO bbb in breathByBreathData)
             {
                 breath_by_breath[(Int16)IngMar.SDK.Constants.BreathByBreathDataID.Pplat] = Convert.ToDouble(bbb.Mechanics[0].Value);
@@ -225,6 +226,7 @@ namespace ASLConnector
                 processedData.Select(x => x.TotalFlow).ToArray(), indices);
                 OnNewData(new NewBreathByBreathDataEventArgs(breath_by_breath));
                 ResetBreathByBreath();
+                _i++;
             }
         }
 
@@ -245,9 +247,9 @@ namespace ASLConnector
                 else
                 {
                     double[] patAndL = new double[_inspTime];
-                    // Any muscle-pressure trace longer than the inspiration sample count is
-                    // classified as mechanical.
-                    if (MusclePressure.Length > _inspTime)
+                    // A breath whose inspiration runs past the end of the muscle-pressure trace
+                    // is classified as mechanical.
+                    if (MusclePressure.Length - _indices.StartPatInspEffort[_i] < _inspTime)
                     {
                         return BreathType.MECHANICAL;
                     }
@@ -514,7 +516,7 @@ namespace ASLConnector
             {
                 double compensatedValue = 0;
                 int maxPressureIndex = Array.IndexOf(totalPressUntilPeak, PIP);
-                double opposingFlow = flows[maxPressureIndex];
+                double opposingFlow = flows[indices.StartInsp[_i] + maxPressureIndex];
                 // This is the same flow-based correction as GetCompensatedPressure. For example, a
                 // flow of 10 adds 0.4 + 0.397 = 0.797.
                 compensatedValue = (0.004 * (Math.Pow(opposingFlow, 2))) + (0.0397 * opposingFlow);
@@ -553,16 +555,16 @@ namespace ASLConnector
                             pressureAtMaxVol = DataArray[i, FilterData.PositionMap[(Int16)IngMar.SDK.Constants.FilterData.P]];
                         }
 
-                        // Read the pressure and compensate it on real devices
+                        // Read the pressure and compensate it; real devices also get it written back
                         if (compute_PIP)
                         {
                             pressure = DataArray[i, FilterData.PositionMap[(Int16)IngMar.SDK.Constants.FilterData.P]];
+                            compensatedPressure = GetCompensatedPressure(pressure, flow);
                             // On real devices the compensated pressure is written back into
                             // DataArray, so later consumers of the array see it. The local
                             // `pressure` keeps the raw value.
                             if (!ASLConnector.localDevice.IsEmulatedDevice)
                             {
-                                compensatedPressure = GetCompensatedPressure(pressure, flow);
                                 DataArray[i, FilterData.PositionMap[(Int16)IngMar.SDK.Constants.FilterData.P]] = compensatedPressure;
                             }
                         }
@@ -797,7 +799,7 @@ namespace ASLConnector
 
         /// <summary>
         /// Resets the phase state and accumulators. The flow filter and the flow and pressure
-        /// queues keep their contents.
+        /// queues keep their contents, and the computation stays on while values are subscribed.
         /// </summary>
         public static void FullReset()
         {
@@ -808,7 +810,7 @@ namespace ASLConnector
             last_flow = 0;
             last_inspiration = 0;
             last_expiration = 0;
-            computation_needed = false;
+            computation_needed = subscriptions.ToProcess.Contains(true);
             bbb_avg_count = 0;
             insp_time = 0;
             exp_time = 0;
