@@ -281,7 +281,6 @@ namespace ASLConnector
             // Apply pressure to raw data and store in ProcessedData array (list)
             processedData[i].Time = currentBreathFileTime;
             processedData[i].BreathFileNumber = currentBreathFileNumber;
-            processedData[i].AirwayPressure = airwayPressure;
             processedData[i].MusclePressure = musclePressure;
 
             // Calculate Gas (patient) compression using H43 formula
@@ -430,6 +429,9 @@ namespace ASLConnector
             if (currentBreathFileNumber != lastBreathFileNumber)
             {
                Models.VarsForAnalysis foundVar = varsForAnalysis.FirstOrDefault(var => var.BreathFileNum == currentBreathFileNumber);
+               // With no vars yet, the first entry is used, as on the recorded path.
+               if (foundVar == null && vars == null)
+                  foundVar = varsForAnalysis.FirstOrDefault();
 
                if (foundVar != null)
                {

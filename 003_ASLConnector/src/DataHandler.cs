@@ -112,7 +112,7 @@ namespace ASLConnector
         private static string manikinType;
         private static void LLEAPConnector_ManikinTypeChange(object sender, EventArgs e)
         {
-            manikinType = "Adult";
+            manikinType = MainHandler.BridgeClient.ManikinAge;
 
             MainHandler.ASLLogger.Log("BreathbyBreath", "Manikin type is " + manikinType);
         }
@@ -353,15 +353,15 @@ namespace ASLConnector
 
         public static void Reset()
         {
-            // Clears all per-run state, but VarsForAnalysisList is kept. Because
-            // CurrentBreathFileNum returns to -1, the next run adds an entry again for each breath
-            // number it sees.
+            // Clears all per-run state. Because CurrentBreathFileNum returns to -1, the next run
+            // adds an entry again for each breath number it sees, to an empty VarsForAnalysisList.
             postInit = true;
             _lastTime = 0;
             _lastVol = 0;
             minimaIdx = 0;
             CurrentBreathFileNum = -1;
             RawBuffer = new List<RawData>();
+            VarsForAnalysisList = new List<VarsForAnalysis>();
             _endOfSim = false;
             Baseline = 0;
         }
@@ -818,9 +818,9 @@ namespace ASLConnector
             int cumVolumeCond = 5;
             int TvCond = 10;
 
-            // Loops over every row of DataArray, so conversionArray must be at least that long.
-            // The factor arrays are sized NewValues.
-            for (int i = 0; i < DataArray.GetLength(0); i++)
+            // Converts the rows that have a factor: the factor arrays are sized NewValues, and
+            // DataArray may hold more rows than that.
+            for (int i = 0; i < conversionArray.Length; i++)
             {
                 DataArray[i, totalmlCond] = DataArray[i, totalmlCond] * conversionArray[i];
                 DataArray[i, cumFlowCond] = DataArray[i, cumFlowCond] * conversionArray[i];

@@ -89,7 +89,7 @@ namespace ASLConnector
 
         private static void LLEAPConnector_ManikinTypeChange(object? sender, EventArgs e)
         {
-            manikinType = "Adult";
+            manikinType = MainHandler.BridgeClient.ManikinAge;
             MainHandler.ASLLogger.Log("BreathbyBreath", "Manikin type is " + manikinType);
         }
 
@@ -303,9 +303,9 @@ namespace ASLConnector
                     count++;
                 }
 
-                // Compensation is added only when a manikin is present and the stand-alone flag in
-                // the ini module is not "1".
-                if (Settings.ManikinPresent && ((ConfigHandler)MainHandler.INIHandler).Modules["(_ini_computer)"].Variables["global_stand_alone_flag"].Value != "1")
+                // Compensation is added to the airway pressure column, so only when it is
+                // subscribed, a manikin is present and the stand-alone flag in the ini module is not "1".
+                if (subscriptions.ToProcess[(int)ValueLabel.AirwayPressure] && Settings.ManikinPresent && ((ConfigHandler)MainHandler.INIHandler).Modules["(_ini_computer)"].Variables["global_stand_alone_flag"].Value != "1")
                 {
                     double compensation = GetPressureCompensation(Pitemp);
                     output_matrix[out_cnt, trig] += compensation;
