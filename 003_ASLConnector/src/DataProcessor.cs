@@ -790,8 +790,8 @@ namespace ASLConnector
         /// <summary>
         /// Finds the muscle pressure minimum between one effort start and the next, then moves
         /// forward until pressure returns to zero or above or the next effort start is reached.
-        /// This step reads index i + 1, so StartPatInspEffort must hold at least loopCounter + 1
-        /// entries.
+        /// This step reads index i + 1, so the last breath, which has no next effort start, gets
+        /// no end.
         /// </summary>
         private static Task FindEndPatientInspEffortIndices(ASLBreathIndices Indices, double[] MusclePressure, double EffortStartThreshold, int loopCounter)
         {
@@ -801,7 +801,7 @@ namespace ASLConnector
 
             for (int i = 0; i < loopCounter; i++)
             {
-                if ((Indices.PatientEffortDetected[i]) && (StartPatientEffortIndices[i + 1] != 0))
+                if ((Indices.PatientEffortDetected[i]) && (i + 1 < StartPatientEffortIndices.Count) && (StartPatientEffortIndices[i + 1] != 0))
                 {
                     int dummyIndex = StartPatientEffortIndices[i + 1] - StartPatientEffortIndices[i];
 
