@@ -56,11 +56,10 @@ namespace ASLFileHandler
 
             //take and open the mutex
             mutex.WaitOne();
-            //create the reader
-            StreamReader reader = null;
             try
             {
-                reader = new StreamReader(path);
+                //create the reader, closed when the block ends or a row fails to parse
+                using StreamReader reader = new StreamReader(path);
 
                 //make empty the modules
                 Modules = new Dictionary<string, ModuleData>();
@@ -105,8 +104,7 @@ namespace ASLFileHandler
             }
             finally
             {
-                //close the reader and release the mutex, also when a row fails to parse
-                reader?.Close();
+                //release the mutex, also when a row fails to parse
                 mutex.ReleaseMutex();
             }
 
