@@ -128,15 +128,20 @@ namespace PipeConnector {
                         string reponse = e.Data.Substring(nl + 1, e.Data.Length - nl - 1);
 
                         if (reponse == "ACK") {
-                            in_pipeClient.Close();
-                            out_pipeClient.Close();
+                            // Waits for the request below to be written out before the pipes close.
+                            lock (out_stream) {
+                                in_pipeClient.Close();
+                                out_pipeClient.Close();
+                            }
                         }
 
                         GlobalLogger.Log("PipeConnector", "Client " + clientName + " successfully closed connecction with ASLConnector.");
                     }
                 };
 
-                out_stream.WriteString("Server:\nclose");
+                lock (out_stream) {
+                    out_stream.WriteString("Server:\nclose");
+                }
             }
         }
 
