@@ -643,17 +643,17 @@ namespace ASLConnector
                             DataHandler.HandleRawBatch(liveData);
 
                             // Vars come from the first sample of the batch that carries them. A
-                            // batch where none does gives an empty list, which makes the
-                            // SamplePeriod lookup below throw and ends the loop through the outer
-                            // catch.
+                            // batch where none does gives an empty list: it has no SamplePeriod, so
+                            // its breath indices stay empty and its processed data is not handed on.
                             var VarsForAnalysisList = liveData.FirstOrDefault(d => d.VarsForAnalysis?.Count > 0)?.VarsForAnalysis ?? new List<VarsForAnalysis>();
                             var processedData = await CreateProcessedData.ProcessDataRealtime(
                                 await CreateProcessedData.ConvertmLtoL(liveData),
                                 VarsForAnalysisList, Settings.Conditions);
 
                             var ValidBreathIndices = new ASLBreathIndices();
-                            ValidBreathIndices = await DataProcessor.GetBreathIndices(processedData.Data, 2, 2, -0.1, false,
-                                VarsForAnalysisList[VarsForAnalysisList.Count() - 1].SamplePeriod);
+                            if (VarsForAnalysisList.Count > 0)
+                                ValidBreathIndices = await DataProcessor.GetBreathIndices(processedData.Data, 2, 2, -0.1, false,
+                                    VarsForAnalysisList[VarsForAnalysisList.Count() - 1].SamplePeriod);
 
 
                             var displayData = await SmoothAndDownsample(processedData);
@@ -674,8 +674,9 @@ namespace ASLConnector
                                 VarsForAnalysisList);
 
                             var ValidBreathIndicesLiveData = new ASLBreathIndices();
-                            ValidBreathIndicesLiveData = await DataProcessor.GetBreathIndices(processedDataLiveData.Data, 2, 2, -0.1, false,
-                                VarsForAnalysisList[VarsForAnalysisList.Count() - 1].SamplePeriod);
+                            if (VarsForAnalysisList.Count > 0)
+                                ValidBreathIndicesLiveData = await DataProcessor.GetBreathIndices(processedDataLiveData.Data, 2, 2, -0.1, false,
+                                    VarsForAnalysisList[VarsForAnalysisList.Count() - 1].SamplePeriod);
 
                             if (processedDataLiveData != null && VarsForAnalysisList != null && VarsForAnalysisList.Count > 0)
                             {

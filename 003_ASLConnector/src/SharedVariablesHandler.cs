@@ -1144,12 +1144,12 @@ namespace ASLConnector
             return 4.95 * Obstruction + 5;
         }
         /// <summary>
-        /// 0 gives 40, 50 gives 2000 / 26.5 ≈ 75.47, and 100 gives 2000 / 3 ≈ 666.67. The
-        /// denominator reaches zero near 106.4.
+        /// 0 gives 40, 50 gives 2000 / 27.5 ≈ 72.73, and 100 gives 2000 / 5 = 400. The
+        /// denominator is ConversionConstants' M_OC line, 50 onto 5, and reaches zero near 111.1.
         /// </summary>
         public static double ConvertObstructionToASLCompliance(double Obstruction)
         {
-            return 2000 / (-0.47 * Obstruction + 50);
+            return 2000 / (-0.45 * Obstruction + 50);
         }
         /// <summary>
         /// Maps an ASL trachea resistance to the only values LLEAP accepts: 0, 33, 67 or 100. The
