@@ -1,5 +1,5 @@
 /*
- * Stand-in for the device's native Lungdll.dll (see 003_ASLConnector/src/LungDLL.cs).
+ * Stand-in for the device's native Lungdll.dll (see ASLConnector/LungDLL.cs).
  * Exports only the entry points the program calls on a job's path: the PneumoThorax
  * commands (CommandHandler/PneumoHandler.cs -> LungDLL.PneumoThorax.InflateRight/InflateLeft).
  * Each one reports what it did on stderr and returns a plain success value.
