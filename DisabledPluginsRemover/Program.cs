@@ -22,8 +22,7 @@ namespace DisabledPluginsRemover
                     //remove disabled plugins which come from ASL
                     var root = xmlDoc.DocumentElement;
                     // An unqualified name finds only a direct child with no namespace.
-                    var node = root.SelectSingleNode("DisabledPlugins");
-                    var disabledPluginsNode = node as XmlElement;
+                    var disabledPluginsNode = root.SelectSingleNode("DisabledPlugins") as XmlElement;
                     if (disabledPluginsNode != null)
                     {
                         var disabledPlugins = disabledPluginsNode.ChildNodes;
@@ -43,7 +42,7 @@ namespace DisabledPluginsRemover
                         xmlDoc.Save(ConfigurationFullPath);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // Ignored
                 }
