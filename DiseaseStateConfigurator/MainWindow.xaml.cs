@@ -79,22 +79,22 @@ namespace DiseaseStateConfigurator
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            int val = System.Convert.ToInt32(value);
+            int variableId = System.Convert.ToInt32(value);
             
-            string abbr;
+            string moduleName;
             System.Collections.ObjectModel.ObservableCollection<Variables> variableSource = 
                 (((CollectionViewSource)parameter).Source as System.Collections.ObjectModel.ObservableCollection<Variables>);
             try
             {
                 // First throws when no variable has this ID, for example on a new row.
-                abbr = variableSource.First(v => v.VariableID == val).Modules.Name;
+                moduleName = variableSource.First(v => v.VariableID == variableId).Modules.Name;
             }
             catch {
                 // No module is shown for an ID that matches no variable.
-                abbr = string.Empty;
+                moduleName = string.Empty;
             }
                        
-            object out_val = abbr;
+            object out_val = moduleName;
             return out_val;
         }
 
