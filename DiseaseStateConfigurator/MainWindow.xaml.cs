@@ -94,8 +94,7 @@ namespace DiseaseStateConfigurator
                 moduleName = string.Empty;
             }
                        
-            object out_val = moduleName;
-            return out_val;
+            return moduleName;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
