@@ -16,22 +16,22 @@ namespace DiseaseStateConfigurator
             InitializeComponent();
 
             // Create the view model
-            view = new MainWindowViewModel(this);
+            viewModel = new MainWindowViewModel(this);
             // The ribbon grid and the three context menus each need the view model set explicitly.
             // A ContextMenu is not part of the window's visual tree, so it does not inherit a
             // DataContext.
-            controlGrid.DataContext = view;
+            controlGrid.DataContext = viewModel;
 
-            typeContext.DataContext = view;
-            stateContext.DataContext = view;
-            paramContext.DataContext = view;
+            typeContext.DataContext = viewModel;
+            stateContext.DataContext = viewModel;
+            paramContext.DataContext = viewModel;
 
 
             // Subscribe for close event
-            view.CloseEvent += new EventHandler(Close);
+            viewModel.CloseEvent += new EventHandler(Close);
 
             // DataGridContext has an empty body, so this subscription has no effect.
-            patientTypeDataGrid.MouseRightButtonUp += view.DataGridContext;
+            patientTypeDataGrid.MouseRightButtonUp += viewModel.DataGridContext;
         }
 
 
@@ -42,10 +42,10 @@ namespace DiseaseStateConfigurator
         {
             // Connect runs on Loaded, after InitializeComponent has created the resources it looks
             // up.
-            view.Connect();
+            viewModel.Connect();
         }
 
-        private MainWindowViewModel view;
+        private MainWindowViewModel viewModel;
 
         /// <summary>
         /// Close the window.
@@ -60,13 +60,13 @@ namespace DiseaseStateConfigurator
         }
 
         /// <summary>
-        /// Calls the selection handler of the view for the specified data grid.
+        /// Calls the selection handler of the view model for the specified data grid.
         /// </summary>
         /// <param name="sender">the datagrid</param>
         /// <param name="e">selection changed event</param>
         private void patientTypeDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            view.PatientTypes_SelectionChanged(sender, e);
+            viewModel.PatientTypes_SelectionChanged(sender, e);
         }
     }
 
