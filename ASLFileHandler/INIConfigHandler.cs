@@ -67,7 +67,7 @@ namespace ASLFileHandler
                 //when Row will be null reader has read the whole file, every line is parsed and added to its module
 
                 string Row;
-                string[] ParsingResut;
+                string[] ParsingResult;
 
                 string type, name, value, unit;
 
@@ -78,27 +78,27 @@ namespace ASLFileHandler
                     {
                         break;
                     }
-                    ParsingResut = RowParser(Row);
+                    ParsingResult = RowParser(Row);
                     // Empty rows, comment rows and rows without a module are skipped.
-                    if (ParsingResut == null) continue;
+                    if (ParsingResult == null) continue;
 
                     // Every kept row must parse to all six fields; a shorter result throws
                     // IndexOutOfRangeException here.
-                    type = ParsingResut[2];
-                    name = ParsingResut[3];
-                    value = ParsingResut[4];
-                    unit = ParsingResut[5];
+                    type = ParsingResult[2];
+                    name = ParsingResult[3];
+                    value = ParsingResult[4];
+                    unit = ParsingResult[5];
                     //if the module name is not yet in the module dictionary add it, should do this only at the first line of a module
-                    if (!Modules.ContainsKey(ParsingResut[0]))
+                    if (!Modules.ContainsKey(ParsingResult[0]))
                     {
                         // Rows of one module need not be contiguous, since later rows join the
                         // existing entry. A repeated variable name within one module makes AddVariable
                         // throw.
-                        Modules.Add(ParsingResut[0], new ModuleData());
+                        Modules.Add(ParsingResult[0], new ModuleData());
                     }
 
                     //we now know for sure that the module is in the module dictionary so add the name variable and its datas to it
-                    Modules[ParsingResut[0]].AddVariable(name, new VariableData(type, unit, value, ParsingResut[0], name));
+                    Modules[ParsingResult[0]].AddVariable(name, new VariableData(type, unit, value, ParsingResult[0], name));
 
                 } while (true);
             }
