@@ -318,21 +318,21 @@ namespace ASLFileHandler
             }
 
             //parse every single variable of our new created module, its name, value type etc
-            foreach (var vairable in Modules[Module].Variables)
+            foreach (var variable in Modules[Module].Variables)
             {
                 //writing the module first
                 writer.WriteLine("{0,-30}{1,-1}{2,-40}{3,-1}{4,-10}{5,-1}{6,-40}{7,-1}{8,-4}{9,-1}{10,-20}{11,-1}{12,-20}{13,-1}{14,-5}{15,-1}{16,-5}{17,-1}",
                     Module, "\t",
                     //then the variable name
-                    vairable.Key, "\t",
+                    variable.Key, "\t",
                     //then the type of the variable
-                    vairable.Value.Type, "\t", vairable.Key, "\t",
+                    variable.Value.Type, "\t", variable.Key, "\t",
                     //then the equal
                     "=", "\t",
                     //then value
-                    vairable.Value.Value, "\t",
+                    variable.Value.Value, "\t",
                     //then the unit
-                    vairable.Value.Unit, "\t",
+                    variable.Value.Unit, "\t",
                     //then the acceptable range...
                     "()", "\t", "()", "\t"
                     );
