@@ -272,18 +272,18 @@ namespace ASLFileHandler
         public List<SerializableModule> MakeSerializable()
         {
             //create the empty lsit
-            var SerializableVariables = new List<SerializableModule>();
+            var SerializableModules = new List<SerializableModule>();
 
             //for every module
             foreach (var module in Modules)
             {
                 //add its module name with its variable in the form of a serializable data
-                SerializableVariables.Add(new SerializableModule(module.Key, new SerializableModuleData(TranslateToKeyValue(module.Value.Variables))));
+                SerializableModules.Add(new SerializableModule(module.Key, new SerializableModuleData(TranslateToKeyValue(module.Value.Variables))));
             }
 
             // One entry per module, in the dictionary's enumeration order. An empty Modules gives
             // an empty list.
-            return SerializableVariables;
+            return SerializableModules;
         }
 
         /// <summary>
@@ -298,10 +298,10 @@ namespace ASLFileHandler
             var Variables = new Dictionary<string, VariableData>();
 
             //for every variable in the module
-            foreach (var SerializableVariableData in KeyValueList)
+            foreach (var SerializableVariable in KeyValueList)
             {
                 //add the variable's information in the form of a VariableData structure
-                Variables.Add(SerializableVariableData.Key, new VariableData(SerializableVariableData.Value.Type, SerializableVariableData.Value.Unit, SerializableVariableData.Value.Value, Module, SerializableVariableData.Key));
+                Variables.Add(SerializableVariable.Key, new VariableData(SerializableVariable.Value.Type, SerializableVariable.Value.Unit, SerializableVariable.Value.Value, Module, SerializableVariable.Key));
             }
 
             // Add throws ArgumentException if the list holds the same variable name twice, so the
