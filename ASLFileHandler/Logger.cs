@@ -35,14 +35,14 @@ namespace ASLFileHandler
                 }
                 else if (!Mutex.TryOpenExisting("GlobalASL500Logger", out mutex))
                 {
-                    var CurrentUserRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
+                    var EveryoneRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
 
                     var MutexSecurity = new MutexSecurity();
-                    MutexSecurity.AddAccessRule(CurrentUserRule);
+                    MutexSecurity.AddAccessRule(EveryoneRule);
                     // Create a system-wide mutex with everybody access rights
-                    bool Res;
+                    bool CreatedNew;
                     // false means the mutex is not owned on creation.
-                    mutex = MutexAcl.Create(false, "GlobalASL500Logger", out Res, MutexSecurity);
+                    mutex = MutexAcl.Create(false, "GlobalASL500Logger", out CreatedNew, MutexSecurity);
                 }
             }
             else
