@@ -189,7 +189,7 @@ namespace ASLFileHandler
             try
             {
                 StreamReader reader = new StreamReader(path + "/ASLident.txt");
-                _ident = reader.ReadToEnd().ToString();
+                _ident = reader.ReadToEnd();
                 reader.Close();
                 // Keeps only characters 4 to 7 of the file. A file shorter than eight characters
                 // throws, and the catch leaves the ident null.
