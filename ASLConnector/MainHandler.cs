@@ -74,20 +74,20 @@ namespace ASLConnector
         {
 
             // Read ASLConnector version
-            var ASLPipeConnectorVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+            var connectorVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
 
-            ASLLogger.Log("ASLConnector", "**** ISL Connector v" + ASLPipeConnectorVersion + " ****", null, false);
+            ASLLogger.Log("ASLConnector", "**** ISL Connector v" + connectorVersion + " ****", null, false);
             ASLLogger.Log("ASLConnector", "Connecting to Laerdal Bridge...");
 
 
 
             // Ensure there is only one bridge process running and begin a new process
-            var x = Process.GetProcessesByName("LaerdalSimulatorBridge");
+            var bridgeProcesses = Process.GetProcessesByName("LaerdalSimulatorBridge");
             // Kill(true) ends each bridge process together with its child processes. A failure is
             // logged and the loop moves on to the next process.
-            if (x is not null && x.Length != 0)
+            if (bridgeProcesses is not null && bridgeProcesses.Length != 0)
             {
-                foreach (Process process in x)
+                foreach (Process process in bridgeProcesses)
                 {
                     try
                     {
@@ -112,9 +112,9 @@ namespace ASLConnector
             // directory was set just above.
             ProcessStartInfo si = new ProcessStartInfo("./" + @"Bridge/LaerdalSimulatorBridge.exe");
             ASLLogger.Log("BRIDGE", "Looking for process at " + Path.GetFullPath(si.FileName));
-            Process? process1 = Process.Start(si);
+            Process? bridgeProcess = Process.Start(si);
 
-            ASLLogger.Log("BRIDGE", $"Started {process1!.ProcessName} ({process1.Id})");
+            ASLLogger.Log("BRIDGE", $"Started {bridgeProcess!.ProcessName} ({bridgeProcess.Id})");
             // Short wait between starting the bridge and creating the client.
             Thread.Sleep(400);
 
@@ -139,12 +139,12 @@ namespace ASLConnector
 
            
             // If ASLConnector is already running, close the other instances:
-            var isc = Process.GetProcessesByName("ASLConnector");
+            var instances = Process.GetProcessesByName("ASLConnector");
             var id = Environment.ProcessId;
-            ASLLogger.Log("ASLConnector", $"Found {isc?.Length ?? 0} instance(s).");
-            if (isc != null)
+            ASLLogger.Log("ASLConnector", $"Found {instances?.Length ?? 0} instance(s).");
+            if (instances != null)
             {
-                foreach (var p in isc)
+                foreach (var p in instances)
                 {
                     // The own process is excluded by its ID. Every other process named
                     // ASLConnector is killed.
@@ -184,11 +184,11 @@ namespace ASLConnector
 
                 // Idle for a while, printing a debug message periodically:
                 Thread.Sleep(1000);
-                DateTime sw = DateTime.Now;
+                DateTime idleStart = DateTime.Now;
                 int debugCounter = 0;
                 // Runs for about 10 seconds after the 1-second pause. The log line appears every
                 // sixth 500 ms tick, about every 3 seconds.
-                while ((DateTime.Now - sw).TotalSeconds < 10)
+                while ((DateTime.Now - idleStart).TotalSeconds < 10)
                 {
                     Thread.Sleep(500);
                     if (++debugCounter > 5)
