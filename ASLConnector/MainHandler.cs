@@ -315,7 +315,7 @@ namespace ASLConnector
             PipeConnector.ClientDataHandler.MainHandler main_command_handler = new(thisPipe);
             main_command_handler.CloseEvent += delegate (object? handler, EventArgs args)
                 {
-                    ((PipeConnector.Pipe)thisPipe).Close();
+                    thisPipe.Close();
                 };
 
             thisPipe.PipeBrokenEvent += delegate (object? handler, EventArgs args)

@@ -331,16 +331,16 @@ namespace ASLConnector
 
             // A missing section gives an empty list. Array keys sort numerically, so item 10
             // follows item 9.
-            List<String> names = (List<String>)configuration.GetSection("NumericValuesName").GetChildren().Select(x => x.Value).ToList();
-            List<String> units = (List<String>)configuration.GetSection("NumericValuesUnit").GetChildren().Select(x => x.Value).ToList();
+            List<String> names = configuration.GetSection("NumericValuesName").GetChildren().Select(x => x.Value).ToList();
+            List<String> units = configuration.GetSection("NumericValuesUnit").GetChildren().Select(x => x.Value).ToList();
 
             // Names and units pair by index. Their lengths are not compared.
             _continouesDataInfo = new NumericValues();
             _continouesDataInfo.name = names;
             _continouesDataInfo.unit = units;
             
-            List<String> namesBreath = (List<String>)configuration.GetSection("BreathByBreathValuesName").GetChildren().Select(x => x.Value).ToList();
-            List<String> unitsBreath = (List<String>)configuration.GetSection("BreathByBreathValuesUnit").GetChildren().Select(x => x.Value).ToList();
+            List<String> namesBreath = configuration.GetSection("BreathByBreathValuesName").GetChildren().Select(x => x.Value).ToList();
+            List<String> unitsBreath = configuration.GetSection("BreathByBreathValuesUnit").GetChildren().Select(x => x.Value).ToList();
 
             _breathByBreathDataInfo = new NumericValues();
             _breathByBreathDataInfo.name = namesBreath;
@@ -354,7 +354,7 @@ namespace ASLConnector
         public static void ReadParameters(ref ASLFileHandler.VR3ConfigHandler Handler)
         {            
             List<ASLFileHandler.ConfigHandler.SerializableModule> b = (List<ASLFileHandler.ConfigHandler.SerializableModule>)System.Configuration.ConfigurationManager.GetSection("VR3Variables");
-            ((ASLFileHandler.ConfigHandler)Handler).MakeFromSerializable(b);
+            Handler.MakeFromSerializable(b);
         }
         #endregion
 

@@ -208,7 +208,7 @@ namespace ASLConnector
                             _toProcess[new_val_nr] = true;
                             _dataInfo.Add(new DataInfo(_fullDataInfo?.name[new_val_nr],
                                             _fullDataInfo?.unit[new_val_nr],
-                                            (byte)new_val_nr));
+                                            new_val_nr));
                             _dataInfo = _dataInfo.OrderBy(x => x.ValueNumber).ToList();
                             for (byte j = 0; j < _dataInfo.Count; j++)
                             {
