@@ -21,7 +21,7 @@ namespace ASLConnector
 
         private static Byte _windowLength;
 
-        private static NumericValues _continouesDataInfo;
+        private static NumericValues _continuousDataInfo;
         private static NumericValues _breathByBreathDataInfo;
 
         private static Double _flowThreshold;
@@ -95,8 +95,8 @@ namespace ASLConnector
             }
         }
         /// <summary>Gets/Sets Window Length in s</summary>
-        /// <value>Returns Window Lenght in s</value>
-        public static Byte WindowLenght
+        /// <value>Returns Window Length in s</value>
+        public static Byte WindowLength
         {
             get
             {
@@ -113,7 +113,7 @@ namespace ASLConnector
         {
             get
             {
-                return _continouesDataInfo;
+                return _continuousDataInfo;
             }
         }
         /// <summary>Gets numeric value names and units</summary>
@@ -319,12 +319,12 @@ namespace ASLConnector
             // The invariant culture makes "0.5" parse the same way on every locale.
             _flowFIFOSize = Convert.ToDouble(configuration["FlowFIFOSize"], System.Globalization.CultureInfo.InvariantCulture);
 
-            ConditionsEnum test;
+            ConditionsEnum conditions;
             // The TryParse result is ignored, so an unknown name leaves BTPS (0). Matching is
             // case-sensitive, and numeric strings are also accepted.
-            Enum.TryParse<ConditionsEnum>(configuration["Conditions"], out test);
+            Enum.TryParse<ConditionsEnum>(configuration["Conditions"], out conditions);
              
-            _conditions = (UInt16)test;
+            _conditions = (UInt16)conditions;
 
             _manikinPresent = Convert.ToBoolean(configuration["ManikinPresent"]);
             _showAllWaveforms = Convert.ToBoolean(configuration["ShowAllWaveforms"]);
@@ -335,9 +335,9 @@ namespace ASLConnector
             List<String> units = configuration.GetSection("NumericValuesUnit").GetChildren().Select(x => x.Value).ToList();
 
             // Names and units pair by index. Their lengths are not compared.
-            _continouesDataInfo = new NumericValues();
-            _continouesDataInfo.name = names;
-            _continouesDataInfo.unit = units;
+            _continuousDataInfo = new NumericValues();
+            _continuousDataInfo.name = names;
+            _continuousDataInfo.unit = units;
             
             List<String> namesBreath = configuration.GetSection("BreathByBreathValuesName").GetChildren().Select(x => x.Value).ToList();
             List<String> unitsBreath = configuration.GetSection("BreathByBreathValuesUnit").GetChildren().Select(x => x.Value).ToList();
@@ -353,8 +353,8 @@ namespace ASLConnector
         /// </summary>
         public static void ReadParameters(ref ASLFileHandler.VR3ConfigHandler Handler)
         {            
-            List<ASLFileHandler.ConfigHandler.SerializableModule> b = (List<ASLFileHandler.ConfigHandler.SerializableModule>)System.Configuration.ConfigurationManager.GetSection("VR3Variables");
-            Handler.MakeFromSerializable(b);
+            List<ASLFileHandler.ConfigHandler.SerializableModule> modules = (List<ASLFileHandler.ConfigHandler.SerializableModule>)System.Configuration.ConfigurationManager.GetSection("VR3Variables");
+            Handler.MakeFromSerializable(modules);
         }
         #endregion
 
