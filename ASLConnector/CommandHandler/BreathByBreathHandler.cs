@@ -28,61 +28,61 @@ namespace ASLConnector.CommandHandler
 
         public override void ExecuteCommands(string[] Commands)
         {
-            bool Subscribed = false;
-            string subscribed = "";
+            bool change = false;
+            string signals = "";
             for (byte i = 0; i < Commands.Length; i++)
             {
                 MainHandler.ASLLogger.Log("BBBHANDLER", "Command: " + Commands[i], null);
                 if (Commands[i] != "")
                 {
-                    subscribed += Commands[i] + ", ";
+                    signals += Commands[i] + ", ";
                     switch (Commands[i])
                     {
                         case "PIF":
                             HandleBreathByBreathEntry(0);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "PEF":
                             HandleBreathByBreathEntry(1);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "TidalVolume":
                             HandleBreathByBreathEntry(2);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "PEEP":
                             HandleBreathByBreathEntry(3);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "PIP":
                             HandleBreathByBreathEntry(4);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "PEP":
                             HandleBreathByBreathEntry(5);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "BreathRate":
                             HandleBreathByBreathEntry(6);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "IToERatio":
                             HandleBreathByBreathEntry(7);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "BreathNumber":
                             HandleBreathByBreathEntry(8);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "PPLAT":
                             HandleBreathByBreathEntry(9);
-                            Subscribed = true;
+                            change = true;
                             break;
                     }
                 }
             }
-            MainHandler.ASLLogger.Log("BreathByBreathHandler", "Client on thread [" + thread_id + "] subscribed/unsubscribed to/from signal: " + subscribed);
-            if (Subscribed)
+            MainHandler.ASLLogger.Log("BreathByBreathHandler", "Client on thread [" + thread_id + "] subscribed/unsubscribed to/from signal: " + signals);
+            if (change)
             {
                 if (subscriptions.Count > 0) // this client's own values, not those of other clients
                 {

@@ -28,88 +28,88 @@ namespace ASLConnector.CommandHandler
 
         public override void ExecuteCommands(string[] Commands)
         {
-            bool Subscribed = false;
-            string subscribed = "";
+            bool change = false;
+            string signals = "";
             for (byte i = 0; i < Commands.Length; i++)
             {
                 if (Commands[i] != "")
                 {
-                    subscribed += Commands[i] + ", ";
+                    signals += Commands[i] + ", ";
                     switch (Commands[i])
                     {
                         case "Time":
                             HandleFilteredEntry(0);                            
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "AirwayPressure":
                             HandleFilteredEntry(1);                            
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "MusclePressure":
                             HandleFilteredEntry(2);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "TrachealPressure":
                             HandleFilteredEntry(3);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "Chamber1Volume":
                             HandleFilteredEntry(4);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "Chamber2Volume":
                             HandleFilteredEntry(5);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "TotalVolume":
                             HandleFilteredEntry(6);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "Chamber1Pressure":
                             HandleFilteredEntry(7);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "Chamber2Pressure":
                             HandleFilteredEntry(8);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "BreathFileNumber":
                             HandleFilteredEntry(9);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "Aux1":
                             HandleFilteredEntry(11);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "Aux2":
                             HandleFilteredEntry(12);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "OxygenSensor":
                             HandleFilteredEntry(13);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "Chamber1Flow":
                             HandleFilteredEntry(14);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "Chamber2Flow":
                             HandleFilteredEntry(15);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "TotalFlow":
                             HandleFilteredEntry(16);
-                            Subscribed = true;
+                            change = true;
                             break;
                         case "TidalVolume":
                             HandleFilteredEntry(10);
-                            Subscribed = true;
+                            change = true;
                             break;
                     }
                 }
             }
-            MainHandler.ASLLogger.Log("FilteredHandler", "Client on thread [" + thread_id + "] subscribed/unsubscribed to/from signal: " + subscribed);
-            if (Subscribed)
+            MainHandler.ASLLogger.Log("FilteredHandler", "Client on thread [" + thread_id + "] subscribed/unsubscribed to/from signal: " + signals);
+            if (change)
             {
                 MainHandler.ASLLogger.Log("FilteredHandlerX", "Filtered change found.");
                 if (subscriptions.Count > 0) // this client's own channels: others may keep the filter running
@@ -162,9 +162,9 @@ namespace ASLConnector.CommandHandler
                 byte[] Order = DataHandler.FilterData.ReturnOrder(thread_id, true);
                 OnSend(new DataEventArgs(DataHandler.ReorganizeData(e.DataArray, false, Order)));
             }
-            catch(Exception ERR)
+            catch(Exception ex)
             {
-                MainHandler.ASLLogger.Log("DEBUG TEST", $"An error occurred somewhere in SendFilteredData - {ERR.Message}\n\n{ERR.StackTrace ?? "No Stack"}.");
+                MainHandler.ASLLogger.Log("DEBUG TEST", $"An error occurred somewhere in SendFilteredData - {ex.Message}\n\n{ex.StackTrace ?? "No Stack"}.");
             }
             
         }

@@ -48,9 +48,9 @@ namespace ASLConnector.CommandHandler
                         newThread.Start();
 
                     }
-                    catch (Exception ERR)
+                    catch (Exception ex)
                     {
-                        MainHandler.ASLLogger.Log("COMMAND", "Help: " + ERR.Message + "\n\n" + ERR.StackTrace);
+                        MainHandler.ASLLogger.Log("COMMAND", "Help: " + ex.Message + "\n\n" + ex.StackTrace);
                     }
                     break;
                 case "subscribetype:":

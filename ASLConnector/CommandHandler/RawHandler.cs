@@ -31,13 +31,13 @@ namespace ASLConnector.CommandHandler
         public override void ExecuteCommands(string[] Commands)
         {
             bool change = false;
-            string s = "";
+            string signals = "";
             for (int i = 0; i < Commands.Length; i++)
             {
                 if (Commands[i] != "")
                 {
                     MainHandler.ASLLogger.Log("Raw X", "Command data received - " + Commands[i], null, false);
-                    s += Commands[i] + ", ";
+                    signals += Commands[i] + ", ";
                     switch (Commands[i])
                     {
                         case "Time":
@@ -100,7 +100,7 @@ namespace ASLConnector.CommandHandler
                 }
             }
 
-            MainHandler.ASLLogger.Log("RawHandler", "Client on thread [" + thread_id.ToString() + "] subscribed/unsubscribed to/from signal: " + s, null, false);
+            MainHandler.ASLLogger.Log("RawHandler", "Client on thread [" + thread_id.ToString() + "] subscribed/unsubscribed to/from signal: " + signals, null, false);
 
             if (change)
             {
