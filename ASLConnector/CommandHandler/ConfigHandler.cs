@@ -31,15 +31,15 @@ namespace ASLConnector.CommandHandler
                     ASLParameterManager.VR3Handler.MakeFromFile(Commands[1]);
                     break;
                 case "readpart:":
-                    List<string> what_to_read1 = new List<string>();
-                    string what1 = "";
+                    List<string> readModules = new List<string>();
+                    string readModuleNames = "";
                     for(int i = 2; i < Commands.Length; i++)
                     {
-                        what_to_read1.Add(Commands[i]);
-                        what1 += Commands[i];
+                        readModules.Add(Commands[i]);
+                        readModuleNames += Commands[i];
                     }
-                    MainHandler.ASLLogger.Log("ConfigHandler", "Client on thread [" + thread_id + "] invoked reading the modules: " + what1 + " from file: " + Commands[1]);
-                    ASLParameterManager.VR3Handler.MakePartFromFile(Commands[1], what_to_read1);
+                    MainHandler.ASLLogger.Log("ConfigHandler", "Client on thread [" + thread_id + "] invoked reading the modules: " + readModuleNames + " from file: " + Commands[1]);
+                    ASLParameterManager.VR3Handler.MakePartFromFile(Commands[1], readModules);
                     break;
                 case "verboseread:":
                     MainHandler.ASLLogger.Log("ConfigHandler", "Client on thread [" + thread_id + "] invoked verbose reading: " + Commands[1]);
@@ -47,41 +47,41 @@ namespace ASLConnector.CommandHandler
                     SendConfig(ASLParameterManager.VR3Handler);
                     break;
                 case "verbosereadpart:":                    
-                    List<string> what_to_read2 = new List<string>();
-                    string what2 = "";
+                    List<string> verboseModules = new List<string>();
+                    string verboseModuleNames = "";
                     for (int i = 2; i < Commands.Length; i++)
                     {
-                        what_to_read2.Add(Commands[i]);
-                        what2 += Commands[i];
+                        verboseModules.Add(Commands[i]);
+                        verboseModuleNames += Commands[i];
                     }
-                    MainHandler.ASLLogger.Log("ConfigHandler", "Client on thread [" + thread_id + "] invoked verbose reading the modules: " + what2 + " from file: " + Commands[1]);
+                    MainHandler.ASLLogger.Log("ConfigHandler", "Client on thread [" + thread_id + "] invoked verbose reading the modules: " + verboseModuleNames + " from file: " + Commands[1]);
                     if (Commands[1] == "") // Commands[1] will always be a filepath, but can ake on values "", so checking for that...
                     {
-                        ASLParameterManager.VR3Handler.MakePartFromFile(what_to_read2);
+                        ASLParameterManager.VR3Handler.MakePartFromFile(verboseModules);
                     }
                     else
                     {
-                        ASLParameterManager.VR3Handler.MakePartFromFile(Commands[1], what_to_read2, true);
+                        ASLParameterManager.VR3Handler.MakePartFromFile(Commands[1], verboseModules, true);
                     }
                     
-                    SendConfig(ASLParameterManager.VR3Handler, what_to_read2);
+                    SendConfig(ASLParameterManager.VR3Handler, verboseModules);
                     break;
                 case "diffagainst:":
                     MainHandler.ASLLogger.Log("ConfigHandler", "Client on thread [" + thread_id + "] invoked diffing the current config against: " + Commands[1]);
-                    System.Threading.Thread A = new System.Threading.Thread(() => { DiffAgainst(Commands[1]); });
-                    A.Start();
+                    System.Threading.Thread diffThread = new System.Threading.Thread(() => { DiffAgainst(Commands[1]); });
+                    diffThread.Start();
                     break;
                 case "diffpartagainst:":
-                    List<string> what_to_read3 = new List<string>();
-                    string what3 = "";
+                    List<string> diffModules = new List<string>();
+                    string diffModuleNames = "";
                     for(int i = 2; i < Commands.Length; i++)
                     {
-                        what_to_read3.Add(Commands[i]);
-                        what3 += Commands[i];
+                        diffModules.Add(Commands[i]);
+                        diffModuleNames += Commands[i];
                     }
-                    MainHandler.ASLLogger.Log("ConfigHandler", "Client on thread [" + thread_id + "]  invoked diffing the modules: " + what3 + " from current config against: " + Commands[1]);
-                    System.Threading.Thread B = new System.Threading.Thread(() => { DiffAgainst(Commands[1], what_to_read3); });
-                    B.Start();
+                    MainHandler.ASLLogger.Log("ConfigHandler", "Client on thread [" + thread_id + "]  invoked diffing the modules: " + diffModuleNames + " from current config against: " + Commands[1]);
+                    System.Threading.Thread diffPartThread = new System.Threading.Thread(() => { DiffAgainst(Commands[1], diffModules); });
+                    diffPartThread.Start();
                     break;
                 default:
                     break;

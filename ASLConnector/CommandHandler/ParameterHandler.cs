@@ -257,14 +257,14 @@ namespace ASLConnector.CommandHandler
                             boolValue = bool.Parse(Commands[i + 1]);
                         }
 
-                        string s = Commands[i + 1];
+                        string valueText = Commands[i + 1];
                         // The int parse uses only the part before the first '.', so "12.7" gives
                         // intValue 12 while floatValue and doubleValue keep 12.7.
-                        int charLocation = s.IndexOf('.');
+                        int charLocation = valueText.IndexOf('.');
                         string cleanString = "";
                         if (charLocation > 0)
                         {
-                            cleanString = s.Substring(0, charLocation);
+                            cleanString = valueText.Substring(0, charLocation);
                         }
                         else
                         {
@@ -276,9 +276,9 @@ namespace ASLConnector.CommandHandler
                         int intValue = 0;
                         // A value must parse as float, double and int to be used; if any parse
                         // fails, the value is logged and skipped, and nothing is stored.
-                        if (!isBool && (!float.TryParse(s, out floatValue) || !double.TryParse(s, out doubleValue) || !int.TryParse(cleanString, out intValue)))
+                        if (!isBool && (!float.TryParse(valueText, out floatValue) || !double.TryParse(valueText, out doubleValue) || !int.TryParse(cleanString, out intValue)))
                         {
-                            MainHandler.ASLLogger.Log("ParameterHandler", "Value " + s + " for variable " + Commands[i] + " could not be parsed!", null, false);
+                            MainHandler.ASLLogger.Log("ParameterHandler", "Value " + valueText + " for variable " + Commands[i] + " could not be parsed!", null, false);
                             continue;
                         }
 

@@ -47,23 +47,23 @@ namespace ASLConnector.CommandHandler
 					MainHandler.ASLLogger.Log("SessionControl", $"A session controller announced its presence on thread [{thread_id}]. Stop auto startup and give it the full control");
 					// Reports run on their own STA thread so the pipe reader is not held while the
 					// device status is read and sent.
-					var t1 = new Thread(SessionAnnouncement);
-					if (OperatingSystem.IsWindows()) t1.SetApartmentState(ApartmentState.STA);
-					t1.Start();
+					var announceThread = new Thread(SessionAnnouncement);
+					if (OperatingSystem.IsWindows()) announceThread.SetApartmentState(ApartmentState.STA);
+					announceThread.Start();
 					break;
 
 				case "getdevice":	// Get device data
 					MainHandler.ASLLogger.Log("SessionControl", $"Device change invoked from thread [{thread_id}]");
-					var t2 = new Thread(GetDeviceData);
-					if (OperatingSystem.IsWindows()) t2.SetApartmentState(ApartmentState.STA);
-					t2.Start();
+					var deviceThread = new Thread(GetDeviceData);
+					if (OperatingSystem.IsWindows()) deviceThread.SetApartmentState(ApartmentState.STA);
+					deviceThread.Start();
 					break;
 
 				case "connect":		// Achieve the connection
 					MainHandler.ASLLogger.Log("SessionControl", $"connect invoked from thread [{thread_id}]");
-					var t3 = new Thread(ASLConnect);
-					if (OperatingSystem.IsWindows()) t3.SetApartmentState(ApartmentState.STA);
-					t3.Start();
+					var connectThread = new Thread(ASLConnect);
+					if (OperatingSystem.IsWindows()) connectThread.SetApartmentState(ApartmentState.STA);
+					connectThread.Start();
 					break;
 
 				case "simulate":        // Start the simulation
@@ -113,28 +113,28 @@ namespace ASLConnector.CommandHandler
 
 				case "endsimulation":	// End the simulation
 					MainHandler.ASLLogger.Log("SessionControl", $"endsimulation invoked from thread [{thread_id}]");
-					var t4 = new Thread(() => ASLConnector.EndSim());
-					t4.Start();
+					var endThread = new Thread(() => ASLConnector.EndSim());
+					endThread.Start();
 					break;
 
 				case "disconnect":		// Disconnect
 					MainHandler.ASLLogger.Log("SessionControl", $"disconnect invoked from thread [{thread_id}]");
-					var t5 = new Thread(() => ASLConnector.Disconnect(false));
-					t5.Start();
+					var disconnectThread = new Thread(() => ASLConnector.Disconnect(false));
+					disconnectThread.Start();
 					break;
 
 				case "updateFirmware":		// Update the firmware
 					MainHandler.ASLLogger.Log("SessionControl", $"updateFirmware invoked from thread [{thread_id}]");
-					var t6 = new Thread(() => ASLConnector.updateFirmware());
-					t6.Start();
+					var firmwareThread = new Thread(() => ASLConnector.updateFirmware());
+					firmwareThread.Start();
 					break;
 
 				case "updateConversion":          // User wants to change the conversion
 					MainHandler.ASLLogger.Log("SessionControl", $"updateConversion invoked from thread [{thread_id}]");
 					// Without a second token, or with a name that is no conversion, Conditions
 					// stays as it was.
-					if (Commands.Length > 1 && Enum.TryParse(Commands[1], out Settings.ConditionsEnum e))
-						Settings.Conditions = (ushort)e;
+					if (Commands.Length > 1 && Enum.TryParse(Commands[1], out Settings.ConditionsEnum conditions))
+						Settings.Conditions = (ushort)conditions;
 					break;
 
 				case "updateManikinPresent":          // User wants to change manikinPresent
