@@ -133,7 +133,7 @@ namespace ASLConnector.CommandHandler
             // In states 2 and 5 the first command of a batch is classified by its length and
             // stored in the static ASLConnector fields; the set and endset branches read them to
             // decide when to call UpdateLungModel.
-            if (ASLConnector.State is 2 or 5) // when a scenario is runnign or the state is T-Pose/Base Pose
+            if (ASLConnector.State is (byte)ASLConnector.StateEnum.CONNECTED or (byte)ASLConnector.StateEnum.SIMULATING) // when a scenario is runnign or the state is T-Pose/Base Pose
             {
                 if (string.IsNullOrEmpty(ASLConnector.beginSet) && Commands.Length == 99)
                     ASLConnector.beginSet = Commands[0];
@@ -444,7 +444,7 @@ namespace ASLConnector.CommandHandler
                     MainHandler.ASLLogger.Log("ParameterHandler", "Client on thread [" + thread_id.ToString() + "] announced the end of a parameter setting period. Uploaded all changes.", null, false);
                     MainHandler.ASLLogger.Log("ParameterHandler", "Sending temp model to device.", null, false);
 
-                    if (ASLConnector.State == 2 || ASLConnector.State == 5) // when a scenario is running or if the state is baseline/tpose
+                    if (ASLConnector.State == (byte)ASLConnector.StateEnum.CONNECTED || ASLConnector.State == (byte)ASLConnector.StateEnum.SIMULATING) // when a scenario is running or if the state is baseline/tpose
                     {
                         // Check the text box boolean configurations stuff to make sure the changes send to the device properly
                         if (ASLConnector.beginSet == "beginset" || ASLConnector.beginSet == "set" || ASLConnector.beginSet == "inequaloutbeginset" || ASLConnector.beginSet == "one_compartmentbeginset" || ASLConnector.beginSet == "sliderbeginset")
