@@ -39,43 +39,43 @@ namespace ASLConnector.CommandHandler
                     switch (Commands[i])
                     {
                         case "PIF":
-                            HandleBreathByBreathEntry(0);
+                            HandleBreathByBreathEntry((ushort)Settings.BreathByBreathEnum.PIF);
                             change = true;
                             break;
                         case "PEF":
-                            HandleBreathByBreathEntry(1);
+                            HandleBreathByBreathEntry((ushort)Settings.BreathByBreathEnum.PEF);
                             change = true;
                             break;
                         case "TidalVolume":
-                            HandleBreathByBreathEntry(2);
+                            HandleBreathByBreathEntry((ushort)Settings.BreathByBreathEnum.TIDALVOLUME);
                             change = true;
                             break;
                         case "PEEP":
-                            HandleBreathByBreathEntry(3);
+                            HandleBreathByBreathEntry((ushort)Settings.BreathByBreathEnum.PEEP);
                             change = true;
                             break;
                         case "PIP":
-                            HandleBreathByBreathEntry(4);
+                            HandleBreathByBreathEntry((ushort)Settings.BreathByBreathEnum.PIP);
                             change = true;
                             break;
                         case "PEP":
-                            HandleBreathByBreathEntry(5);
+                            HandleBreathByBreathEntry((ushort)Settings.BreathByBreathEnum.PEP);
                             change = true;
                             break;
                         case "BreathRate":
-                            HandleBreathByBreathEntry(6);
+                            HandleBreathByBreathEntry((ushort)Settings.BreathByBreathEnum.BREATHRATE);
                             change = true;
                             break;
                         case "IToERatio":
-                            HandleBreathByBreathEntry(7);
+                            HandleBreathByBreathEntry((ushort)Settings.BreathByBreathEnum.ITOERATIO);
                             change = true;
                             break;
                         case "BreathNumber":
-                            HandleBreathByBreathEntry(8);
+                            HandleBreathByBreathEntry((ushort)Settings.BreathByBreathEnum.BREATHNUMBER);
                             change = true;
                             break;
                         case "PPLAT":
-                            HandleBreathByBreathEntry(9);
+                            HandleBreathByBreathEntry((ushort)Settings.BreathByBreathEnum.PPLAT);
                             change = true;
                             break;
                     }

@@ -38,71 +38,71 @@ namespace ASLConnector.CommandHandler
                     switch (Commands[i])
                     {
                         case "Time":
-                            HandleFilteredEntry(0);                            
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.TIME);                            
                             change = true;
                             break;
                         case "AirwayPressure":
-                            HandleFilteredEntry(1);                            
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.AIRWAYPRESSURE);                            
                             change = true;
                             break;
                         case "MusclePressure":
-                            HandleFilteredEntry(2);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.MUSCLEPRESSURE);
                             change = true;
                             break;
                         case "TrachealPressure":
-                            HandleFilteredEntry(3);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.TRACHEALPRESSURE);
                             change = true;
                             break;
                         case "Chamber1Volume":
-                            HandleFilteredEntry(4);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.CHAMBER1VOLUME);
                             change = true;
                             break;
                         case "Chamber2Volume":
-                            HandleFilteredEntry(5);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.CHAMBER2VOLUME);
                             change = true;
                             break;
                         case "TotalVolume":
-                            HandleFilteredEntry(6);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.TOTALVOLUME);
                             change = true;
                             break;
                         case "Chamber1Pressure":
-                            HandleFilteredEntry(7);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.CHAMBER1PRESSURE);
                             change = true;
                             break;
                         case "Chamber2Pressure":
-                            HandleFilteredEntry(8);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.CHAMBER2PRESSURE);
                             change = true;
                             break;
                         case "BreathFileNumber":
-                            HandleFilteredEntry(9);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.BREATHFILENUMBER);
                             change = true;
                             break;
                         case "Aux1":
-                            HandleFilteredEntry(11);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.AUX1);
                             change = true;
                             break;
                         case "Aux2":
-                            HandleFilteredEntry(12);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.AUX2);
                             change = true;
                             break;
                         case "OxygenSensor":
-                            HandleFilteredEntry(13);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.OXYGENSENSOR);
                             change = true;
                             break;
                         case "Chamber1Flow":
-                            HandleFilteredEntry(14);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.CHAMBER1FLOW);
                             change = true;
                             break;
                         case "Chamber2Flow":
-                            HandleFilteredEntry(15);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.CHAMBER2FLOW);
                             change = true;
                             break;
                         case "TotalFlow":
-                            HandleFilteredEntry(16);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.TOTALFLOW);
                             change = true;
                             break;
                         case "TidalVolume":
-                            HandleFilteredEntry(10);
+                            HandleFilteredEntry((ushort)Settings.FilteredEnum.TIDALVOLUME);
                             change = true;
                             break;
                     }

@@ -11,7 +11,7 @@ namespace ASLConnector.CommandHandler
         /// <summary>
         /// One flag per channel position; index 10 has no command here and so stays false.
         /// </summary>
-        bool[] raw_values = new bool[14];
+        bool[] raw_values = new bool[Settings.RawValues];
         bool raw_subscription = false;
         const string _header = "Raw:";
         private readonly int thread_id;
@@ -43,55 +43,55 @@ namespace ASLConnector.CommandHandler
                         case "Time":
                             // Each name flips its flag, so sending the same name twice turns that
                             // signal off again.
-                            raw_values[0] = !raw_values[0];
+                            raw_values[(int)Settings.RawEnum.TIME] = !raw_values[(int)Settings.RawEnum.TIME];
                             change = true;
                             break;
                         case "AirwayPressure":
-                            raw_values[1] = !raw_values[1];
+                            raw_values[(int)Settings.RawEnum.AIRWAYPRESSURE] = !raw_values[(int)Settings.RawEnum.AIRWAYPRESSURE];
                             change = true;
                             break;
                         case "MusclePressure":
-                            raw_values[2] = !raw_values[2];
+                            raw_values[(int)Settings.RawEnum.MUSCLEPRESSURE] = !raw_values[(int)Settings.RawEnum.MUSCLEPRESSURE];
                             change = true;
                             break;
                         case "TrachealPressure":
-                            raw_values[3] = !raw_values[3];
+                            raw_values[(int)Settings.RawEnum.TRACHEALPRESSURE] = !raw_values[(int)Settings.RawEnum.TRACHEALPRESSURE];
                             change = true;
                             break;
                         case "Chamber1Volume":
-                            raw_values[4] = !raw_values[4];
+                            raw_values[(int)Settings.RawEnum.CHAMBER1VOLUME] = !raw_values[(int)Settings.RawEnum.CHAMBER1VOLUME];
                             change = true;
                             break;
                         case "Chamber2Volume":
-                            raw_values[5] = !raw_values[5];
+                            raw_values[(int)Settings.RawEnum.CHAMBER2VOLUME] = !raw_values[(int)Settings.RawEnum.CHAMBER2VOLUME];
                             change = true;
                             break;
                         case "TotalVolume":
-                            raw_values[6] = !raw_values[6];
+                            raw_values[(int)Settings.RawEnum.TOTALVOLUME] = !raw_values[(int)Settings.RawEnum.TOTALVOLUME];
                             change = true;
                             break;
                         case "Chamber1Pressure":
-                            raw_values[7] = !raw_values[7];
+                            raw_values[(int)Settings.RawEnum.CHAMBER1PRESSURE] = !raw_values[(int)Settings.RawEnum.CHAMBER1PRESSURE];
                             change = true;
                             break;
                         case "Chamber2Pressure":
-                            raw_values[8] = !raw_values[8];
+                            raw_values[(int)Settings.RawEnum.CHAMBER2PRESSURE] = !raw_values[(int)Settings.RawEnum.CHAMBER2PRESSURE];
                             change = true;
                             break;
                         case "BreathFileNumber":
-                            raw_values[9] = !raw_values[9];
+                            raw_values[(int)Settings.RawEnum.BREATHFILENUMBER] = !raw_values[(int)Settings.RawEnum.BREATHFILENUMBER];
                             change = true;
                             break;
                         case "Aux1":
-                            raw_values[11] = !raw_values[11];
+                            raw_values[(int)Settings.RawEnum.AUX1] = !raw_values[(int)Settings.RawEnum.AUX1];
                             change = true;
                             break;
                         case "Aux2":
-                            raw_values[12] = !raw_values[12];
+                            raw_values[(int)Settings.RawEnum.AUX2] = !raw_values[(int)Settings.RawEnum.AUX2];
                             change = true;
                             break;
                         case "OxygenSensor":
-                            raw_values[13] = !raw_values[13];
+                            raw_values[(int)Settings.RawEnum.OXYGENSENSOR] = !raw_values[(int)Settings.RawEnum.OXYGENSENSOR];
                             change = true;
                             break;
                         default:
