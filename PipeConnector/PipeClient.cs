@@ -125,9 +125,9 @@ namespace PipeConnector {
                         return;
                     } else {
                         string header = e.Data.Substring(0, nl);
-                        string reponse = e.Data.Substring(nl + 1, e.Data.Length - nl - 1);
+                        string response = e.Data.Substring(nl + 1, e.Data.Length - nl - 1);
 
-                        if (reponse == "ACK") {
+                        if (response == "ACK") {
                             // Waits for the request below to be written out before the pipes close.
                             lock (out_stream) {
                                 in_pipeClient.Close();

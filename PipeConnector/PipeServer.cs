@@ -160,8 +160,8 @@ namespace PipeConnector
                 Thread.Sleep(500);
             }
             CloseConnection();
-            Thread close_tread = new Thread(new ThreadStart(connector_wait_handle.Close));
-            close_tread.Start();
+            Thread close_thread = new Thread(new ThreadStart(connector_wait_handle.Close));
+            close_thread.Start();
         }
 
         private static bool _closing = false;

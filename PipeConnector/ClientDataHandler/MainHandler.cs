@@ -47,10 +47,10 @@ namespace PipeConnector.ClientDataHandler
                 return;
             } else {
                 string header = e.Data.Substring(0, nl);
-                string reponse = e.Data.Substring(nl + 1, e.Data.Length - nl - 1);
+                string response = e.Data.Substring(nl + 1, e.Data.Length - nl - 1);
 
                 if (subscribers.ContainsKey(header)) {
-                    subscribers[header].GetData(reponse);
+                    subscribers[header].GetData(response);
                 } else {
                     logger.Log("MainHandler", "Header \"" + header + "\" doesn't exist ", null);
                 }
