@@ -47,8 +47,8 @@ namespace PipeConnector {
                 EventWaitHandle connector_wait_handle;
 
                 if (!EventWaitHandle.TryOpenExisting("WaitForASLConnector", out connector_wait_handle)) {
-                    SecurityIdentifier saSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-                    EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(saSid, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow);
+                    SecurityIdentifier usersSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+                    EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(usersSid, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow);
                     EventWaitHandleSecurity security = new EventWaitHandleSecurity();
                     security.AddAccessRule(rule);
 

@@ -120,8 +120,8 @@ namespace PipeConnector
                 ASLFileHandler.GlobalLogger.Initialize();
                 GlobalLogger.Log("PipeServer", "ASL500 pipe server started");
             } else {
-                SecurityIdentifier saSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-                EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(saSid, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow);
+                SecurityIdentifier usersSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+                EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(usersSid, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow);
                 EventWaitHandleSecurity security = new EventWaitHandleSecurity();
                 security.AddAccessRule(rule);
 
