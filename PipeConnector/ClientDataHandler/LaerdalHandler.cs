@@ -13,7 +13,7 @@ namespace PipeConnector.ClientDataHandler
             }
         }
 
-        public new event PropertyChangedEventHandler PropertyChanged;
+        public event PropertyChangedEventHandler PropertyChanged;
         private void OnPropertyChanged(PropertyChangedEventArgs e) {
             if (PropertyChanged != null) {
                 PropertyChanged(this, e);
