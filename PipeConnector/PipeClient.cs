@@ -55,7 +55,7 @@ namespace PipeConnector {
                     bool createdNew;
                     connector_wait_handle = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, "WaitForASLConnector", out createdNew, security);
 
-                    ASLFileHandler.GlobalLogger.Initialize();
+                    GlobalLogger.Initialize();
 
                     GlobalLogger.Log("PipeConnector", "Client " + ClientName + " is starting the ASLConnector");
 

@@ -117,7 +117,7 @@ namespace PipeConnector
             } else if (!OperatingSystem.IsWindows()) {
                 // Named events and their ACLs are Windows-only: the clients connect straight to the pipes.
                 connector_wait_handle = new EventWaitHandle(false, EventResetMode.AutoReset);
-                ASLFileHandler.GlobalLogger.Initialize();
+                GlobalLogger.Initialize();
                 GlobalLogger.Log("PipeServer", "ASL500 pipe server started");
             } else {
                 SecurityIdentifier usersSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
@@ -128,7 +128,7 @@ namespace PipeConnector
                 bool createdNew;
                 connector_wait_handle = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, "WaitForASLConnector", out createdNew, security);
 
-                ASLFileHandler.GlobalLogger.Initialize();
+                GlobalLogger.Initialize();
 
                 GlobalLogger.Log("PipeServer", "ASL500 pipe server started");
 

@@ -81,7 +81,7 @@ namespace PipeConnector.ClientDataHandler
                 string moduleName = splittedEntry[0];
 
                 if (!_modules.ContainsKey(moduleName)) {
-                    _modules.Add(moduleName, new ASLFileHandler.ModuleData());
+                    _modules.Add(moduleName, new ModuleData());
                 }
 
                 for (byte i = 1; i < splittedEntry.Length - 1; i += 2) {

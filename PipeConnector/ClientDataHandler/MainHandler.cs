@@ -36,7 +36,7 @@ namespace PipeConnector.ClientDataHandler
         }
 
         public void AssignSpecificHandler(SpecificHandler Handler) {
-            Handler.SendEvent += new System.EventHandler<DataEventArgs>(SendData);
+            Handler.SendEvent += new EventHandler<DataEventArgs>(SendData);
             subscribers.Add(Handler.Header, Handler);
         }
 
@@ -65,7 +65,7 @@ namespace PipeConnector.ClientDataHandler
         public void Close() {
             OnClose(EventArgs.Empty);
             foreach (KeyValuePair<string, SpecificHandler> pair in subscribers) {
-                pair.Value.SendEvent -= new System.EventHandler<DataEventArgs>(SendData);
+                pair.Value.SendEvent -= new EventHandler<DataEventArgs>(SendData);
             }
             data_pipe.NewDataEvent -= new NewDataEventHandler(DataSwitcher);
             this.subscribers = null;
