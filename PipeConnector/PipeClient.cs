@@ -124,7 +124,6 @@ namespace PipeConnector {
                     if (nl == -1) {
                         return;
                     } else {
-                        string header = e.Data.Substring(0, nl);
                         string response = e.Data.Substring(nl + 1, e.Data.Length - nl - 1);
 
                         if (response == "ACK") {
