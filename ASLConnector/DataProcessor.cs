@@ -423,13 +423,13 @@ namespace ASLConnector
                 // Once negated, a threshold of -8.33 selects samples whose forward slope is below
                 // 8.33 volume units per second. The first run of six or more such samples marks
                 // the flat segment just before inspiration.
-                int[] absLessThanPointTwo = FindThresholdIndices(derivatives, -8.33, 5);
+                int[] runStarts = FindThresholdIndices(derivatives, -8.33, 5);
 
 
 
-                if (absLessThanPointTwo.Length != 0)
+                if (runStarts.Length != 0)
                 {
-                    Indices.StartInsp.Add(ctr - absLessThanPointTwo[0]);
+                    Indices.StartInsp.Add(ctr - runStarts[0]);
                 }
                 else
                 {
@@ -516,11 +516,11 @@ namespace ASLConnector
 
                 threshold *= -1;
 
-                int[] absLessThanPointTwo = FindThresholdIndices(derivatives, threshold, 5);
+                int[] runStarts = FindThresholdIndices(derivatives, threshold, 5);
 
-                if (absLessThanPointTwo.Length != 0)
+                if (runStarts.Length != 0)
                 {
-                    Indices.StartExp.Add(ctr - absLessThanPointTwo[0]);
+                    Indices.StartExp.Add(ctr - runStarts[0]);
                 }
                 else
                 {
@@ -577,7 +577,7 @@ namespace ASLConnector
 
 
 
-                    int[] absLessThanPointTwo = FindThresholdIndices(derivatives, 0.1, 5);
+                    int[] runStarts = FindThresholdIndices(derivatives, 0.1, 5);
 
 
                     double maxValue = subArray.Max();
@@ -585,13 +585,13 @@ namespace ASLConnector
                     // sample.
                     int index = subArray.ToList().IndexOf(maxValue);
                     int arrayIndex;
-                    if (absLessThanPointTwo.Length == 0)
+                    if (runStarts.Length == 0)
                     {
                         arrayIndex = 0;
                     }
                     else
                     {
-                        arrayIndex = absLessThanPointTwo[0];
+                        arrayIndex = runStarts[0];
                     }
 
 
@@ -599,7 +599,7 @@ namespace ASLConnector
                     // PEAK
                     if (StartExpIndices[i] - arrayIndex < VolMinIndices[i] + index)
                     {
-                        Indices.PeakPressure.Add(StartExpIndices[i] - absLessThanPointTwo[0]);
+                        Indices.PeakPressure.Add(StartExpIndices[i] - runStarts[0]);
                     }
                     else
                     {
