@@ -803,18 +803,18 @@ namespace ASLConnector
             {
                 if ((Indices.PatientEffortDetected[i]) && (i + 1 < StartPatientEffortIndices.Count) && (StartPatientEffortIndices[i + 1] != 0))
                 {
-                    int dummyIndex = StartPatientEffortIndices[i + 1] - StartPatientEffortIndices[i];
+                    int spanLength = StartPatientEffortIndices[i + 1] - StartPatientEffortIndices[i];
 
 
                     // Clamps the span so the copy stays inside the trace.
-                    if (dummyIndex > MusclePressure.Length - StartPatientEffortIndices[i])
+                    if (spanLength > MusclePressure.Length - StartPatientEffortIndices[i])
                     {
-                        dummyIndex = MusclePressure.Length - StartPatientEffortIndices[i];
+                        spanLength = MusclePressure.Length - StartPatientEffortIndices[i];
                     }
 
-                    double[] subArray = new double[dummyIndex];
+                    double[] subArray = new double[spanLength];
 
-                    Array.Copy(MusclePressure, StartPatientEffortIndices[i], subArray, 0, dummyIndex);
+                    Array.Copy(MusclePressure, StartPatientEffortIndices[i], subArray, 0, spanLength);
 
                     double minValue = subArray.Min();
 
@@ -920,14 +920,14 @@ namespace ASLConnector
 
             for (int i = 0; i < loopCounter; i++)
             {
-                int dummyIndex = AirwayPressureEqualsPEEPIndex[i] - StartPatientEffortIndices[i];
+                int spanLength = AirwayPressureEqualsPEEPIndex[i] - StartPatientEffortIndices[i];
                 int AirwayMinIndex = 0;
-                if (dummyIndex > 0)
+                if (spanLength > 0)
                 {
 
-                    double[] subArray = new double[dummyIndex];
+                    double[] subArray = new double[spanLength];
 
-                    Array.Copy(AirwayPressure, StartPatientEffortIndices[i], subArray, 0, dummyIndex);
+                    Array.Copy(AirwayPressure, StartPatientEffortIndices[i], subArray, 0, spanLength);
 
                     double minValue = subArray.Min();
 
