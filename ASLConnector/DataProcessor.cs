@@ -645,14 +645,14 @@ namespace ASLConnector
                 bool PECBreakCondition = true;
                 bool PECContinueCondition = true;
                 bool PECChangeCondition = true;
-                bool PECChangeSatisfed;
+                bool PECChangeSatisfied;
                 bool StartInspCheck = false;
                 bool Startinspstore = false;
 
                 int StartPatientInspEffortIndex = 0;
                 do
                 {
-                    PECChangeSatisfed = true;
+                    PECChangeSatisfied = true;
                     StartPEChange--;
                     bool PECChangePossible = StartPEChange > EndPEChange;
 
@@ -702,7 +702,7 @@ namespace ASLConnector
                     // window is either still below the threshold or an end condition was just
                     // reached.
                     PECContinueCondition = (CheckEnd) || (PECBelowLower);
-                    StartInspCheck = (PECChangeSatisfed) && !(PECBreakCondition);
+                    StartInspCheck = (PECChangeSatisfied) && !(PECBreakCondition);
                     PECChangeCondition = (PECChangePossible) && (PECContinueCondition) && !(StartInspCheck);
 
                     if (PECChangeCondition)
