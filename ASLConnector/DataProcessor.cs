@@ -752,9 +752,9 @@ namespace ASLConnector
                             }
 
                             double minValue = NewPECDiff.Min();
-                            int sec = NewPECDiff.ToList().IndexOf(minValue);
+                            int minIndex = NewPECDiff.ToList().IndexOf(minValue);
 
-                            StartPatientInspEffortIndex = sec;
+                            StartPatientInspEffortIndex = minIndex;
                         }
                         else
                         {
