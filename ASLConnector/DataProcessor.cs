@@ -825,8 +825,7 @@ namespace ASLConnector
                     while (checkloop)
                     {
                         EndPatientEffortIndex += 1;
-                        double a = 0;
-                        if ((EndPatientEffortIndex >= StartPatientEffortIndices[i + 1]) || (MusclePressure[EndPatientEffortIndex] >= a) || (MusclePressure[EndPatientEffortIndex] < LowerThreshold))
+                        if ((EndPatientEffortIndex >= StartPatientEffortIndices[i + 1]) || (MusclePressure[EndPatientEffortIndex] >= 0) || (MusclePressure[EndPatientEffortIndex] < LowerThreshold))
                         {
                             checkloop = false;
                         }
