@@ -200,7 +200,7 @@ namespace ASLConnector
 
             double tVmax = TotalVolume[0];
             double tVmin = TotalVolume[0];
-            double tV;
+            double workMaxTV;
             double workMinTV = 0;
             LookingFor state = LookingFor.Max;
             int minIndex = 0;
@@ -233,13 +233,13 @@ namespace ASLConnector
                 // because the comparison is strict.
                 if ((TotalVolume[i] >= tVmax) && (Math.Abs(tVmax - TotalVolume[i]) < 20))
                 {
-                    tV = TotalVolume[i];
+                    workMaxTV = TotalVolume[i];
                     maxIndex = i;
                     findMaxFlag = true;
                 }
                 else
                 {
-                    tV = tVmax;
+                    workMaxTV = tVmax;
                     findMaxFlag = false;
                 }
 
@@ -294,13 +294,13 @@ namespace ASLConnector
                 if (changeFlag)
                 {
                     tVmax = workMinTV;
-                    tVmin = tV;
+                    tVmin = workMaxTV;
                     state = state == LookingFor.Max ? LookingFor.Min : LookingFor.Max;
                     changeFlag = false;
                 }
                 else
                 {
-                    tVmax = tV;
+                    tVmax = workMaxTV;
                     tVmin = workMinTV;
                 }
 
