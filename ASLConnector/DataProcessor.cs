@@ -179,9 +179,7 @@ namespace ASLConnector
                 GlobalLogger.Log("Get Breath Indices", $"FindEndPatientInspEffortIndices ERROR {ex}");
             }
 
-            ASLBreathIndices newIndices = await BuildIndex(Indices, MinVolIndices, MaxVolIndices);
-
-            return newIndices;
+            return await BuildIndex(Indices, MinVolIndices, MaxVolIndices);
 
         }
 
