@@ -607,31 +607,31 @@ namespace ASLConnector
                                 if (liveData != null && liveData.Count > 0)
                                 {
                                     GetTidalVolume((ushort)liveData.Count, liveData);
-                                    double lastVol = 0;
-                                    // Second pass over the batch. newVt is the implied baseline
+                                    double lastBaseline = 0;
+                                    // Second pass over the batch. newBaseline is the implied baseline
                                     // (TotalVolume - TidalVolume). If it jumps by more than 5 or
                                     // doubles against the previous sample's baseline, that sample
-                                    // is recomputed against the previous baseline instead. lastVol
+                                    // is recomputed against the previous baseline instead. lastBaseline
                                     // is then not updated, so a single spike cannot shift the
                                     // reference.
                                     for (int e = 0; e < liveData.Count; e++)
                                     {
                                         var tv = liveData[e].TotalVolume;
                                         var dataVt = liveData[e].TidalVolume;
-                                        var newVt = tv - dataVt;
+                                        var newBaseline = tv - dataVt;
 
-                                        // lastVol starts at 0, so the first sample, and any sample
+                                        // lastBaseline starts at 0, so the first sample, and any sample
                                         // while the baseline is still 0, is never corrected.
-                                        if(lastVol > 0)
+                                        if(lastBaseline > 0)
                                         {
-                                            if(newVt > lastVol + 5 || newVt > lastVol * 2)
+                                            if(newBaseline > lastBaseline + 5 || newBaseline > lastBaseline * 2)
                                             {
-                                                liveData[e].TidalVolume = Math.Max(tv - lastVol, 0);
+                                                liveData[e].TidalVolume = Math.Max(tv - lastBaseline, 0);
                                                 continue;
                                             }
                                         }
 
-                                        lastVol = newVt;
+                                        lastBaseline = newBaseline;
                                     }
                                 }
                             }
