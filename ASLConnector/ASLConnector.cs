@@ -54,7 +54,7 @@ namespace ASLConnector
         {
             get
             {
-                return localDevice.Status != IngMar.SDK.Devices.Device.DeviceStates.NOTCONNECTED;
+                return localDevice.Status != Device.DeviceStates.NOTCONNECTED;
             }
         }
         public static byte State
@@ -241,7 +241,7 @@ namespace ASLConnector
         {
             if (localDevice == null)
                 localDevice = new Device(null, MainHandler.BridgeClient.ManikinIPAddress.ToString())  
-                { DataRate = RATE_DIVIDER, DeviceType = IngMar.SDK.Devices.Device.IslType.V2 };
+                { DataRate = RATE_DIVIDER, DeviceType = Device.IslType.V2 };
 
             string ipOverride = null;
             bool deviceOverride = false;
@@ -346,7 +346,7 @@ namespace ASLConnector
 
             return ret;
         }
-        static System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
+        static Stopwatch watch = new Stopwatch();
         readonly static int BASEDELAY = 80;
 
 
@@ -423,7 +423,7 @@ namespace ASLConnector
                 {
                     MainHandler.ASLLogger.Log("ASLConnector RunSim", "Device seems to be null, rebuilding...");
                     localDevice = new Device(null, MainHandler.BridgeClient.ManikinIPAddress.ToString())
-                    { DataRate = RATE_DIVIDER, DeviceType = IngMar.SDK.Devices.Device.IslType.V2 };
+                    { DataRate = RATE_DIVIDER, DeviceType = Device.IslType.V2 };
                 }
                 catch
                 {
@@ -475,7 +475,7 @@ namespace ASLConnector
                 if (ALLOW_MANIKIN_LOOKUP && MainHandler.BridgeClient.ManikinIPAddress == null && !string.IsNullOrEmpty(MainHandler.BridgeClient.ManikinName))
                 {
                     MainHandler.ASLLogger.Log("ASLConnector RunSim", $"Address not set - checking against name {MainHandler.BridgeClient.ManikinName}");
-                    var entry = System.Net.Dns.GetHostByName(MainHandler.BridgeClient.ManikinName);
+                    var entry = Dns.GetHostByName(MainHandler.BridgeClient.ManikinName);
                     if (entry != null && entry.AddressList != null)
                     {
                         ipAddrSuccess = true;
@@ -500,7 +500,7 @@ namespace ASLConnector
             {
                 // Fixes number formatting and parsing on this thread to en-US, whatever the
                 // machine locale is.
-                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("EN-US");
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("EN-US");
 
                 MainHandler.ASLLogger.Log("ASLConnector RunSim", "Ready to start simulation.");
                 if (DISCONNECT_ERROR || localDevice.Status != Device.DeviceStates.RUNNING)
