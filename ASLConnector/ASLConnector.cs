@@ -1054,7 +1054,7 @@ namespace ASLConnector
                         }
                     }
                     ASLParameterManager.EndSet();
-                    ASLParameterManager.UpdatdeVR3();
+                    ASLParameterManager.UpdateVR3();
                     State = (byte)StateEnum.PAUSED;
 
                     ret = true;
@@ -1086,7 +1086,7 @@ namespace ASLConnector
                     ASLParameterManager.Set("(spont_breath)", "spont_insp_pressure", double.Parse(pausedEffort));
                     ASLParameterManager.Set("(spont_breath)", "spont_exp_pressure", double.Parse(pausedExpEffort));
                     ASLParameterManager.EndSet();
-                    ASLParameterManager.UpdatdeVR3();
+                    ASLParameterManager.UpdateVR3();
 
                     var st = localDevice.Status;
                     var simModel = localDevice.CurrentModel;

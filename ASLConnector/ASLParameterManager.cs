@@ -17,7 +17,7 @@ namespace ASLConnector
         /// Static config hanlder
         /// All changes require a VR3 update that occurs immediately after changes to the handler if
         ///  there are no more changes awaiting to set (default). See parameter moreToSet below. 
-        /// To Block and Upload VR3 use UpdatdeVR3() after your setters
+        /// To Block and Upload VR3 use UpdateVR3() after your setters
         /// To Block VR3 Upload for multiple setter calls use BeginSet() before the setters and 
         ///  EndSet() after your setters
         /// </summary>
@@ -204,7 +204,7 @@ namespace ASLConnector
                         // progress.
                         if (!moreToSet)
                         {
-                            UpdatdeVR3();
+                            UpdateVR3();
                         } // if not moreToSet
                         return;
                     }
@@ -216,7 +216,7 @@ namespace ASLConnector
             Variable.Value = Value;
             if (!moreToSet)
             {
-                UpdatdeVR3();
+                UpdateVR3();
             } // if not moreToSet
         } // Set()
 
@@ -225,10 +225,10 @@ namespace ASLConnector
         /// </summary>
         public static void EndSet()
         {
-            // The flag is cleared before the upload, because UpdatdeVR3() has no check of its own
+            // The flag is cleared before the upload, because UpdateVR3() has no check of its own
             // on it.
             moreToSet = false;
-            UpdatdeVR3();
+            UpdateVR3();
             VR3Begin?.Invoke(null, EventArgs.Empty);
         } // EndSet()
 
@@ -345,7 +345,7 @@ namespace ASLConnector
         /// rate changes occur quickly so slowing down the vr3 file changes prevents
         /// any sort of timer overflow
         /// </summary>
-        public static void UpdatdeVR3()
+        public static void UpdateVR3()
         {
             // Only the first call inside a timer window uploads immediately. Later calls in the
             // same window are merged into one upload when the timer expires.
@@ -380,7 +380,7 @@ namespace ASLConnector
                 // timer expires.
                 lock_subscription = true;
             }
-        } // UpdatdeVR3()
+        } // UpdateVR3()
 
         /// <summary>
         /// Runs on the System.Timers thread pool, not the caller's thread, each time the lock
@@ -390,7 +390,7 @@ namespace ASLConnector
         {
             //First find out if any paramaters wants to change step by step
             if(stepsPerChangeList.Count == 0) {
-                // With no ramp pending, the timer is stopped, so the next UpdatdeVR3() call
+                // With no ramp pending, the timer is stopped, so the next UpdateVR3() call
                 // uploads immediately again.
                 lock_timer.Enabled = false;
                 if (lock_subscription)
@@ -416,7 +416,7 @@ namespace ASLConnector
                     }
                 }
             }
-            // EndSet() calls UpdatdeVR3(), but the timer is still enabled at this point. That call
+            // EndSet() calls UpdateVR3(), but the timer is still enabled at this point. That call
             // therefore only sets lock_subscription, and the actual upload is the call below.
             EndSet();
 
@@ -427,7 +427,7 @@ namespace ASLConnector
                    VR3Handler.Modules["(spont_breath)"].Variables["breathing_rate"].Value, System.Globalization.CultureInfo.InvariantCulture
                    ) - 100; //100 ensures that the timer has stopped
 
-            // Same bounds as in UpdatdeVR3(). The timer stays enabled, so it keeps firing every
+            // Same bounds as in UpdateVR3(). The timer stays enabled, so it keeps firing every
             // interval until no ramp is pending.
             if (VR3_TIME <= 500 || VR3_TIME > 60000)
             {

@@ -131,7 +131,7 @@ public class ASLParameterManagerRulesTests
             Task upload;
             using (new HeldMutex(BreathEffortHandler.mutex))
             {
-                upload = Task.Run(ASLParameterManager.UpdatdeVR3);
+                upload = Task.Run(ASLParameterManager.UpdateVR3);
                 Thread.Sleep(500);
                 Assert.False(File.Exists(file));   // the effort profile is being written meanwhile
             }

@@ -15,7 +15,7 @@ namespace ASLConnector.CommandHandler
         private readonly int thread_id;
         /// <summary>
         /// Static, so shared by every ParameterHandler instance; only the first EndRead after a
-        /// BeginRead calls UpdatdeVR3, even when several handlers are subscribed.
+        /// BeginRead calls UpdateVR3, even when several handlers are subscribed.
         /// </summary>
         private static bool vr3_uploaded = false;
         const string _header = "Parameter:";
@@ -89,7 +89,7 @@ namespace ASLConnector.CommandHandler
             inEqOut = ASLParameterManager.GetBool("(lung_model)", "in_equal_out_parameters");
         }
         /// <summary>
-        /// EndSet runs before the one-time UpdatdeVR3, so the bundled values are sent to the client
+        /// EndSet runs before the one-time UpdateVR3, so the bundled values are sent to the client
         /// before the stored parameters are refreshed.
         /// </summary>
         private void VR3Handler_EndRead(object? sender, EventArgs e)
@@ -98,7 +98,7 @@ namespace ASLConnector.CommandHandler
             if (!vr3_uploaded)
             {
                 vr3_uploaded = true;
-                ASLParameterManager.UpdatdeVR3();
+                ASLParameterManager.UpdateVR3();
             }
         }
 
