@@ -57,10 +57,10 @@ namespace ASLConnector
         /// Byte values, so every resistance breakpoint must stay within 0 to 255. The lookup
         /// assumes these values rise from left to right.
         /// </summary>
-        private static readonly byte[] inertanceLookupTableResitances = { 3, 5, 10, 25, 50, 100 }; //Must match order of columns in inertanceLookupTable
+        private static readonly byte[] inertanceLookupTableResistances = { 3, 5, 10, 25, 50, 100 }; //Must match order of columns in inertanceLookupTable
         /// <summary>
         /// Compliance breakpoints, which also must rise. The input compared against them is the
-        /// summed left plus right term built in AdjustIductance().
+        /// summed left plus right term built in AdjustInductance().
         /// </summary>
         private static readonly byte[] inertanceLookupTableCompliances = { 1, 3, 10, 20, 50, 100 }; //Must match order of rows in inertanceLookupTable
 
@@ -477,7 +477,7 @@ namespace ASLConnector
             VR3Begin?.Invoke(null, EventArgs.Empty);
 
             //Calculate changes
-            AdjustIductance();
+            AdjustInductance();
 
             // make sure that the Lung isn't being uploaded
             // to at the same time
@@ -504,7 +504,7 @@ namespace ASLConnector
         /// interpolation in inertanceLookupTable, with columns indexed by resistance and rows by
         /// compliance.
         /// </summary>
-        public static void AdjustIductance()
+        public static void AdjustInductance()
         {
             //Do the lookup
             double R = Convert.ToDouble(VR3Handler.Modules["(lung_model)"].Variables["r_trachea_in"].Value, System.Globalization.CultureInfo.InvariantCulture);
@@ -514,21 +514,21 @@ namespace ASLConnector
                      + 1000 / Convert.ToDouble(VR3Handler.Modules["(lung_model)"].Variables["c_right_s0_a1"].Value, System.Globalization.CultureInfo.InvariantCulture);
             // Fractional position between breakpoints. For example, R = 7.5 lies between 5 and 10,
             // which gives 1.5.
-            double continousColumnIndex = GetContinousIndex(inertanceLookupTableResitances, R);
-            double continousRowIndex = GetContinousIndex(inertanceLookupTableCompliances, C);
+            double continuousColumnIndex = GetContinuousIndex(inertanceLookupTableResistances, R);
+            double continuousRowIndex = GetContinuousIndex(inertanceLookupTableCompliances, C);
 
             double results;
             //Check if we are at the last row
-            if (continousRowIndex + 1 >= inertanceLookupTableCompliances.Count()) {
+            if (continuousRowIndex + 1 >= inertanceLookupTableCompliances.Count()) {
                 //Then do a simple interpolation for R
-                results = InterpolateValue(GetRow(inertanceLookupTable, (int)continousRowIndex), continousColumnIndex);
+                results = InterpolateValue(GetRow(inertanceLookupTable, (int)continuousRowIndex), continuousColumnIndex);
             } else {
                 //Else do a full interpolation for R,C
-                double upperInterpolation = InterpolateValue(GetRow(inertanceLookupTable, (int)continousRowIndex + 1), continousColumnIndex);
-                double lowerInterpolation = InterpolateValue(GetRow(inertanceLookupTable, (int)continousRowIndex), continousColumnIndex);
+                double upperInterpolation = InterpolateValue(GetRow(inertanceLookupTable, (int)continuousRowIndex + 1), continuousColumnIndex);
+                double lowerInterpolation = InterpolateValue(GetRow(inertanceLookupTable, (int)continuousRowIndex), continuousColumnIndex);
                 // The fractional part blends the two rows. For example, a row index of 3.667 gives
                 // 1/3 of row 3 plus 2/3 of row 4.
-                results = InterpolateValue(new double[]{ lowerInterpolation, upperInterpolation }, continousRowIndex - (int)continousRowIndex);
+                results = InterpolateValue(new double[]{ lowerInterpolation, upperInterpolation }, continuousRowIndex - (int)continuousRowIndex);
             }
 
             //Round so the size of the file do not make any differnce
@@ -539,7 +539,7 @@ namespace ASLConnector
         }
 
         //Linear search, then interpolation between the neighbouring entries
-        private static double GetContinousIndex(byte[] Array, double Value) {
+        private static double GetContinuousIndex(byte[] Array, double Value) {
             // Array must rise. Values at or below the first entry give 0, and values that reach
             // the last entry give its index.
             byte index = 0;
@@ -565,10 +565,10 @@ namespace ASLConnector
             return (Value - c) / m;
         }
 
-        private static double InterpolateValue(double[] Array, double ContinousIndex) {
+        private static double InterpolateValue(double[] Array, double ContinuousIndex) {
             // Truncates to the breakpoint at or below the continuous index. The next entry is the
             // upper neighbour.
-            byte highIndex = (byte)ContinousIndex;
+            byte highIndex = (byte)ContinuousIndex;
             //If we are at the ends just return the value
             if (highIndex + 1 == Array.Count()) {
                 return Array[highIndex];
@@ -579,7 +579,7 @@ namespace ASLConnector
             double c = Array[highIndex] - m * highIndex;
             // Linear blend of the two neighbours. For an index of 1.5 this gives the midpoint of
             // Array[1] and Array[2].
-            return m * ContinousIndex + c;
+            return m * ContinuousIndex + c;
         }
 
         private static double[] GetRow(double[,] Array, int rowId) {

@@ -97,7 +97,7 @@ public class ASLParameterManagerRulesTests
         Var("(lung_model)", "r_trachea_in").Value = r;
         Var("(lung_model)", "c_left_s0_a1").Value = cLeft;
         Var("(lung_model)", "c_right_s0_a1").Value = cRight;
-        ASLParameterManager.AdjustIductance();
+        ASLParameterManager.AdjustInductance();
         return Var("(lung_model)", "use_inductance_flag").Value;
     }
 
