@@ -556,27 +556,27 @@ namespace ASLConnector
             }
 
             //Then interpolate index and index-1
-            byte highIndex = (byte)(index - 1);
+            byte lowerIndex = (byte)(index - 1);
             // Finds the line through (index-1, Array[index-1]) and (index, Array[index]) and
             // solves it for Value. For compliance 40: m = 50 - 20 = 30, c = 20 - 30*3 = -70, and
             // (40+70)/30 = 3.667.
-            double m = Array[index] - Array[highIndex];
-            double c = Array[highIndex] - m * highIndex; 
+            double m = Array[index] - Array[lowerIndex];
+            double c = Array[lowerIndex] - m * lowerIndex; 
             return (Value - c) / m;
         }
 
         private static double InterpolateValue(double[] Array, double ContinuousIndex) {
             // Truncates to the breakpoint at or below the continuous index. The next entry is the
             // upper neighbour.
-            byte highIndex = (byte)ContinuousIndex;
+            byte lowerIndex = (byte)ContinuousIndex;
             //If we are at the ends just return the value
-            if (highIndex + 1 == Array.Count()) {
-                return Array[highIndex];
+            if (lowerIndex + 1 == Array.Count()) {
+                return Array[lowerIndex];
             }
 
-            byte lowIndex = (byte)(highIndex + 1);
-            double m = Array[lowIndex] - Array[highIndex];
-            double c = Array[highIndex] - m * highIndex;
+            byte upperIndex = (byte)(lowerIndex + 1);
+            double m = Array[upperIndex] - Array[lowerIndex];
+            double c = Array[lowerIndex] - m * lowerIndex;
             // Linear blend of the two neighbours. For an index of 1.5 this gives the midpoint of
             // Array[1] and Array[2].
             return m * ContinuousIndex + c;
