@@ -450,8 +450,8 @@ namespace ASLConnector
         /// </summary>
         private static void UploadVR3()
         {
-            // The file is written only in READYTOSTART or READYTOSTOP. In RUNNING the method waits
-            // for the state to change. In any other state the upload is skipped without notice.
+            // The file is written only in CONNECTED or SIMULATING. In INITIALIZESIMULATION the method
+            // waits for the state to change. In any other state the upload is skipped without notice.
             if (ASLConnector.State != (byte)ASLConnector.StateEnum.CONNECTED &&
                     ASLConnector.State != (byte)ASLConnector.StateEnum.SIMULATING)
             {
@@ -460,7 +460,7 @@ namespace ASLConnector
                     // wait for sim to stop
                     while (ASLConnector.State == (byte)ASLConnector.StateEnum.INITIALIZESIMULATION) ;
 
-                    // After RUNNING ends, a state other than the two ready states abandons this
+                    // After INITIALIZESIMULATION ends, a state other than those two abandons this
                     // upload.
                     if (ASLConnector.State != (byte)ASLConnector.StateEnum.CONNECTED &&
                         ASLConnector.State != (byte)ASLConnector.StateEnum.SIMULATING)
