@@ -53,7 +53,7 @@ namespace ASLConnector
         public double maxLungbagCapacity = 350;
         
         /// <summary>
-        /// Three entries give a three-sample moving average. SendVolumesX always dequeues one
+        /// Three entries give a three-sample moving average. SendVolumesFiltered always dequeues one
         /// before enqueueing one, so the length never changes.
         /// </summary>
         Queue<int> lq = new Queue<int>( new[] { 0, 0, 0 } );
@@ -67,7 +67,7 @@ namespace ASLConnector
             DataHandler.FilterData.Addvalue(1, 0);
             DataHandler.FilterData.Addvalue(2, 0);
             DataHandler.FilterData.Addvalue(10, 0);
-            DataHandler.NewFilteredDataEvent += SendVolumesX;
+            DataHandler.NewFilteredDataEvent += SendVolumesFiltered;
             DataHandler.NewBreathByBreathdataEvent += GetPEEPValues;
         }
 
@@ -76,7 +76,7 @@ namespace ASLConnector
             _volumeLock.Wait();
             try
             {
-                SendVolumesX(sender, e);
+                SendVolumesFiltered(sender, e);
             }
             finally
             {
@@ -143,7 +143,7 @@ namespace ASLConnector
 
 
         //--------------------------------------------------------------------------------------
-        public void SendVolumesX(object sender, NewContinousDataEventArgs e)
+        public void SendVolumesFiltered(object sender, NewContinousDataEventArgs e)
         {
 
             try
