@@ -61,12 +61,12 @@ namespace ASLConnector
         readonly SemaphoreSlim _volumeLock = new SemaphoreSlim(1, 1);
         public VolumesHandler(object Manikin)
         {
-            DataHandler.FilterData.Addvalue(5, 0);
-            DataHandler.FilterData.Addvalue(4, 0);
-            DataHandler.FilterData.Addvalue(6, 0);
-            DataHandler.FilterData.Addvalue(1, 0);
-            DataHandler.FilterData.Addvalue(2, 0);
-            DataHandler.FilterData.Addvalue(10, 0);
+            DataHandler.FilterData.Addvalue((ushort)Settings.FilteredEnum.CHAMBER2VOLUME, 0);
+            DataHandler.FilterData.Addvalue((ushort)Settings.FilteredEnum.CHAMBER1VOLUME, 0);
+            DataHandler.FilterData.Addvalue((ushort)Settings.FilteredEnum.TOTALVOLUME, 0);
+            DataHandler.FilterData.Addvalue((ushort)Settings.FilteredEnum.AIRWAYPRESSURE, 0);
+            DataHandler.FilterData.Addvalue((ushort)Settings.FilteredEnum.MUSCLEPRESSURE, 0);
+            DataHandler.FilterData.Addvalue((ushort)Settings.FilteredEnum.TIDALVOLUME, 0);
             DataHandler.NewFilteredDataEvent += SendVolumesFiltered;
             DataHandler.NewBreathByBreathdataEvent += GetPEEPValues;
         }
