@@ -135,9 +135,9 @@ namespace ASLConnector
                 MainHandler.BridgeClient.SetVolume(volT | rightVol);
 
             }
-            catch (System.Exception e3)
+            catch (System.Exception ex)
             {
-                MainHandler.ASLLogger.Log("Volumes Handler Raw", $"Error {e3}");
+                MainHandler.ASLLogger.Log("Volumes Handler Raw", $"Error {ex}");
             }
         }
 
@@ -161,8 +161,8 @@ namespace ASLConnector
                     return;
                 }
 
-                int bestPeakPressure = 0;
-                int peakPressure = 0;
+                int biggestVolumeSum = 0;
+                int volumeSum = 0;
 
                 int biggestVolume = 0;
                 int tempBaseline = 0;
@@ -201,15 +201,15 @@ namespace ASLConnector
                     rightVol = Convert.ToInt32(rq.Average());
                     // Send to Lungman:
                    
-                    Int32 volu = (Int32)(leftVol << 16 | rightVol);
+                    Int32 packedVolumes = (Int32)(leftVol << 16 | rightVol);
                     // The combined left and right volume picks which row is sent. Only a strictly
                     // larger sum replaces the pick, so on ties the earliest row wins.
-                    peakPressure = (Int32)(leftVol + rightVol);
+                    volumeSum = (Int32)(leftVol + rightVol);
 
-                    if (peakPressure > bestPeakPressure)
+                    if (volumeSum > biggestVolumeSum)
                     {
-                        bestPeakPressure = peakPressure;
-                        biggestVolume = (int)volu;
+                        biggestVolumeSum = volumeSum;
+                        biggestVolume = (int)packedVolumes;
                     }
 
                 }
@@ -219,9 +219,9 @@ namespace ASLConnector
                 MainHandler.BridgeClient.SetVolume(biggestVolume);
 
             }
-            catch (System.Exception e3)
+            catch (System.Exception ex)
             {
-                MainHandler.ASLLogger.Log("Volumes Handler", $"Error {e3}\n\n{e3.StackTrace}");
+                MainHandler.ASLLogger.Log("Volumes Handler", $"Error {ex}\n\n{ex.StackTrace}");
             }
         }
 
