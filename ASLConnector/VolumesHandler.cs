@@ -201,15 +201,15 @@ namespace ASLConnector
                     rightVol = Convert.ToInt32(rq.Average());
                     // Send to Lungman:
                    
-                    Int32 packedVolumes = (Int32)(leftVol << 16 | rightVol);
+                    Int32 packedVolumes = leftVol << 16 | rightVol;
                     // The combined left and right volume picks which row is sent. Only a strictly
                     // larger sum replaces the pick, so on ties the earliest row wins.
-                    volumeSum = (Int32)(leftVol + rightVol);
+                    volumeSum = leftVol + rightVol;
 
                     if (volumeSum > biggestVolumeSum)
                     {
                         biggestVolumeSum = volumeSum;
-                        biggestVolume = (int)packedVolumes;
+                        biggestVolume = packedVolumes;
                     }
 
                 }
