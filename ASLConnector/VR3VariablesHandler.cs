@@ -70,16 +70,16 @@ namespace ASLConnector
             }
 
             //write new VR3Variables
-            string[] seperator = { "\r\n" };
+            string[] separator = { "\r\n" };
             // Splits on "\r\n" only; text with bare "\n" breaks stays a single element.
-            string[] XmlVar = NewConfig.Split(seperator, StringSplitOptions.None);
+            string[] xmlLines = NewConfig.Split(separator, StringSplitOptions.None);
             sw.WriteLine(whitespace + "<VR3Variables>");
 
             // The first two entries and the last entry of the serialized text are left out, and
             // the block's own tags are written around the rest.
-            for (int i = 2; i < XmlVar.Length - 1; i++)
+            for (int i = 2; i < xmlLines.Length - 1; i++)
             {
-                sw.WriteLine(whitespace + XmlVar[i]);
+                sw.WriteLine(whitespace + xmlLines[i]);
             }
             sw.WriteLine(whitespace + "</VR3Variables>");
 
