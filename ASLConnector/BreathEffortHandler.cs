@@ -234,7 +234,6 @@ namespace ASLConnector
                     });
                 }
 
-                var holdtime = breathData.ElementAtOrDefault(51)?.Pressure;
                 percent += secs;
                 secs = _inspRelease / 100.0 * secPerBreath;
                 t2 = 1.0 / (secs * 4.0);
