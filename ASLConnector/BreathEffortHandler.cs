@@ -187,11 +187,11 @@ namespace ASLConnector
                 // 4388.
                 var secPerBreath = 60.0 / _rate;
 
-                var time2 = new double[(int)(512.0 * secPerBreath)];
+                var sampleTimes = new double[(int)(512.0 * secPerBreath)];
                 var pause = (int)0.1 * 512;
-                for (var tn = 0; tn < time2.Length; tn++)
+                for (var tn = 0; tn < sampleTimes.Length; tn++)
                 {
-                    time2[tn] = tn / 512.0;
+                    sampleTimes[tn] = tn / 512.0;
                 }
                 var percent = 0.0;
                 // At the defaults, 26 percent of a 5 s breath is 1.3 s, so this loop covers t =
@@ -207,14 +207,14 @@ namespace ASLConnector
                     // When the percentages add up to more than 100, samples past the breath are
                     // skipped but t still advances. Later phases are cut short or dropped; the
                     // breath never gets longer.
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
                     // sinestart counts from zero within the phase, so the shape starts at its
                     // beginning while Time keeps the absolute sample time. Inspiration is drawn
                     // negative and expiration positive.
-                    var val = (-_inspPressure) * Math.Sin(2.0 * Math.PI * t2 * (time2[sinestart]));
+                    var val = (-_inspPressure) * Math.Sin(2.0 * Math.PI * t2 * (sampleTimes[sinestart]));
                     breathData.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     sinestart++;
@@ -225,11 +225,11 @@ namespace ASLConnector
                 secs = _inspHold / 100.0 * secPerBreath;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
                     breathData.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = -_inspPressure
                     });
                 }
@@ -240,14 +240,14 @@ namespace ASLConnector
                 sinestart = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
                     // The π/2 shift turns the sine into a cosine, which falls from -InspPressure
                     // back to zero over the release time.
-                    var val = (-_inspPressure) * Math.Sin(2.0 * Math.PI * t2 * (time2[sinestart]) + (Math.PI / 2.0));
+                    var val = (-_inspPressure) * Math.Sin(2.0 * Math.PI * t2 * (sampleTimes[sinestart]) + (Math.PI / 2.0));
                     breathData.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     sinestart++;
@@ -258,10 +258,10 @@ namespace ASLConnector
                 secs = _pause / 100.0 * secPerBreath;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
                     breathData.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = 0
                     });
                 }
@@ -275,12 +275,12 @@ namespace ASLConnector
                 sinestart = 0;
                 for (; t < (secs + percent)  * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
-                    var val = _expPressure * Math.Sin(2.0 * Math.PI * t2 * (time2[sinestart]));
+                    var val = _expPressure * Math.Sin(2.0 * Math.PI * t2 * (sampleTimes[sinestart]));
                     breathData.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     sinestart++;
@@ -289,10 +289,10 @@ namespace ASLConnector
                 secs = _expHold / 100.0 * secPerBreath;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
                     breathData.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = _expPressure
                     });
                 }
@@ -302,22 +302,22 @@ namespace ASLConnector
                 sinestart = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
-                    var val = _expPressure * Math.Sin(2.0 * Math.PI * t2 * (time2[sinestart]) + (Math.PI / 2.0));
+                    var val = _expPressure * Math.Sin(2.0 * Math.PI * t2 * (sampleTimes[sinestart]) + (Math.PI / 2.0));
                     breathData.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     sinestart++;
                 }
                 //Write the final zeros
-                for (; t < time2.Length; t++)
+                for (; t < sampleTimes.Length; t++)
                 {
-                    if(t < time2.Length)breathData.Add(new Data
+                    if(t < sampleTimes.Length)breathData.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = 0
                     });
                     sinestart++;
@@ -352,8 +352,8 @@ namespace ASLConnector
                 _pressureProfile = new List<Data>();
                 if (_rate == 0)
                 {
-                    var time0 = new double[2560];
-                    foreach (var timeValue in time0)
+                    var time = new double[2560];
+                    foreach (var timeValue in time)
                     {
                         _pressureProfile.Add(new Data
                         {
@@ -367,11 +367,11 @@ namespace ASLConnector
 
                 var secPerBreath = 60.0 / _rate;
 
-                var time1 = new double[(int)(512.0 * secPerBreath)];
+                var sampleTimes = new double[(int)(512.0 * secPerBreath)];
                 byte fuse = 10;
-                for (var tn = 0; tn < time1.Length; tn++)
+                for (var tn = 0; tn < sampleTimes.Length; tn++)
                 {
-                    time1[tn] = tn / 512.0;
+                    sampleTimes[tn] = tn / 512.0;
                 }
                 var percent = 0.0;
                 var secs = _inspRise / 100.0 * secPerBreath;
@@ -383,12 +383,12 @@ namespace ASLConnector
                 int t;
                 for (t = 0; t < secs * 512.0; t++)
                 {
-                    if (t >= time1.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
-                    val = (Math.Exp(-time1[start] / time_con) - 1.0) * _inspPressure;
+                    val = (Math.Exp(-sampleTimes[start] / time_con) - 1.0) * _inspPressure;
                     _pressureProfile.Add(new Data
                     {
-                        Time = time1[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     start++;
@@ -397,11 +397,11 @@ namespace ASLConnector
                 secs = _inspHold / 100.0 * secPerBreath;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time1.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
                     _pressureProfile.Add(new Data
                     {
-                        Time = time1[t],
+                        Time = sampleTimes[t],
                         Pressure = -_inspPressure
                     });
                 }
@@ -412,12 +412,12 @@ namespace ASLConnector
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time1.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
-                    val = (-Math.Exp(-time1[start] / time_con)) * _inspPressure;
+                    val = (-Math.Exp(-sampleTimes[start] / time_con)) * _inspPressure;
                     _pressureProfile.Add(new Data
                     {
-                        Time = time1[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     start++;
@@ -428,10 +428,10 @@ namespace ASLConnector
                 secs = _pause / 100.0 * secPerBreath;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time1.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
                     _pressureProfile.Add(new Data
                     {
-                        Time = time1[t],
+                        Time = sampleTimes[t],
                         Pressure = 0
                     });
                 }
@@ -442,12 +442,12 @@ namespace ASLConnector
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time1.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
-                    val = (1.0 - Math.Exp(-time1[start] / time_con)) * _expPressure;
+                    val = (1.0 - Math.Exp(-sampleTimes[start] / time_con)) * _expPressure;
                     _pressureProfile.Add(new Data
                     {
-                        Time = time1[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     start++;
@@ -456,10 +456,10 @@ namespace ASLConnector
                 secs = _expHold / 100.0 * secPerBreath;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time1.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
                     _pressureProfile.Add(new Data
                     {
-                        Time = time1[t],
+                        Time = sampleTimes[t],
                         Pressure = _expPressure
                     });
                 }
@@ -469,23 +469,23 @@ namespace ASLConnector
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time1.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
-                    val = (Math.Exp(-time1[start] / time_con)) * _expPressure;
+                    val = (Math.Exp(-sampleTimes[start] / time_con)) * _expPressure;
                     _pressureProfile.Add(new Data
                     {
-                        Time = time1[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     start++;
                 }
                
                 //Write the final zeros
-                for (; t < time1.Length; t++)
+                for (; t < sampleTimes.Length; t++)
                 {
-                    if(t < time1.Length)_pressureProfile.Add(new Data
+                    if(t < sampleTimes.Length)_pressureProfile.Add(new Data
                     {
-                        Time = time1[t],
+                        Time = sampleTimes[t],
                         Pressure = 0
                     });
                     start++;
@@ -518,8 +518,8 @@ namespace ASLConnector
                 _pressureProfile = new List<Data>();
                 if (_rate == 0)
                 {
-                    var time0 = new double[2560];
-                    foreach(var timeValue in time0)
+                    var time = new double[2560];
+                    foreach(var timeValue in time)
                     {
                         _pressureProfile.Add(new Data
                         {
@@ -533,12 +533,12 @@ namespace ASLConnector
 
                 var secPerBreath = 60.0 / _rate;
                 
-                var time2 = new double[(int)(512.0 * secPerBreath)];
+                var sampleTimes = new double[(int)(512.0 * secPerBreath)];
                 float freq = 1.0F;
                 byte fuse = 10;
-                for (var tn = 0; tn < time2.Length; tn++)
+                for (var tn = 0; tn < sampleTimes.Length; tn++)
                 {
-                    time2[tn] = tn / 512.0;
+                    sampleTimes[tn] = tn / 512.0;
                 }
                 var percent = 0.0;
                 var secs = _inspRise / 100.0 * secPerBreath;
@@ -551,12 +551,12 @@ namespace ASLConnector
                 int t;
                 for (t = 0; t < secs * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
-                    val = (Math.Exp(-time2[start] / time_con) * Math.Sin(freq * time2[start] + rate) / Math.Sin(rate) - 1.0) * _inspPressure;
+                    val = (Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + rate) / Math.Sin(rate) - 1.0) * _inspPressure;
                     _pressureProfile.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     start++;
@@ -565,11 +565,11 @@ namespace ASLConnector
                 secs = _inspHold / 100.0 * secPerBreath;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
                     _pressureProfile.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = -_inspPressure
                     });
                 }
@@ -581,12 +581,12 @@ namespace ASLConnector
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
-                    val = (-Math.Exp(-time2[start] / time_con) * Math.Sin(freq * time2[start] + rate) / Math.Sin(rate) * _inspPressure);
+                    val = (-Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + rate) / Math.Sin(rate) * _inspPressure);
                     _pressureProfile.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     start++;
@@ -597,10 +597,10 @@ namespace ASLConnector
                 secs = _pause / 100.0 * secPerBreath;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
                     _pressureProfile.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = 0
                     });
                 }
@@ -612,12 +612,12 @@ namespace ASLConnector
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
-                    val = (1.0 - Math.Exp(-time2[start] / time_con) * Math.Sin(freq * time2[start] + rate) / Math.Sin(rate)) * _expPressure;
+                    val = (1.0 - Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + rate) / Math.Sin(rate)) * _expPressure;
                     _pressureProfile.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     start++;
@@ -626,10 +626,10 @@ namespace ASLConnector
                 secs = _expHold / 100.0 * secPerBreath;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
                     _pressureProfile.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = _expPressure
                     });
                 }
@@ -640,23 +640,23 @@ namespace ASLConnector
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
-                    if (t >= time2.Length) continue;
+                    if (t >= sampleTimes.Length) continue;
 
-                    val = (Math.Exp(-time2[start] / time_con) * Math.Sin(freq * time2[start] + rate) / Math.Sin(rate) * _expPressure);
+                    val = (Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + rate) / Math.Sin(rate) * _expPressure);
                     _pressureProfile.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = val
                     });
                     start++;
                 }
                
                 //Write the final zeros
-                for (; t < time2.Length; t++)
+                for (; t < sampleTimes.Length; t++)
                 {
-                    if(t < time2.Length)_pressureProfile.Add(new Data
+                    if(t < sampleTimes.Length)_pressureProfile.Add(new Data
                     {
-                        Time = time2[t],
+                        Time = sampleTimes[t],
                         Pressure = 0
                     });
                     start++;
