@@ -199,7 +199,7 @@ namespace ASLConnector
                 var secs = _inspRise / 100.0 * secPerBreath;
                 // The frequency makes the rise a quarter of a sine period. For 1.3 s it is 0.192
                 // Hz, so the curve reaches -InspPressure at the end of the phase.
-                var t2 = 1.0 / (secs * 4.0);
+                var frequency = 1.0 / (secs * 4.0);
                 var sinestart = 0;
                 int t;
                 for (t = 0; t < secs * 512.0; t++)
@@ -211,7 +211,7 @@ namespace ASLConnector
                     // sinestart counts from zero within the phase, so the shape starts at its
                     // beginning while Time keeps the absolute sample time. Inspiration is drawn
                     // negative and expiration positive.
-                    var val = (-_inspPressure) * Math.Sin(2.0 * Math.PI * t2 * (sampleTimes[sinestart]));
+                    var val = (-_inspPressure) * Math.Sin(2.0 * Math.PI * frequency * (sampleTimes[sinestart]));
                     breathData.Add(new Data
                     {
                         Time = sampleTimes[t],
@@ -236,7 +236,7 @@ namespace ASLConnector
 
                 percent += secs;
                 secs = _inspRelease / 100.0 * secPerBreath;
-                t2 = 1.0 / (secs * 4.0);
+                frequency = 1.0 / (secs * 4.0);
                 sinestart = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
@@ -244,7 +244,7 @@ namespace ASLConnector
 
                     // The π/2 shift turns the sine into a cosine, which falls from -InspPressure
                     // back to zero over the release time.
-                    var val = (-_inspPressure) * Math.Sin(2.0 * Math.PI * t2 * (sampleTimes[sinestart]) + (Math.PI / 2.0));
+                    var val = (-_inspPressure) * Math.Sin(2.0 * Math.PI * frequency * (sampleTimes[sinestart]) + (Math.PI / 2.0));
                     breathData.Add(new Data
                     {
                         Time = sampleTimes[t],
@@ -269,15 +269,15 @@ namespace ASLConnector
                 //Post gas exchange
                 percent += secs;
                 secs = _expRise / 100.0 * secPerBreath;
-                // A phase set to 0 makes t2 infinite. Its loop bound then equals the previous
+                // A phase set to 0 makes frequency infinite. Its loop bound then equals the previous
                 // bound, so the body never runs and no NaN reaches the profile.
-                t2 = 1.0 / (secs * 4.0);
+                frequency = 1.0 / (secs * 4.0);
                 sinestart = 0;
                 for (; t < (secs + percent)  * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
-                    var val = _expPressure * Math.Sin(2.0 * Math.PI * t2 * (sampleTimes[sinestart]));
+                    var val = _expPressure * Math.Sin(2.0 * Math.PI * frequency * (sampleTimes[sinestart]));
                     breathData.Add(new Data
                     {
                         Time = sampleTimes[t],
@@ -298,13 +298,13 @@ namespace ASLConnector
                 }
                 percent += secs;
                 secs = _expRelease / 100.0 * secPerBreath;
-                t2 = 1.0 / (secs * 4.0);
+                frequency = 1.0 / (secs * 4.0);
                 sinestart = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
-                    var val = _expPressure * Math.Sin(2.0 * Math.PI * t2 * (sampleTimes[sinestart]) + (Math.PI / 2.0));
+                    var val = _expPressure * Math.Sin(2.0 * Math.PI * frequency * (sampleTimes[sinestart]) + (Math.PI / 2.0));
                     breathData.Add(new Data
                     {
                         Time = sampleTimes[t],
@@ -368,7 +368,7 @@ namespace ASLConnector
                 var secPerBreath = 60.0 / _rate;
 
                 var sampleTimes = new double[(int)(512.0 * secPerBreath)];
-                byte fuse = 10;
+                byte timeConstantsPerPhase = 10;
                 for (var tn = 0; tn < sampleTimes.Length; tn++)
                 {
                     sampleTimes[tn] = tn / 512.0;
@@ -377,7 +377,7 @@ namespace ASLConnector
                 var secs = _inspRise / 100.0 * secPerBreath;
                 // The time constant is a tenth of the phase, so at the end of the phase exp(-10) ≈
                 // 0.000045 of the step remains. For a 1.3 s rise, time_con = 0.13 s.
-                var time_con = secs / fuse;
+                var time_con = secs / timeConstantsPerPhase;
                 double val;
                 var start = 0;
                 int t;
@@ -408,7 +408,7 @@ namespace ASLConnector
 
                 percent += secs;
                 secs = _inspRelease / 100.0 * secPerBreath;
-                time_con = secs / fuse;
+                time_con = secs / timeConstantsPerPhase;
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
@@ -438,7 +438,7 @@ namespace ASLConnector
 
                 percent += secs;
                 secs = _expRise / 100.0 * secPerBreath;
-                time_con = secs / fuse;
+                time_con = secs / timeConstantsPerPhase;
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
@@ -465,7 +465,7 @@ namespace ASLConnector
                 }
                 percent += secs;
                 secs = _expRelease / 100.0 * secPerBreath;
-                time_con = secs / fuse;
+                time_con = secs / timeConstantsPerPhase;
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
@@ -502,7 +502,7 @@ namespace ASLConnector
             OnPropertyChanged(new PropertyChangedEventArgs("PressureProfile"));
         }
         /// <summary>
-        /// Each edge is an exponential envelope times a sine, divided by sin(rate) so it equals 1
+        /// Each edge is an exponential envelope times a sine, divided by sin(phase) so it equals 1
         /// at local time 0. The rise therefore starts at 1 - 1 = 0, and the release starts at
         /// -InspPressure.
         /// </summary>
@@ -535,17 +535,17 @@ namespace ASLConnector
                 
                 var sampleTimes = new double[(int)(512.0 * secPerBreath)];
                 float freq = 1.0F;
-                byte fuse = 10;
+                byte timeConstantsPerPhase = 10;
                 for (var tn = 0; tn < sampleTimes.Length; tn++)
                 {
                     sampleTimes[tn] = tn / 512.0;
                 }
                 var percent = 0.0;
                 var secs = _inspRise / 100.0 * secPerBreath;
-                var time_con = secs / fuse;
-                // This rate is a phase angle in radians, not the breathing rate. For time_con =
+                var time_con = secs / timeConstantsPerPhase;
+                // The phase is an angle in radians, not the breathing rate. For time_con =
                 // 0.13 s it is atan(0.13) ≈ 0.129. freq is 1 rad/s.
-                var rate = Math.Atan(freq * time_con);
+                var phase = Math.Atan(freq * time_con);
                 double val;
                 var start = 0;
                 int t;
@@ -553,7 +553,7 @@ namespace ASLConnector
                 {
                     if (t >= sampleTimes.Length) continue;
 
-                    val = (Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + rate) / Math.Sin(rate) - 1.0) * _inspPressure;
+                    val = (Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + phase) / Math.Sin(phase) - 1.0) * _inspPressure;
                     _pressureProfile.Add(new Data
                     {
                         Time = sampleTimes[t],
@@ -577,13 +577,13 @@ namespace ASLConnector
                 percent += secs;
                 secs = _inspRelease / 100.0 * secPerBreath;
                 time_con = secs / 10;
-                rate = Math.Atan(freq * time_con);
+                phase = Math.Atan(freq * time_con);
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
-                    val = (-Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + rate) / Math.Sin(rate) * _inspPressure);
+                    val = (-Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + phase) / Math.Sin(phase) * _inspPressure);
                     _pressureProfile.Add(new Data
                     {
                         Time = sampleTimes[t],
@@ -607,14 +607,14 @@ namespace ASLConnector
 
                 percent += secs;
                 secs = _expRise / 100.0 * secPerBreath;
-                time_con = secs / fuse;
-                rate = Math.Atan(freq * time_con);
+                time_con = secs / timeConstantsPerPhase;
+                phase = Math.Atan(freq * time_con);
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
-                    val = (1.0 - Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + rate) / Math.Sin(rate)) * _expPressure;
+                    val = (1.0 - Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + phase) / Math.Sin(phase)) * _expPressure;
                     _pressureProfile.Add(new Data
                     {
                         Time = sampleTimes[t],
@@ -635,14 +635,14 @@ namespace ASLConnector
                 }
                 percent += secs;
                 secs = _expRelease / 100.0 * secPerBreath;
-                time_con = secs / fuse;
-                rate = Math.Atan(freq * time_con);
+                time_con = secs / timeConstantsPerPhase;
+                phase = Math.Atan(freq * time_con);
                 start = 0;
                 for (; t < (secs + percent) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
-                    val = (Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + rate) / Math.Sin(rate) * _expPressure);
+                    val = (Math.Exp(-sampleTimes[start] / time_con) * Math.Sin(freq * sampleTimes[start] + phase) / Math.Sin(phase) * _expPressure);
                     _pressureProfile.Add(new Data
                     {
                         Time = sampleTimes[t],
