@@ -193,7 +193,7 @@ namespace ASLConnector
                 {
                     sampleTimes[tn] = tn / 512.0;
                 }
-                var percent = 0.0;
+                var elapsedSecs = 0.0;
                 // At the defaults, 26 percent of a 5 s breath is 1.3 s, so this loop covers t =
                 // 0..665 (666 samples).
                 var secs = _inspRise / 100.0 * secPerBreath;
@@ -219,11 +219,11 @@ namespace ASLConnector
                     });
                     sinestart++;
                 }
-                // percent holds seconds, not percent: it is the end time of the phases written so
+                // elapsedSecs is the end time, in seconds, of the phases written so
                 // far and becomes the start of the next loop bound.
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _inspHold / 100.0 * secPerBreath;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -234,11 +234,11 @@ namespace ASLConnector
                     });
                 }
 
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _inspRelease / 100.0 * secPerBreath;
                 frequency = 1.0 / (secs * 4.0);
                 sinestart = 0;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -254,9 +254,9 @@ namespace ASLConnector
                 }
 
                 //Last pause
-                percent += secs + pause;
+                elapsedSecs += secs + pause;
                 secs = _pause / 100.0 * secPerBreath;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
                     breathData.Add(new Data
@@ -267,13 +267,13 @@ namespace ASLConnector
                 }
 
                 //Post gas exchange
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _expRise / 100.0 * secPerBreath;
                 // A phase set to 0 makes frequency infinite. Its loop bound then equals the previous
                 // bound, so the body never runs and no NaN reaches the profile.
                 frequency = 1.0 / (secs * 4.0);
                 sinestart = 0;
-                for (; t < (secs + percent)  * 512.0; t++)
+                for (; t < (secs + elapsedSecs)  * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -285,9 +285,9 @@ namespace ASLConnector
                     });
                     sinestart++;
                 }
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _expHold / 100.0 * secPerBreath;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
                     breathData.Add(new Data
@@ -296,11 +296,11 @@ namespace ASLConnector
                         Pressure = _expPressure
                     });
                 }
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _expRelease / 100.0 * secPerBreath;
                 frequency = 1.0 / (secs * 4.0);
                 sinestart = 0;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -373,7 +373,7 @@ namespace ASLConnector
                 {
                     sampleTimes[tn] = tn / 512.0;
                 }
-                var percent = 0.0;
+                var elapsedSecs = 0.0;
                 var secs = _inspRise / 100.0 * secPerBreath;
                 // The time constant is a tenth of the phase, so at the end of the phase exp(-10) ≈
                 // 0.000045 of the step remains. For a 1.3 s rise, time_con = 0.13 s.
@@ -393,9 +393,9 @@ namespace ASLConnector
                     });
                     start++;
                 }
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _inspHold / 100.0 * secPerBreath;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -406,11 +406,11 @@ namespace ASLConnector
                     });
                 }
 
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _inspRelease / 100.0 * secPerBreath;
                 time_con = secs / timeConstantsPerPhase;
                 start = 0;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -424,9 +424,9 @@ namespace ASLConnector
                 }
                 
                 //Last pause
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _pause / 100.0 * secPerBreath;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
                     _pressureProfile.Add(new Data
@@ -436,11 +436,11 @@ namespace ASLConnector
                     });
                 }
 
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _expRise / 100.0 * secPerBreath;
                 time_con = secs / timeConstantsPerPhase;
                 start = 0;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -452,9 +452,9 @@ namespace ASLConnector
                     });
                     start++;
                 }
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _expHold / 100.0 * secPerBreath;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
                     _pressureProfile.Add(new Data
@@ -463,11 +463,11 @@ namespace ASLConnector
                         Pressure = _expPressure
                     });
                 }
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _expRelease / 100.0 * secPerBreath;
                 time_con = secs / timeConstantsPerPhase;
                 start = 0;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -540,7 +540,7 @@ namespace ASLConnector
                 {
                     sampleTimes[tn] = tn / 512.0;
                 }
-                var percent = 0.0;
+                var elapsedSecs = 0.0;
                 var secs = _inspRise / 100.0 * secPerBreath;
                 var time_con = secs / timeConstantsPerPhase;
                 // The phase is an angle in radians, not the breathing rate. For time_con =
@@ -561,9 +561,9 @@ namespace ASLConnector
                     });
                     start++;
                 }
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _inspHold / 100.0 * secPerBreath;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -574,12 +574,12 @@ namespace ASLConnector
                     });
                 }
 
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _inspRelease / 100.0 * secPerBreath;
                 time_con = secs / 10;
                 phase = Math.Atan(freq * time_con);
                 start = 0;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -593,9 +593,9 @@ namespace ASLConnector
                 }
                 
                 //Last pause
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _pause / 100.0 * secPerBreath;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
                     _pressureProfile.Add(new Data
@@ -605,12 +605,12 @@ namespace ASLConnector
                     });
                 }
 
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _expRise / 100.0 * secPerBreath;
                 time_con = secs / timeConstantsPerPhase;
                 phase = Math.Atan(freq * time_con);
                 start = 0;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
@@ -622,9 +622,9 @@ namespace ASLConnector
                     });
                     start++;
                 }
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _expHold / 100.0 * secPerBreath;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
                     _pressureProfile.Add(new Data
@@ -633,12 +633,12 @@ namespace ASLConnector
                         Pressure = _expPressure
                     });
                 }
-                percent += secs;
+                elapsedSecs += secs;
                 secs = _expRelease / 100.0 * secPerBreath;
                 time_con = secs / timeConstantsPerPhase;
                 phase = Math.Atan(freq * time_con);
                 start = 0;
-                for (; t < (secs + percent) * 512.0; t++)
+                for (; t < (secs + elapsedSecs) * 512.0; t++)
                 {
                     if (t >= sampleTimes.Length) continue;
 
