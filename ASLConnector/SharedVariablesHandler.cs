@@ -1116,7 +1116,7 @@ namespace ASLConnector
         /// </summary>
         public static double ConvertToASLLungResistance(double LLEAPResistance)//frontend to asl
         {
-            return Math.Round((LLEAPResistance - 0) / 0.6666666666666666);
+            return Math.Round((LLEAPResistance - ConversionConstants.B_R_LEFT_RIGHT) / ConversionConstants.M_R_LEFT_RIGHT);
         }
         /// <summary>
         /// Inverse of the linear part of ConvertToLLEAPAirwayResistance, about 1.45 * x + 5. So 0
@@ -1125,7 +1125,7 @@ namespace ASLConnector
         /// </summary>
         public static double ConvertToASLAirwayResistance(double LLEAPResistance)//frontend to asl
         {
-            return Math.Round((LLEAPResistance - -3.4482758620689653) / 0.6896551724137931);
+            return Math.Round((LLEAPResistance - ConversionConstants.B_R_TRACHEA) / ConversionConstants.M_R_TRACHEA);
         }
         /// <summary>
         /// Compliance is inversely related to the LLEAP percent: 0 gives 400, 33 gives 100, and 100
@@ -1133,7 +1133,7 @@ namespace ASLConnector
         /// </summary>
         public static double ConvertToASLLungCompliance(double LLEAPCompliance)//frontend to asl
         {
-            return (4444.444444444444 / (LLEAPCompliance +11.11111111111111));
+            return (4444.444444444444 / (LLEAPCompliance - ConversionConstants.B_C));
         }
         /// <summary>
         /// Obstruction is a percent, from AirwayObstructionUpperPercent. 0 gives 5, 50 gives 252.5,
@@ -1141,7 +1141,7 @@ namespace ASLConnector
         /// </summary>
         public static double ConvertObstructionToASLResistance(double Obstruction)
         {
-            return 4.95 * Obstruction + 5;
+            return ConversionConstants.M_OR * Obstruction + ConversionConstants.B_OR;
         }
         /// <summary>
         /// 0 gives 40, 50 gives 2000 / 27.5 ≈ 72.73, and 100 gives 2000 / 5 = 400. The
@@ -1149,7 +1149,7 @@ namespace ASLConnector
         /// </summary>
         public static double ConvertObstructionToASLCompliance(double Obstruction)
         {
-            return 2000 / (-0.45 * Obstruction + 50);
+            return 2000 / (ConversionConstants.M_OC * Obstruction + ConversionConstants.B_OC);
         }
         /// <summary>
         /// Maps an ASL trachea resistance to the only values LLEAP accepts: 0, 33, 67 or 100. The
@@ -1160,11 +1160,11 @@ namespace ASLConnector
         /// </summary>
         public static double ConvertToLLEAPAirwayResistance(double ASLResistance)//asl to frontend
         {
-            if (ASLResistance < 5)
-                ASLResistance = 5;
-            else if (ASLResistance > 150)
-                ASLResistance = 150;
-            double Temp2 = 0.6896551724137931 * ASLResistance + -3.4482758620689653;//amount of difference between ASL resistance and allowed LLEAP resistance values
+            if (ASLResistance < ConversionConstants.ASL_ZERO_AIRWAY_RESISTANCE)
+                ASLResistance = ConversionConstants.ASL_ZERO_AIRWAY_RESISTANCE;
+            else if (ASLResistance > ConversionConstants.ASL_FULL_AIRWAY_RESISTANCE)
+                ASLResistance = ConversionConstants.ASL_FULL_AIRWAY_RESISTANCE;
+            double Temp2 = ConversionConstants.M_R_TRACHEA * ASLResistance + ConversionConstants.B_R_TRACHEA;//amount of difference between ASL resistance and allowed LLEAP resistance values
             double[] TheF = new double[4];
 
             double[] LegalLLEAPValues = { 0, 33, 67, 100 }; //only allowed LLEAP values
@@ -1184,7 +1184,7 @@ namespace ASLConnector
             else if (ASLCompliance > 400)
                 ASLCompliance = 400;
 
-            return (int)Math.Round((4444.444444444444 / ASLCompliance + -11.11111111111111));
+            return (int)Math.Round((4444.444444444444 / ASLCompliance + ConversionConstants.B_C));
         }
         /// <summary>
         /// Inverse of ConvertToASLLungResistance. The input is clamped to 0..150 and multiplied by
@@ -1192,11 +1192,11 @@ namespace ASLConnector
         /// </summary>
         public static int ConvertToLLEAPLungResistance(double ASLResistance) //asl to frontend
         {
-            if (ASLResistance < 0)
-                ASLResistance = 0;
-            else if (ASLResistance > 150)
-                ASLResistance = 150;
-            return (int)Math.Round(0.6666666666666666 * ASLResistance + 0);
+            if (ASLResistance < ConversionConstants.ASL_ZERO_LUNG_RESISTANCE)
+                ASLResistance = ConversionConstants.ASL_ZERO_LUNG_RESISTANCE;
+            else if (ASLResistance > ConversionConstants.ASL_FULL_LUNG_RESISTANCE)
+                ASLResistance = ConversionConstants.ASL_FULL_LUNG_RESISTANCE;
+            return (int)Math.Round(ConversionConstants.M_R_LEFT_RIGHT * ASLResistance + ConversionConstants.B_R_LEFT_RIGHT);
         }
         #endregion
     }
