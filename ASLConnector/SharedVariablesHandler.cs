@@ -453,28 +453,28 @@ namespace ASLConnector
             MainHandler.ASLLogger.Log("SharedVarsHandler", "Changed events connected. Initialize LLEAP variables to match ASL values.");
             if (oneCompartment)
             {
-                double X = ASLParameterManager.GetDouble("(lung_model)", "r_trachea_in");
-                double Y = ASLParameterManager.GetDouble("(lung_model)", "c_left_s0_a1");
-                int Z = (int)ConvertToLLEAPAirwayResistance(X);
+                double tracheaResistance = ASLParameterManager.GetDouble("(lung_model)", "r_trachea_in");
+                double compliance = ASLParameterManager.GetDouble("(lung_model)", "c_left_s0_a1");
+                int lleapResistance = (int)ConvertToLLEAPAirwayResistance(tracheaResistance);
                 OmitNext("airwayLungResistanceLeftPercent_ValueChanged");
-                airwayLungResistanceLeftPercent.Value = Z;
+                airwayLungResistanceLeftPercent.Value = lleapResistance;
                 OmitNext("airwayLungResistanceRightPercent_ValueChanged");
-                airwayLungResistanceRightPercent.Value = Z;
+                airwayLungResistanceRightPercent.Value = lleapResistance;
                 OmitNext("lungCompliancePercent_ValueChanged");
-                lungCompliancePercent.Value = ConvertToLLEAPLungCompliance(Y);
+                lungCompliancePercent.Value = ConvertToLLEAPLungCompliance(compliance);
             }
             else
             {
-                double X1 = ASLParameterManager.GetDouble("(lung_model)", "r_left_in");
-                double X2 = ASLParameterManager.GetDouble("(lung_model)", "r_right_in");
-                double Y1 = ASLParameterManager.GetDouble("(lung_model)", "c_left_s0_a1");
-                double Y2 = ASLParameterManager.GetDouble("(lung_model)", "c_right_s0_a1");
+                double leftResistance = ASLParameterManager.GetDouble("(lung_model)", "r_left_in");
+                double rightResistance = ASLParameterManager.GetDouble("(lung_model)", "r_right_in");
+                double leftCompliance = ASLParameterManager.GetDouble("(lung_model)", "c_left_s0_a1");
+                double rightCompliance = ASLParameterManager.GetDouble("(lung_model)", "c_right_s0_a1");
                 OmitNext("airwayLungResistanceLeftPercent_ValueChanged");
-                airwayLungResistanceLeftPercent.Value = ConvertToLLEAPLungResistance(X1);
+                airwayLungResistanceLeftPercent.Value = ConvertToLLEAPLungResistance(leftResistance);
                 OmitNext("airwayLungResistanceRightPercent_ValueChanged");
-                airwayLungResistanceRightPercent.Value = ConvertToLLEAPLungResistance(X2);
+                airwayLungResistanceRightPercent.Value = ConvertToLLEAPLungResistance(rightResistance);
                 OmitNext("lungCompliancePercent_ValueChanged");
-                lungCompliancePercent.Value = ConvertToLLEAPLungCompliance((Y1 + Y2) / 2);
+                lungCompliancePercent.Value = ConvertToLLEAPLungCompliance((leftCompliance + rightCompliance) / 2);
             }
             OmitNext("breathsPerMinute_ValueChanged");
             breathsPerMinute.Value = ASLParameterManager.GetInt("(spont_breath)", "breathing_rate");
@@ -533,23 +533,23 @@ namespace ASLConnector
         /// </summary>
         private void SetVR3Value(string Module, string Variable, string Value, EventHandler Handler)
         {
-            VariableData V = ASLParameterManager.GetVariable(Module, Variable);
+            VariableData variableData = ASLParameterManager.GetVariable(Module, Variable);
             bool dontCheckForValueChanges = false;
-            if(V == null)
+            if(variableData == null)
             {
                 MainHandler.ASLLogger.Log("SharedVariablesHandler", "Variable: " + Variable + " or Module "+Module+"was not found! Setting value failed!");
                 return;
             }
-            if (V.Value == Value | dontCheckForValueChanges)
+            if (variableData.Value == Value | dontCheckForValueChanges)
             {
                 MainHandler.ASLLogger.Log("SharedVariablesHandler", "Variable: " + Variable + " is being ignored.", logIt: false);
             }
             else
             {
-                MainHandler.ASLLogger.Log("SharedVariablesHandler", $"Variable:{Variable}\nValue: {Value}\nInternal Value: {V.Value}", logIt:false);
-                V.SendEvent -= Handler;
-                ASLParameterManager.Set(V, Value,false);
-                V.SendEvent += Handler;
+                MainHandler.ASLLogger.Log("SharedVariablesHandler", $"Variable:{Variable}\nValue: {Value}\nInternal Value: {variableData.Value}", logIt:false);
+                variableData.SendEvent -= Handler;
+                ASLParameterManager.Set(variableData, Value,false);
+                variableData.SendEvent += Handler;
             }
         }
 
@@ -1022,11 +1022,11 @@ namespace ASLConnector
                 }
             }
             //This is entering synchronously from the Async ValueChanged function! Race Condition Possible!
-            int X = (int)ConvertToLLEAPAirwayResistance(ASLParameterManager.GetDouble("(lung_model)", "r_trachea_in"));
+            int lleapResistance = (int)ConvertToLLEAPAirwayResistance(ASLParameterManager.GetDouble("(lung_model)", "r_trachea_in"));
             OmitNext("airwayLungResistanceLeftPercent_ValueChanged");
-            airwayLungResistanceLeftPercent.Value = X;
+            airwayLungResistanceLeftPercent.Value = lleapResistance;
             OmitNext("airwayLungResistanceRightPercent_ValueChanged");
-            airwayLungResistanceRightPercent.Value = X;
+            airwayLungResistanceRightPercent.Value = lleapResistance;
 
         }
         /// <summary>
@@ -1068,10 +1068,10 @@ namespace ASLConnector
             else
             {
                 OmitNext("lungCompliancePercent_ValueChanged");
-                double Compliance1 = ASLParameterManager.GetDouble("(lung_model)", "c_left_s0_a1");
+                double leftCompliance = ASLParameterManager.GetDouble("(lung_model)", "c_left_s0_a1");
                 OmitNext("lungCompliancePercent_ValueChanged");
-                double Compliance2 = ASLParameterManager.GetDouble("(lung_model)", "c_right_s0_a1");
-                lungCompliancePercent.Value = ConvertToLLEAPLungCompliance((Compliance1 + Compliance2) / 2);
+                double rightCompliance = ASLParameterManager.GetDouble("(lung_model)", "c_right_s0_a1");
+                lungCompliancePercent.Value = ConvertToLLEAPLungCompliance((leftCompliance + rightCompliance) / 2);
             }
         }
         /// <summary>
@@ -1164,15 +1164,15 @@ namespace ASLConnector
                 ASLResistance = ConversionConstants.ASL_ZERO_AIRWAY_RESISTANCE;
             else if (ASLResistance > ConversionConstants.ASL_FULL_AIRWAY_RESISTANCE)
                 ASLResistance = ConversionConstants.ASL_FULL_AIRWAY_RESISTANCE;
-            double Temp2 = ConversionConstants.M_R_TRACHEA * ASLResistance + ConversionConstants.B_R_TRACHEA;//amount of difference between ASL resistance and allowed LLEAP resistance values
-            double[] TheF = new double[4];
+            double scaledResistance = ConversionConstants.M_R_TRACHEA * ASLResistance + ConversionConstants.B_R_TRACHEA;//amount of difference between ASL resistance and allowed LLEAP resistance values
+            double[] distances = new double[4];
 
             double[] LegalLLEAPValues = { 0, 33, 67, 100 }; //only allowed LLEAP values
             for (int index = 0; index < LegalLLEAPValues.Length; index++)
             {
-                TheF[index] = Math.Abs(Temp2 - LegalLLEAPValues[index]);
+                distances[index] = Math.Abs(scaledResistance - LegalLLEAPValues[index]);
             }
-            return LegalLLEAPValues[Array.IndexOf(TheF, TheF.Min())];//index of minimum value in legal LLEAP values
+            return LegalLLEAPValues[Array.IndexOf(distances, distances.Min())];//index of minimum value in legal LLEAP values
         }
         /// <summary>
         /// The input is clamped to 40..400. Then 400 gives 0, 100 gives 33, and 40 gives 100.
