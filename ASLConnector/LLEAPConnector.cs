@@ -182,11 +182,11 @@ namespace ASLConnector
                             using (StreamReader reader = new StreamReader(IpAddressFile))
                             {
                                 LLEAP_IP = reader.ReadLine();
-                                IPAddress results;
+                                IPAddress address;
                                 // Requiring exactly four dot-separated parts limits the file to dotted
                                 // IPv4 addresses. IPAddress.TryParse alone also accepts IPv6 and short
                                 // forms such as "10.1".
-                                if (LLEAP_IP.Split('.').Length != 4 || !IPAddress.TryParse(LLEAP_IP, out results))
+                                if (LLEAP_IP.Split('.').Length != 4 || !IPAddress.TryParse(LLEAP_IP, out address))
                                 {
                                     MainHandler.ASLLogger.Log("LLEAPConnector", "Invalid static IP file. Aborting", null);
                                     LLEAP_IP = "";
@@ -227,25 +227,25 @@ namespace ASLConnector
                     }
 
 
-                    StringBuilder builder1 = new StringBuilder("Discovery List: ");
+                    StringBuilder discoveryLog = new StringBuilder("Discovery List: ");
                     int count = 1;
                     foreach (var srv in discoveryList)
                     {
-                        builder1.Append( "\t" +count.ToString() + ") **" + srv.ComputerName+ "**");
+                        discoveryLog.Append( "\t" +count.ToString() + ") **" + srv.ComputerName+ "**");
                         count++;
                     }
-                    MainHandler.ASLLogger.Log("LLEAPConnector", builder1.ToString(), null);
+                    MainHandler.ASLLogger.Log("LLEAPConnector", discoveryLog.ToString(), null);
 
                     // An exact, case-insensitive name match is tried first, so a precise hit always
                     // wins over the looser substring fallback below.
-                    server = discoveryList.FirstOrDefault(server1 => server1.ComputerName.ToLower().Equals(manikinName.ToLower()));
+                    server = discoveryList.FirstOrDefault(candidate => candidate.ComputerName.ToLower().Equals(manikinName.ToLower()));
 
                     // This is a fallback for an old SDK bug. Avoid using this because this could connect to ResusAnne w/ the name of Anne and vice versa
                     if (server == null)
                     {
                         // This matches in either direction. For example, "Anne" matches a server
                         // called "ResusAnne", and "ResusAnne" matches a server called "Anne".
-                        server = discoveryList.FirstOrDefault(server1 => server1.ComputerName.ToLower().Contains(manikinName.ToLower()) || manikinName.ToLower().Contains(server1.ComputerName.ToLower()));
+                        server = discoveryList.FirstOrDefault(candidate => candidate.ComputerName.ToLower().Contains(manikinName.ToLower()) || manikinName.ToLower().Contains(candidate.ComputerName.ToLower()));
                     }
 
                     if (server != null)
