@@ -165,7 +165,7 @@ namespace ASLConnector
                 int volumeSum = 0;
 
                 int biggestVolume = 0;
-                int tempBaseline = 0;
+                int halfBaseline = 0;
                 for (int i = 0; i < e.DataArray.GetLength(0); i++)
                 {
                     // Get left and right volumes from data array
@@ -173,12 +173,12 @@ namespace ASLConnector
                     rightVol = Convert.ToInt32(e.DataArray[i, 4]);
 
                     // Ensure lungme has a bag to be inflated (note 1.0  in operator means 1.0 liter!)
-                    tempBaseline = Convert.ToInt32(baselineVolume / 2);
+                    halfBaseline = Convert.ToInt32(baselineVolume / 2);
                     // The baseline is subtracted only when PEEP is above 0.5.
                     if (PEEP > 0.5)
                     {
-                        leftVol -= tempBaseline;
-                        rightVol -= tempBaseline;
+                        leftVol -= halfBaseline;
+                        rightVol -= halfBaseline;
                     }
 
                     if (Convert.ToBoolean(MainHandler.BridgeClient.RightMainstem))
