@@ -221,16 +221,16 @@ namespace ASLConnector
          // Update ProcessedData with raw data
          for (int i = 0; i < data.Count; i++)
          {
-            Double currentBreathFileTime = (Double)data[i].Time;
-            Double currentBreathFileNumber = (Double)data[i].BreathFileNumber;
+            Double currentBreathFileTime = data[i].Time;
+            Double currentBreathFileNumber = data[i].BreathFileNumber;
 
-            Double airwayPressure = (Double)data[i].AirwayPressure;
-            Double ch1Pressure = (Double)data[i].Chamber1Pressure;
-            Double ch2Pressure = (Double)data[i].Chamber2Pressure;
-            Double musclePressure = (Double)data[i].MusclePressure;
-            Double tracheaPressure = (Double)data[i].TrachealPressure;
-            Double chamber1Volume = (Double)data[i].Chamber1Volume;
-            Double chamber2Volume = (Double)data[i].Chamber2Volume;
+            Double airwayPressure = data[i].AirwayPressure;
+            Double ch1Pressure = data[i].Chamber1Pressure;
+            Double ch2Pressure = data[i].Chamber2Pressure;
+            Double musclePressure = data[i].MusclePressure;
+            Double tracheaPressure = data[i].TrachealPressure;
+            Double chamber1Volume = data[i].Chamber1Volume;
+            Double chamber2Volume = data[i].Chamber2Volume;
 
             Double patientVolume = chamber1Volume + chamber2Volume;
             Double TidVol = patientVolume;
@@ -259,16 +259,16 @@ namespace ASLConnector
 
                      // The cylinder values depend only on vars. scaledPbaro stays 0 until an entry
                      // is found, and the division in CalcGas then gives an infinite or NaN result.
-                     cylinderDeadspaceInML = (double)vars.CylinderDeadspace + (double)vars.URC;
+                     cylinderDeadspaceInML = vars.CylinderDeadspace + vars.URC;
 
                      // Added for H43 analysis calculations
-                     cylinderPressureVol = cylinderDeadspaceInML / ((double)vars.Pbaro * 0.0203946);
-                     pressureInCylindersLeft = (double)vars.CLeft + cylinderPressureVol;
-                     pressureInCylindersRight = (double)vars.CRight + cylinderPressureVol;
-                     scaledPbaro = (double)vars.Pbaro * Pbaro;
+                     cylinderPressureVol = cylinderDeadspaceInML / (vars.Pbaro * 0.0203946);
+                     pressureInCylindersLeft = vars.CLeft + cylinderPressureVol;
+                     pressureInCylindersRight = vars.CRight + cylinderPressureVol;
+                     scaledPbaro = vars.Pbaro * Pbaro;
 
-                     AmbientTemp = (double)vars.GasTemp;
-                     BarometricPressure = (double)vars.Pbaro;
+                     AmbientTemp = vars.GasTemp;
+                     BarometricPressure = vars.Pbaro;
                   }
                }
             }
@@ -406,19 +406,19 @@ namespace ASLConnector
 
          for (int i = 0; i < data.Count(); i++)
          {
-            Double currentBreathFileTime = (Double)data[i].Time;
-            Double currentBreathFileNumber = (Double)data[i].BreathFileNumber;
-            Double airwayPressure = (Double)data[i].AirwayPressure;
-            Double ch1Pressure = (Double)data[i].Chamber1Pressure;
-            Double ch2Pressure = (Double)data[i].Chamber2Pressure;
-            Double musclePressure = (Double)data[i].MusclePressure;
-            Double tracheaPressure = (Double)data[i].TrachealPressure;
-            Double ch1Volume = (Double)data[i].Chamber1Volume;
-            Double ch2Volume = (Double)data[i].Chamber2Volume;
+            Double currentBreathFileTime = data[i].Time;
+            Double currentBreathFileNumber = data[i].BreathFileNumber;
+            Double airwayPressure = data[i].AirwayPressure;
+            Double ch1Pressure = data[i].Chamber1Pressure;
+            Double ch2Pressure = data[i].Chamber2Pressure;
+            Double musclePressure = data[i].MusclePressure;
+            Double tracheaPressure = data[i].TrachealPressure;
+            Double ch1Volume = data[i].Chamber1Volume;
+            Double ch2Volume = data[i].Chamber2Volume;
 
             Double patientVolume = ch1Volume + ch2Volume;
             // Here tidal volume comes from the raw TidalVolume field, not from the chamber sum.
-            Double TidVol = (Double)data[i].TidalVolume;
+            Double TidVol = data[i].TidalVolume;
 
             // Calculate the equivalent volume with the cylinder (spirometry) -- done once per new breath in breath file
             Double CalcPatientVol;
@@ -438,16 +438,16 @@ namespace ASLConnector
                   vars = foundVar;
                   lastBreathFileNumber = currentBreathFileNumber;
 
-                  cylinderDeadspaceInML = (double)vars.CylinderDeadspace + (double)vars.URC;
+                  cylinderDeadspaceInML = vars.CylinderDeadspace + vars.URC;
 
                   // Added for H43 analysis calculations
-                  cylinderPressureVol = cylinderDeadspaceInML / ((double)vars.Pbaro * 0.0203946) ;
-                  pressureInCylindersLeft = (double)vars.CLeft + cylinderPressureVol;
-                  pressureInCylindersRight = (double)vars.CRight + cylinderPressureVol;
-                  scaledPbaro = (double)vars.Pbaro * Pbaro;
+                  cylinderPressureVol = cylinderDeadspaceInML / (vars.Pbaro * 0.0203946) ;
+                  pressureInCylindersLeft = vars.CLeft + cylinderPressureVol;
+                  pressureInCylindersRight = vars.CRight + cylinderPressureVol;
+                  scaledPbaro = vars.Pbaro * Pbaro;
 
-                  BarometricPressure = (double)vars.Pbaro;
-                  AmbientTemp = (double)vars.GasTemp;
+                  BarometricPressure = vars.Pbaro;
+                  AmbientTemp = vars.GasTemp;
                }
             }
 
