@@ -179,7 +179,7 @@ namespace ASLConnector
          Double cylinderDeadspaceInML = 0;
 
          // Added for ventilator H43 ACCURATE calculations
-         Double Pbaro = 10.1971621;
+         Double kPaToCmH2O = 10.1971621;
          Double cylinderPressureVol = 0;
          Double pressureInCylindersLeft = 0;
          Double pressureInCylindersRight = 0;
@@ -265,7 +265,7 @@ namespace ASLConnector
                      cylinderPressureVol = cylinderDeadspaceInML / (vars.Pbaro * 0.0203946);
                      pressureInCylindersLeft = vars.CLeft + cylinderPressureVol;
                      pressureInCylindersRight = vars.CRight + cylinderPressureVol;
-                     scaledPbaro = vars.Pbaro * Pbaro;
+                     scaledPbaro = vars.Pbaro * kPaToCmH2O;
 
                      AmbientTemp = vars.GasTemp;
                      BarometricPressure = vars.Pbaro;
@@ -366,7 +366,7 @@ namespace ASLConnector
          double cylinderDeadspaceInML = 0;
 
          // Added for ventilator H43 ACCURATE calculations
-         Double Pbaro = 10.1971621;
+         Double kPaToCmH2O = 10.1971621;
          Double cylinderPressureVol = 0;
          Double pressureInCylindersLeft = 0;
          Double pressureInCylindersRight = 0;
@@ -444,7 +444,7 @@ namespace ASLConnector
                   cylinderPressureVol = cylinderDeadspaceInML / (vars.Pbaro * 0.0203946) ;
                   pressureInCylindersLeft = vars.CLeft + cylinderPressureVol;
                   pressureInCylindersRight = vars.CRight + cylinderPressureVol;
-                  scaledPbaro = vars.Pbaro * Pbaro;
+                  scaledPbaro = vars.Pbaro * kPaToCmH2O;
 
                   BarometricPressure = vars.Pbaro;
                   AmbientTemp = vars.GasTemp;
