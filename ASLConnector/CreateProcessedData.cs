@@ -610,21 +610,21 @@ namespace ASLConnector
 
       /// <summary>
       /// Returns one factor per sample, because each one includes that sample's airway pressure. It
-      /// uses the static BarometricPressure and AmbientTemp. measuredTemperature is 37 plus 273.15.
+      /// uses the static BarometricPressure and AmbientTemp. bodyTemperature is 37 plus 273.15.
       /// The denominator becomes 0 when the scaled pressure equals Pvgas.
       /// </summary>
       public static double[] GetBTPSFactorArray(List<ProcessedData> processedData)
       {
          double[] array = new double[processedData.Count()];
-         double convertHgToCmH2O = BarometricPressure * 7.500615613;
+         double pbaroMmHg = BarometricPressure * 7.500615613;
          double absoluteTemperature = 273.15;
-         double measuredTemperature = 310.15;
+         double bodyTemperature = 310.15;
          double Pvgas = 47.0;
          double ambientTemperature = AmbientTemp + absoluteTemperature;
 
          for (int i = 0; i < processedData.Count(); i++)
          {
-            array[i] = (processedData[i].AirwayPressure * .73555912101 + convertHgToCmH2O) / (convertHgToCmH2O - Pvgas) * (measuredTemperature / ambientTemperature);
+            array[i] = (processedData[i].AirwayPressure * .73555912101 + pbaroMmHg) / (pbaroMmHg - Pvgas) * (bodyTemperature / ambientTemperature);
          }
 
          return array;
@@ -637,7 +637,7 @@ namespace ASLConnector
       public static double[] GetSTPDFactorArray(List<ProcessedData> processedData)
       {
          double[] array = new double[processedData.Count()];
-         double convertHgToCmH20 = BarometricPressure * 7.500615613;
+         double pbaroMmHg = BarometricPressure * 7.500615613;
          double absoluteTemperature = 273.15;
          double ambientTemperature = AmbientTemp + absoluteTemperature;
          double standardPressure = 760.0;
@@ -645,7 +645,7 @@ namespace ASLConnector
 
          for (int i = 0; i < processedData.Count(); i++)
          {
-            array[i] = (processedData[i].AirwayPressure * .73555912101 + convertHgToCmH20) * (standardTemperature) / (ambientTemperature * standardPressure);
+            array[i] = (processedData[i].AirwayPressure * .73555912101 + pbaroMmHg) * (standardTemperature) / (ambientTemperature * standardPressure);
          }
 
          return array;
@@ -657,7 +657,7 @@ namespace ASLConnector
       public static double[] GetSPD_T20FactorArray(List<ProcessedData> processedData)
       {
          double[] array = new double[processedData.Count()];
-         double convertHgToCmH20 = BarometricPressure * 7.500615613;
+         double pbaroMmHg = BarometricPressure * 7.500615613;
          double absoluteTemperature = 273.15;
          double ambientTemperature = AmbientTemp + absoluteTemperature;
          double standardTemperature = 20.0 + absoluteTemperature;
@@ -665,7 +665,7 @@ namespace ASLConnector
 
          for (int i = 0; i < processedData.Count(); i++)
          {
-            array[i] = (processedData[i].AirwayPressure * .73555912101 + convertHgToCmH20) * standardTemperature / (ambientTemperature * standardPressure);
+            array[i] = (processedData[i].AirwayPressure * .73555912101 + pbaroMmHg) * standardTemperature / (ambientTemperature * standardPressure);
          }
 
          return array;
@@ -678,11 +678,11 @@ namespace ASLConnector
       public static double[] GetATPDFactorArray(List<ProcessedData> processedData)
       {
          double[] array = new double[processedData.Count()];
-         double convertHgToCmH20 = BarometricPressure * 7.500615613;
+         double pbaroMmHg = BarometricPressure * 7.500615613;
 
          for (int i = 0; i < processedData.Count(); i++)
          {
-            array[i] = (processedData[i].AirwayPressure * .73555912101 + convertHgToCmH20) / convertHgToCmH20;
+            array[i] = (processedData[i].AirwayPressure * .73555912101 + pbaroMmHg) / pbaroMmHg;
          }
 
          return array;
