@@ -186,14 +186,14 @@ namespace ASLConnector
          Double scaledPbaro = 0;
          //End added for H43 calculations
 
-         PressureFilters cpress = PressureFilters.MOVINGAVERAGE;
+         PressureFilters pressureFilter = PressureFilters.MOVINGAVERAGE;
 
          // Apply pressure filter to raw data and store in ProcessedData array (list)
          List<ProcessedData> processedData = new List<ProcessedData>();
 
          // Only NONE and MOVINGAVERAGE fill processedData. Any other value leaves the list empty,
          // and the indexing in the main loop then throws.
-         switch (cpress)
+         switch (pressureFilter)
          {
             case PressureFilters.NONE:
                for (int i = 0; i < data.Count; i++)
@@ -373,11 +373,11 @@ namespace ASLConnector
          Double scaledPbaro = 0;
          //End added for H43 calculations
 
-         PressureFilters cpress = PressureFilters.NONE;
+         PressureFilters pressureFilter = PressureFilters.NONE;
 
          // Apply pressure filter to raw data and store in ProcessedData array (list)
          List<ProcessedData> processedData = new List<ProcessedData>();
-         switch (cpress)
+         switch (pressureFilter)
          {
             case PressureFilters.NONE:
                for (int i = 0; i < data.Count(); i++)
