@@ -734,16 +734,16 @@ namespace ASLConnector
             }
          }
 
-         List<Double> f = new List<Double>();
+         List<Double> firstSamples = new List<Double>();
 
-         // f holds the first 9 samples, padded with 0 from index Count - 1 onward, so the GetRange
+         // firstSamples holds the first 9 samples, padded with 0 from index Count - 1 onward, so the GetRange
          // calls below always find enough elements.
          for (int j = 0; j < 9; j++)
          {
             if (j < (data.Count - 1))
-               f.Add(data[j]);
+               firstSamples.Add(data[j]);
             else
-               f.Add(0);
+               firstSamples.Add(0);
          }
 
          // Points 1 to 4 average the first 2i+1 samples, which gives windows of 3, 5, 7 and 9
@@ -752,7 +752,7 @@ namespace ASLConnector
          {
             if (tmp.Length >= i + 1)
             {
-               tmp[i] = f.GetRange(0, i * 2 + 1).Average();
+               tmp[i] = firstSamples.GetRange(0, i * 2 + 1).Average();
             }
          }
 
@@ -760,23 +760,23 @@ namespace ASLConnector
          // give tmp[0] = 3.
          tmp[0] = tmp[1] + (tmp[1] - tmp[2]);
 
-         List<Double> b = new List<Double>();
+         List<Double> lastSamples = new List<Double>();
 
-         // b holds the last 11 samples in order, with zeros in front when there are fewer than 11.
+         // lastSamples holds the last 11 samples in order, with zeros in front when there are fewer than 11.
          for (int k = 11; k > 0; k--)
          {
             if (data.Count - k >= 0)
-               b.Add(data[data.Count - k]);
+               lastSamples.Add(data[data.Count - k]);
             else
-               b.Add(0);
+               lastSamples.Add(0);
          }
 
-         // Points Count-6 to Count-2 average the last 2i-1 values of b, so the windows shrink
+         // Points Count-6 to Count-2 average the last 2i-1 values of lastSamples, so the windows shrink
          // from 11 to 3 values, each centred on point Count-i.
          for (int i = 6; i > 1; i--)
          {
             if (data.Count - i >=0)
-               tmp[data.Count - i] = b.GetRange(11 - (i * 2 - 1), i * 2 - 1).Average();
+               tmp[data.Count - i] = lastSamples.GetRange(11 - (i * 2 - 1), i * 2 - 1).Average();
          }
 
          // The last point is extrapolated from the two before it. For example, tmp[Count-3] = 7
