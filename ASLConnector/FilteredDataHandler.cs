@@ -136,8 +136,8 @@ namespace ASLConnector
 
             // Do the filtering
             int count = 0, out_cnt = 0;
-            double Pitemp = 0;
-            int trig = 0;
+            double totalFlow = 0;
+            int airwayPressureColumn = 0;
             int i;
 
             // Starts HalfWin rows in and stops HalfWin rows before the end, so every window lies
@@ -170,7 +170,7 @@ namespace ASLConnector
                             {
                                 // Remembers the airway pressure column so the compensation can be
                                 // added to it later.
-                                trig = count;
+                                airwayPressureColumn = count;
                             }
 
                             count++;
@@ -215,7 +215,7 @@ namespace ASLConnector
                                 // Overwritten on each tap, so after the last tap it holds the full
                                 // total-flow sum, scaled. Example: 0.5 per sample at 1000 Hz gives
                                 // 0.5 * 1000 * 60 / 1000 = 30.
-                                Pitemp = output_matrix[out_cnt, count] * Settings.SamplingRate * 60.0 / 1000.0;
+                                totalFlow = output_matrix[out_cnt, count] * Settings.SamplingRate * 60.0 / 1000.0;
                             }
 
                             count++;
@@ -286,7 +286,7 @@ namespace ASLConnector
                 if (subscriptions.ToProcess[14])
                 {
                     // Converts the per-sample derivative to a per-minute rate divided by 1000, the
-                    // same scaling as Pitemp.
+                    // same scaling as totalFlow.
                     output_matrix[out_cnt, count] = output_matrix[out_cnt, count] * Settings.SamplingRate * 60.0 / 1000.0;
                     count++;
                 }
@@ -307,8 +307,8 @@ namespace ASLConnector
                 // subscribed, a manikin is present and the stand-alone flag in the ini module is not "1".
                 if (subscriptions.ToProcess[(int)ValueLabel.AirwayPressure] && Settings.ManikinPresent && ((ConfigHandler)MainHandler.INIHandler).Modules["(_ini_computer)"].Variables["global_stand_alone_flag"].Value != "1")
                 {
-                    double compensation = GetPressureCompensation(Pitemp);
-                    output_matrix[out_cnt, trig] += compensation;
+                    double compensation = GetPressureCompensation(totalFlow);
+                    output_matrix[out_cnt, airwayPressureColumn] += compensation;
                 }
 
                 out_cnt++;
