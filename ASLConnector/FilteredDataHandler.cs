@@ -127,7 +127,7 @@ namespace ASLConnector
             int downsample_factor = Settings.SamplingRate / Settings.DisplayRate;
             // Output row count. Example: 105 new rows, sample_offset 3, factor 10 gives ceil(102 /
             // 10) = 11 rows. Columns match the current subscription count.
-            double[,] output_matrix = new double[(int)(ushort)Math.Ceiling((double)(DataArray.GetLength(0) - sample_offset) / downsample_factor), (int)subscriptions.NeededColumns];
+            double[,] output_matrix = new double[(ushort)Math.Ceiling((double)(DataArray.GetLength(0) - sample_offset) / downsample_factor), subscriptions.NeededColumns];
 
             // Retrieve the last window and concatenate it with the new data
             DataArray = ConcatenateRows(last_window, DataArray);
@@ -147,7 +147,7 @@ namespace ASLConnector
                 count = 0;
 
                 // j runs over the 21 rows centred on i. f picks the matching row of g.
-                for (int j = (int)i - HalfWin, f = 0; j < i + HalfWin + 1; j++, f++)
+                for (int j = i - HalfWin, f = 0; j < i + HalfWin + 1; j++, f++)
                 {
                     // Output column positions are recounted for every tap. This order must match
                     // PositionMap, which sorts columns by value number.
