@@ -154,7 +154,7 @@ namespace ASLConnector
                     count = 0;
 
                     // time
-                    if (subscriptions.ToProcess[0])
+                    if (subscriptions.ToProcess[(int)ValueLabel.Time])
                     {
                         count++;
                     }
@@ -166,7 +166,7 @@ namespace ASLConnector
                         if (subscriptions.ToProcess[k])
                         {
                             output_matrix[out_cnt, count] = output_matrix[out_cnt, count] + g[f, 0] * DataArray[j, k];
-                            if (k == 1)
+                            if (k == (int)ValueLabel.AirwayPressure)
                             {
                                 // Remembers the airway pressure column so the compensation can be
                                 // added to it later.
@@ -240,7 +240,7 @@ namespace ASLConnector
                 count = 0;
 
                 // time
-                if (subscriptions.ToProcess[0])
+                if (subscriptions.ToProcess[(int)ValueLabel.Time])
                 {
                     count++;
                 }
@@ -255,13 +255,13 @@ namespace ASLConnector
                 }
 
                 // BreathFileNumber
-                if (subscriptions.ToProcess[9])
+                if (subscriptions.ToProcess[(int)ValueLabel.BreathFileNumber])
                 {
                     count++;
                 }
 
                 // TidalVolume
-                if (subscriptions.ToProcess[10])
+                if (subscriptions.ToProcess[(int)ValueLabel.TidalVolume])
                 {
                     count++;
                 }
