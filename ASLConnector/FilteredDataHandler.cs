@@ -77,7 +77,7 @@ namespace ASLConnector
             subscriptions = new ToProcessHandler(17, Settings.ContinousDataInfo);
             // Every DataArray passed to DoFilterData must have 14 columns, because concatenation
             // copies only this array's column count.
-            last_window = new double[2 * HalfWin, 14];
+            last_window = new double[2 * HalfWin, Settings.RawValues];
             sample_offset = 0;
             computation_needed = false;
             take = 100;
