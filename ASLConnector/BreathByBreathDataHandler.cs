@@ -341,10 +341,10 @@ namespace ASLConnector
             double totalVolMax = totalVolList.Max();
             // Samples at or above 95% of the inspiratory volume maximum count as high. For
             // example, a maximum of 500 gives a threshold of 475.
-            double highPressure = 0.95 * totalVolMax;
+            double highVolume = 0.95 * totalVolMax;
             // compareVolPlus1 is compareVol shifted right by one. Element 0 wraps around to the
             // last sample.
-            if (totalVol[totalVol.Length - 1] >= highPressure)
+            if (totalVol[totalVol.Length - 1] >= highVolume)
             {
                 compareVol[totalVol.Length - 1] = 1;
                 compareVolPlus1[0] = 1;
@@ -356,7 +356,7 @@ namespace ASLConnector
             }
             for (int i = 0; i < totalVol.Length - 1; i++)
             {
-                if (totalVol[i] >= highPressure)
+                if (totalVol[i] >= highVolume)
                 {
                     compareVol[i] = 1;
                     compareVolPlus1[i + 1] = 1;
@@ -369,25 +369,25 @@ namespace ASLConnector
             }
 
             int startPauseIndex = 0;
-            bool isCorrectStartIndexFound = false;
+            bool isIndexFound = false;
             for (int i = 0; i < compareVol.Length; i++)
             {
                 // The pause starts at the first sample that is high while the sample before it is
                 // not.
                 if (compareVol[i] - compareVolPlus1[i] == 1)
                 {
-                    isCorrectStartIndexFound = true;
+                    isIndexFound = true;
                     startPauseIndex = i;
                     break;
                 }
             }
-            if (isCorrectStartIndexFound)//uninitialized startPauseIndex
+            if (isIndexFound)//uninitialized startPauseIndex
             {
                 double[] pausePressure = new double[InspTime + 1 - startPauseIndex];
-                int musculePressurePauseIndex = StartInsp + startPauseIndex;
-                Array.Copy(MusclePressure, musculePressurePauseIndex, pausePressure, 0, pausePressure.Length);
+                int musclePressurePauseIndex = StartInsp + startPauseIndex;
+                Array.Copy(MusclePressure, musclePressurePauseIndex, pausePressure, 0, pausePressure.Length);
                 int endPauseIndex = 0;
-                isCorrectStartIndexFound = false;
+                isIndexFound = false;
                 for (int i = 0; i < pausePressure.Length; i++)
                 {
                     // The pause proper begins where muscle pressure is within ±0.1, meaning no
@@ -395,11 +395,11 @@ namespace ASLConnector
                     if (Math.Abs(pausePressure[i]) < .1)
                     {
                         endPauseIndex = i;
-                        isCorrectStartIndexFound = true;
+                        isIndexFound = true;
                         break;
                     }
                 }
-                if (isCorrectStartIndexFound)//uninitialized endPauseIndex
+                if (isIndexFound)//uninitialized endPauseIndex
                 {
                     int contributionOfCurArr = pausePressure.Length - endPauseIndex;
                     // Two samples or fewer are too few for a plateau, so no pause is reported.
@@ -409,7 +409,7 @@ namespace ASLConnector
                         return 0;
                     }
                     double[] pauseAirway = new double[contributionOfCurArr];
-                    int airwayPressurePauseIndex = musculePressurePauseIndex + endPauseIndex;
+                    int airwayPressurePauseIndex = musclePressurePauseIndex + endPauseIndex;
                     Array.Copy(AirwayPressure, airwayPressurePauseIndex, pauseAirway, 0, pauseAirway.Length);
                     double pause_at_plat = 0;
                     List<double> pauseAirwayList = pauseAirway.ToList();
@@ -427,17 +427,17 @@ namespace ASLConnector
                     for (int i = 0; i < pauseAirway.Length; i++)
                     {
                         endPauseIndex = 0;
-                        isCorrectStartIndexFound = false;
+                        isIndexFound = false;
                         // Looks for the first sample within 5% of the median. If the median is
                         // zero or negative, no sample can match, and the result is 0.
                         if (Math.Abs(pauseAirway[i] - pause_at_plat) < pause_at_plat * .05)
                         {
                             endPauseIndex = i;
-                            isCorrectStartIndexFound = true;
+                            isIndexFound = true;
                             break;
                         }
                     }
-                    if (isCorrectStartIndexFound)
+                    if (isIndexFound)
                     {
                         _pPlat = pause_at_plat;
                         // The pause runs from the matched sample to the end of the slice. For
