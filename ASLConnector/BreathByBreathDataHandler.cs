@@ -299,7 +299,7 @@ namespace ASLConnector
             {
                 int i = _indices.EndExp[_i];//end of exp
                 bool isStartOfExp = false;
-                bool isPressureGreaterThanMinus1 = false;
+                bool isPressureBelowThreshold = false;
                 do
                 {
                     i--;
@@ -313,13 +313,13 @@ namespace ASLConnector
                     }
                     if (musclePressure[i] < -.1)
                     {
-                        isPressureGreaterThanMinus1 = true;
+                        isPressureBelowThreshold = true;
                     }
                     else
                     {
-                        isPressureGreaterThanMinus1 = false;
+                        isPressureBelowThreshold = false;
                     }
-                } while (!isStartOfExp && isPressureGreaterThanMinus1);
+                } while (!isStartOfExp && isPressureBelowThreshold);
                 return i;
             }
             return _indices.EndExp[_i];
