@@ -508,9 +508,9 @@ namespace ASLConnector
         {
             double PIP = 0;
             // The peak is taken over the inspiration only, from StartInsp up to StartExp.
-            int i = indices.StartExp[_i] - indices.StartInsp[_i];
-            double[] totalPressUntilPeak = new double[i];
-            Array.Copy(airwayPressure, indices.StartInsp[_i], totalPressUntilPeak, 0, i);
+            int inspLength = indices.StartExp[_i] - indices.StartInsp[_i];
+            double[] totalPressUntilPeak = new double[inspLength];
+            Array.Copy(airwayPressure, indices.StartInsp[_i], totalPressUntilPeak, 0, inspLength);
             PIP = totalPressUntilPeak.Max();
             if (Settings.ManikinPresent)
             {
