@@ -545,8 +545,8 @@ namespace ASLConnector
 
                         FilterFlow(flow);
 
-                        bool done_insp = true;
-                        bool done_exp = true;
+                        bool is_insp = true;
+                        bool is_exp = true;
 
                         // For PIP computing ///////////////////////////////////
                         if (DataArray[i, FilterData.PositionMap[(Int16)IngMar.SDK.Constants.FilterData.V]] > maxVol)
@@ -576,14 +576,14 @@ namespace ASLConnector
                             // inspiration. Other samples are buffered.
                             if (Math.Abs(flow) < Settings.FlowThreshold)
                             {
-                                done_insp = CheckIfInspiration(flow);
+                                is_insp = CheckIfInspiration(flow);
                             } 
                             else
                             {
                                 insp_flow_buffer.Enqueue(flow);
                             }
                             // If there is no inspiration, toggle to expiration
-                            if (!done_insp)
+                            if (!is_insp)
                             {
                                 inspiration = false;
                                 exp_flow_buffer.Enqueue(flow);
@@ -618,7 +618,7 @@ namespace ASLConnector
                         {
                             if (flow > Settings.FlowThreshold)
                             {
-                                done_exp = CheckIfExpiration(flow);
+                                is_exp = CheckIfExpiration(flow);
                             } else if (flow > -Settings.FlowThreshold && flow < Settings.FlowThreshold && last_flow > -Settings.FlowThreshold && last_flow < Settings.FlowThreshold) {
                                 baselineVol = Math.Max(0, DataArray[i, FilterData.PositionMap[(Int16)IngMar.SDK.Constants.FilterData.V]]);
                                 if (pressure > breath_by_breath[(Int16)IngMar.SDK.Constants.BreathByBreathDataID.Pplat])
@@ -632,7 +632,7 @@ namespace ASLConnector
                             }
                             
                             // If there is no expiration, toggle back to inspiration
-                            if (!done_exp)
+                            if (!is_exp)
                             {
                                 expiration = false;
                                 inspiration = true;
@@ -841,16 +841,16 @@ namespace ASLConnector
         private static bool CheckIfInspiration(double flow)
         {
             double threshold = Settings.FlowThreshold;
-            bool done = true;
+            bool isInspiration = true;
             if (insp_flow_buffer.Count >= 5)
             {
-                done = false;
+                isInspiration = false;
                 double[] flow_array = insp_flow_buffer.ToArray();
                 for (int i = flow_array.Length - 5; i < flow_array.Length; i++)
                 {
                     if (flow_array[i] < threshold)
                     {
-                        done = true;
+                        isInspiration = true;
                         insp_flow_buffer.Enqueue(flow);
                         break;
                     }
@@ -864,7 +864,7 @@ namespace ASLConnector
             {
                 insp_flow_buffer.Enqueue(flow);
             }
-            return done;
+            return isInspiration;
         }
 
         /// <summary>
@@ -874,16 +874,16 @@ namespace ASLConnector
         private static bool CheckIfExpiration(double flow)
         {
             double threshold = Settings.FlowThreshold;
-            bool done = false;
+            bool isExpiration = false;
             if (exp_flow_buffer.Count >= 5)
             {
-                done = false;
+                isExpiration = false;
                 double[] flow_array = exp_flow_buffer.ToArray();
                 for (int i = flow_array.Length - 5; i < flow_array.Length; i++)
                 {
                     if (flow_array[i] > -threshold)
                     {
-                        done = true;
+                        isExpiration = true;
                         exp_flow_buffer.Enqueue(flow);
                         break;
                     }
@@ -897,7 +897,7 @@ namespace ASLConnector
             {
                 exp_flow_buffer.Enqueue(flow);
             }
-            return done;
+            return isExpiration;
         }
 
         /// <summary>
