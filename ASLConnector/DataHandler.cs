@@ -601,7 +601,7 @@ namespace ASLConnector
         }
         public static void CalculateVolumeAsMeasured(ushort NewValues, double[,] DataArray)
         {
-            int flowChannel = 1;
+            int airwayPressureChannel = 1;
             int cumCflowChannel = 4;
             int cumAirwayMeasChannel = 5;
             int airwayMeasChannel = 6;
@@ -621,8 +621,8 @@ namespace ASLConnector
                     DataArray[i, airwayMeasChannel] /
                     1000.0; //Airway measured volume (L)
                 var Qaccw = DataArray[i, tidalVolume] / 1000.0; //Accumulated tidal volume for most recent inspiration (L)
-                var cFlow = DataArray[i, flowChannel];
-                var PB1 = cFlow / Pbaro * (QawM + URC + CylinderDeadSpace);
+                var airwayPressure = DataArray[i, airwayPressureChannel];
+                var PB1 = airwayPressure / Pbaro * (QawM + URC + CylinderDeadSpace);
                 // Skipped when the measured volume is zero, because QahCum divides by QawM.
                 if (QawM != 0)
                 {
@@ -667,7 +667,7 @@ namespace ASLConnector
         public static double[] GetBTPSFactorArray(ushort NewValues, double[,] DataArray)
         {
             double[] ReturnArray = new double[NewValues];
-            int voltageCCond = 1;
+            int airwayPressureChannel = 1;
 
             //Current conversion condition is BTPS
             VarsForAnalysis VarsForAnalysis = VarsForAnalysisList[0];
@@ -696,7 +696,7 @@ namespace ASLConnector
                     Pbaro = VarsForAnalysis.Pbaro * 7.500615613;
                     gasTemp = VarsForAnalysis.GasTemp + zeroDeg;
                 }
-                ReturnArray[i] = ((DataArray[i, voltageCCond] * 0.73555912101 + Pbaro) / (Pbaro - waterVaporPres)) * (bodyTemp / gasTemp);
+                ReturnArray[i] = ((DataArray[i, airwayPressureChannel] * 0.73555912101 + Pbaro) / (Pbaro - waterVaporPres)) * (bodyTemp / gasTemp);
                 i++;
 
             }
@@ -707,7 +707,7 @@ namespace ASLConnector
         public static double[] GetSTPDFactorArray(ushort NewValues, double[,] DataArray)
         {
             double[] ReturnArray = new double[NewValues];
-            int voltageCond = 1;
+            int airwayPressureChannel = 1;
 
             //Current conversion condition is STPD
             VarsForAnalysis VarsForAnalysis = VarsForAnalysisList[0];
@@ -733,7 +733,7 @@ namespace ASLConnector
 
                 // Example: with 760 mmHg, column 1 at 0 and gas at 20 °C, the factor is
                 // 273.15/293.15 ≈ 0.932.
-                ReturnArray[i] = (DataArray[i, voltageCond] * 0.73555912101 + Pbaro) * zeroDeg / (gasTemp * mmHgatd);
+                ReturnArray[i] = (DataArray[i, airwayPressureChannel] * 0.73555912101 + Pbaro) * zeroDeg / (gasTemp * mmHgatd);
                 i++;
 
             }
@@ -742,7 +742,7 @@ namespace ASLConnector
         public static double[] GetSPD_T20FactorArray(ushort NewValues, double[,] DataArray)
         {
             double[] ReturnArray = new double[NewValues];
-            int voltageCond = 1;
+            int airwayPressureChannel = 1;
 
             //Current conversion condition is STPD @20C
             VarsForAnalysis VarsForAnalysis = VarsForAnalysisList[0];
@@ -769,7 +769,7 @@ namespace ASLConnector
 
                 // Same as STPD but referenced to 20 °C, so the factor is exactly 1 when the gas is
                 // at 20 °C, the pressure is 760 mmHg and column 1 is 0.
-                ReturnArray[i] = (DataArray[i, voltageCond] * 0.73555912101 + Pbaro) * bodyTemp / (gasTemp * mmHgatd);
+                ReturnArray[i] = (DataArray[i, airwayPressureChannel] * 0.73555912101 + Pbaro) * bodyTemp / (gasTemp * mmHgatd);
                 i++;
 
             }
@@ -780,7 +780,7 @@ namespace ASLConnector
         public static double[] GetATPDFactorArray(ushort NewValues, double[,] DataArray)
         {
             double[] ReturnArray = new double[NewValues];
-            int voltageCond = 1;
+            int airwayPressureChannel = 1;
 
             //Current conversion condition is ATPD
             VarsForAnalysis VarsForAnalysis = VarsForAnalysisList[0];
@@ -803,7 +803,7 @@ namespace ASLConnector
 
                 // The factor is 1 whenever column 1 is 0. Only the pressure in column 1 changes
                 // it.
-                ReturnArray[i] = (DataArray[i, voltageCond] * 0.73555912101 + Pbaro) / Pbaro;
+                ReturnArray[i] = (DataArray[i, airwayPressureChannel] * 0.73555912101 + Pbaro) / Pbaro;
                 i++;
 
             }
