@@ -749,7 +749,7 @@ namespace ASLConnector
 
             double Pbaro = VarsForAnalysis.Pbaro * 7.500615613;//From kPa to mmHg
             double zeroDeg = 273.15;
-            double bodyTemp = 20 + zeroDeg;
+            double standardTemp = 20 + zeroDeg;
             double mmHgatd = 760;
 
             double gasTemp = VarsForAnalysis.GasTemp + zeroDeg;
@@ -769,7 +769,7 @@ namespace ASLConnector
 
                 // Same as STPD but referenced to 20 °C, so the factor is exactly 1 when the gas is
                 // at 20 °C, the pressure is 760 mmHg and column 1 is 0.
-                ReturnArray[i] = (DataArray[i, airwayPressureChannel] * 0.73555912101 + Pbaro) * bodyTemp / (gasTemp * mmHgatd);
+                ReturnArray[i] = (DataArray[i, airwayPressureChannel] * 0.73555912101 + Pbaro) * standardTemp / (gasTemp * mmHgatd);
                 i++;
 
             }
