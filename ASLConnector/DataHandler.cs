@@ -715,7 +715,7 @@ namespace ASLConnector
             double Pbaro = VarsForAnalysis.Pbaro * 7.500615613;//From kPa to mmHg
             double zeroDeg = 273.15;
             double gasTemp = VarsForAnalysis.GasTemp + zeroDeg;
-            double mmHgatd = 760;
+            double standardPressure = 760;
 
             int i = 0;
 
@@ -733,7 +733,7 @@ namespace ASLConnector
 
                 // Example: with 760 mmHg, column 1 at 0 and gas at 20 °C, the factor is
                 // 273.15/293.15 ≈ 0.932.
-                ReturnArray[i] = (DataArray[i, airwayPressureChannel] * 0.73555912101 + Pbaro) * zeroDeg / (gasTemp * mmHgatd);
+                ReturnArray[i] = (DataArray[i, airwayPressureChannel] * 0.73555912101 + Pbaro) * zeroDeg / (gasTemp * standardPressure);
                 i++;
 
             }
@@ -750,7 +750,7 @@ namespace ASLConnector
             double Pbaro = VarsForAnalysis.Pbaro * 7.500615613;//From kPa to mmHg
             double zeroDeg = 273.15;
             double standardTemp = 20 + zeroDeg;
-            double mmHgatd = 760;
+            double standardPressure = 760;
 
             double gasTemp = VarsForAnalysis.GasTemp + zeroDeg;
             int i = 0;
@@ -769,7 +769,7 @@ namespace ASLConnector
 
                 // Same as STPD but referenced to 20 °C, so the factor is exactly 1 when the gas is
                 // at 20 °C, the pressure is 760 mmHg and column 1 is 0.
-                ReturnArray[i] = (DataArray[i, airwayPressureChannel] * 0.73555912101 + Pbaro) * standardTemp / (gasTemp * mmHgatd);
+                ReturnArray[i] = (DataArray[i, airwayPressureChannel] * 0.73555912101 + Pbaro) * standardTemp / (gasTemp * standardPressure);
                 i++;
 
             }
