@@ -430,7 +430,7 @@ namespace ASLConnector
                 // method indexes RawBuffer through DataProcessor.MinimumVolIndices.
                 RawBuffer.AddRange(localData.Data);
                 stat = 4;
-                var hc = await DataProcessor.FastParseBreath(
+                var breathCount = await DataProcessor.FastParseBreath(
                     RawBuffer,
                     2, 
                     2, 
@@ -450,7 +450,7 @@ namespace ASLConnector
                 // change made to it before this call.
                 OnNewRawData(new NewContinousDataEventArgs(DataArray, NewValues));
                 AppendedWriteRaw(DataArray);
-                _processBreathData = hc > 0;
+                _processBreathData = breathCount > 0;
                 stat = 7;
                 if (_processBreathData)
                 {
