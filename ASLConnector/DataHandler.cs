@@ -521,7 +521,7 @@ namespace ASLConnector
             {
                 if (DataProcessor.MinimumVolIndices.Count > 1)
                 {
-                    int minimaindice = 0;
+                    int minimaIndex = 0;
                     double minimaVolume = 0;
 
                     int i = 0;
@@ -531,10 +531,10 @@ namespace ASLConnector
                         // latest minimum at or before its time. For example, with minima at t=1.0
                         // s and t=3.5 s, a sample at t=2.0 s uses the first one and a sample at
                         // t=4.0 s uses the second. i only advances in the first branch, so the
-                        // loop ends because minimaindice stops at the last minimum.
-                        if (minimaindice == DataProcessor.MinimumVolIndices.Count - 1 || DataArray[i, 0] < RawBuffer[DataProcessor.MinimumVolIndices[minimaindice + 1]].Time)
+                        // loop ends because minimaIndex stops at the last minimum.
+                        if (minimaIndex == DataProcessor.MinimumVolIndices.Count - 1 || DataArray[i, 0] < RawBuffer[DataProcessor.MinimumVolIndices[minimaIndex + 1]].Time)
                         {
-                            minimaVolume = RawBuffer[DataProcessor.MinimumVolIndices[minimaindice]].TotalVolume;
+                            minimaVolume = RawBuffer[DataProcessor.MinimumVolIndices[minimaIndex]].TotalVolume;
                             if (minimaVolume < 0)
                             {
                                 // A negative baseline is clamped to 0, so it can never raise the
@@ -550,7 +550,7 @@ namespace ASLConnector
                         }
                         else
                         {
-                            minimaindice++;
+                            minimaIndex++;
                         }
                     }
                 }
