@@ -225,7 +225,7 @@ namespace ASLConnector
             string linestring = "";
             // Reads fixed positions 0 to 10, so both ToProcess and DataArray need at least 11
             // entries. Only the enabled entries are written, in index order.
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < Settings.BreathByBreathValues; i++)
             {
                 if (BreathByBreathData.ToProcess[i])
                 {

@@ -74,7 +74,7 @@ namespace ASLConnector
         /// </summary>
         static FilteredDataHandler()
         {
-            subscriptions = new ToProcessHandler(17, Settings.ContinousDataInfo);
+            subscriptions = new ToProcessHandler(Settings.ProcessedValues, Settings.ContinousDataInfo);
             // Every DataArray passed to DoFilterData must have 14 columns, because concatenation
             // copies only this array's column count.
             last_window = new double[2 * HalfWin, Settings.RawValues];
@@ -327,7 +327,7 @@ namespace ASLConnector
         public static void DoFilterDataV1(List<ProcessedData> Data)
         {
             // This requires conversion to a 2D array.
-            double[,] output_matrix = new double[Data.Count, 17];
+            double[,] output_matrix = new double[Data.Count, Settings.ProcessedValues];
             // An empty list raises no event. Columns 11 to 13 are never set here and stay 0.
             if (Data.Count == 0)
             {
