@@ -347,9 +347,9 @@ namespace ASLConnector
                 output_matrix[i, (int)ValueLabel.Chamber2Pressure] = Data[i].Chamber2Pressure;
                 output_matrix[i, (int)ValueLabel.BreathFileNumber] = Data[i].BreathFileNumber;
                 output_matrix[i, (int)ValueLabel.TidalVolume] = Data[i].TidalVolume;
-                output_matrix[i, 14] = Data[i].Chamber1Flow;
-                output_matrix[i, 15] = Data[i].Chamber2Flow;
-                output_matrix[i, 16] = Data[i].TotalFlow;
+                output_matrix[i, (int)Settings.FilteredEnum.CHAMBER1FLOW] = Data[i].Chamber1Flow;
+                output_matrix[i, (int)Settings.FilteredEnum.CHAMBER2FLOW] = Data[i].Chamber2Flow;
+                output_matrix[i, (int)Settings.FilteredEnum.TOTALFLOW] = Data[i].TotalFlow;
             }
 
             // Always true at this point, because an empty list returned earlier.
