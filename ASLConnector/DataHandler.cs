@@ -33,14 +33,14 @@ namespace ASLConnector
         private static bool _processBreathData;
         
 
-        public static event NewContionousDataEventHandler NewRawDataEvent;
-        private static void OnNewRawData(NewContinousDataEventArgs e)
+        public static event NewContinuousDataEventHandler NewRawDataEvent;
+        private static void OnNewRawData(NewContinuousDataEventArgs e)
         {
             if (NewRawDataEvent != null)
                 NewRawDataEvent(null, e);
         }
-        public static event NewContionousDataEventHandler NewFilteredDataEvent;
-        private static void OnNewFilteredData(NewContinousDataEventArgs e)
+        public static event NewContinuousDataEventHandler NewFilteredDataEvent;
+        private static void OnNewFilteredData(NewContinuousDataEventArgs e)
         {
             if (NewFilteredDataEvent != null)
             {
@@ -448,7 +448,7 @@ namespace ASLConnector
                 FilteredDataHandler.DoFilterData(DataArray);
                 // Subscribers get a reference to the same array, not a copy, so they see every
                 // change made to it before this call.
-                OnNewRawData(new NewContinousDataEventArgs(DataArray, NewValues));
+                OnNewRawData(new NewContinuousDataEventArgs(DataArray, NewValues));
                 AppendedWriteRaw(DataArray);
                 _processBreathData = breathCount > 0;
                 stat = 7;
@@ -847,7 +847,7 @@ namespace ASLConnector
         }
 
         //Events broadcast to subscriptions by models
-        public static void HandleFilteredData(object sender, NewContinousDataEventArgs e)
+        public static void HandleFilteredData(object sender, NewContinuousDataEventArgs e)
         {
             OnNewFilteredData(e);
             // The recording holds the subscribed columns, in the order its header names them.
@@ -874,7 +874,7 @@ namespace ASLConnector
                 for (int j = 0; j < row.Length; j++)
                     rows[i, j] = row[j];
             }
-            OnNewRawData(new NewContinousDataEventArgs(rows, (ushort)batch.Count));
+            OnNewRawData(new NewContinuousDataEventArgs(rows, (ushort)batch.Count));
             AppendedWriteRaw(rows);
         }
         public static void HandleBreathByBreathData(object sender, NewBreathByBreathDataEventArgs e)
@@ -883,11 +883,11 @@ namespace ASLConnector
         }
     }
 
-    public class NewContinousDataEventArgs : EventArgs
+    public class NewContinuousDataEventArgs : EventArgs
     {
         private readonly double[,] data_array;
         private readonly ushort new_values;
-        public NewContinousDataEventArgs(double[,] DataArray, ushort NewValues)
+        public NewContinuousDataEventArgs(double[,] DataArray, ushort NewValues)
         {
             data_array = DataArray;
             new_values = NewValues;

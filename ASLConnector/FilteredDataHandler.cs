@@ -10,7 +10,7 @@ namespace ASLConnector
     /// </summary>
     public static class FilteredDataHandler
     {
-        public static event NewContionousDataEventHandler? NewDataEvent;
+        public static event NewContinuousDataEventHandler? NewDataEvent;
         private static ToProcessHandler subscriptions;
         /// <summary>
         /// F is the window length, 2 * HalfWin + 1 = 21, and matches the 21 rows of g; each row is
@@ -74,7 +74,7 @@ namespace ASLConnector
         /// </summary>
         static FilteredDataHandler()
         {
-            subscriptions = new ToProcessHandler(Settings.ProcessedValues, Settings.ContinousDataInfo);
+            subscriptions = new ToProcessHandler(Settings.ProcessedValues, Settings.ContinuousDataInfo);
             // Every DataArray passed to DoFilterData must have 14 columns, because concatenation
             // copies only this array's column count.
             last_window = new double[2 * HalfWin, Settings.RawValues];
@@ -93,7 +93,7 @@ namespace ASLConnector
             MainHandler.ASLLogger.Log("BreathbyBreath", "Manikin type is " + manikinType);
         }
 
-        private static void OnNewData(NewContinousDataEventArgs e)
+        private static void OnNewData(NewContinuousDataEventArgs e)
         {
             NewDataEvent?.Invoke(null, e);
         }
@@ -317,7 +317,7 @@ namespace ASLConnector
             // Set the sample_offset
             sample_offset = (byte)(i - DataArray.GetLength(0) + HalfWin);
 
-            OnNewData(new NewContinousDataEventArgs(output_matrix, (ushort)output_matrix.GetLength(0)));
+            OnNewData(new NewContinuousDataEventArgs(output_matrix, (ushort)output_matrix.GetLength(0)));
         }
 
         /// <summary>
@@ -355,7 +355,7 @@ namespace ASLConnector
             // Always true at this point, because an empty list returned earlier.
             if (output_matrix.Length > 0)
             {
-                OnNewData(new NewContinousDataEventArgs(output_matrix, (ushort)output_matrix.GetLength(0)));
+                OnNewData(new NewContinuousDataEventArgs(output_matrix, (ushort)output_matrix.GetLength(0)));
             }
         }
 

@@ -63,5 +63,5 @@ namespace ASLConnector
     /// <summary>
     /// Event that will be raised once data has been collected on second iteration and beyond.
     /// </summary>
-    public delegate void NewContionousDataEventHandler(object sender, NewContinousDataEventArgs e);
+    public delegate void NewContinuousDataEventHandler(object sender, NewContinuousDataEventArgs e);
 }

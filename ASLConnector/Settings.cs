@@ -109,7 +109,7 @@ namespace ASLConnector
         }
         /// <summary>Gets numeric value names and units</summary>
         /// <value>Returns NumericValueHandler</value>
-        public static NumericValues ContinousDataInfo
+        public static NumericValues ContinuousDataInfo
         {
             get
             {

@@ -71,7 +71,7 @@ namespace ASLConnector
             DataHandler.NewBreathByBreathdataEvent += GetPEEPValues;
         }
 
-        private void SendVolumesHandler(object sender, NewContinousDataEventArgs e)
+        private void SendVolumesHandler(object sender, NewContinuousDataEventArgs e)
         {
             _volumeLock.Wait();
             try
@@ -84,7 +84,7 @@ namespace ASLConnector
             }
         }
 
-        private void SendVolumesRaw(object sender, NewContinousDataEventArgs e)
+        private void SendVolumesRaw(object sender, NewContinuousDataEventArgs e)
         {
             
             try
@@ -143,7 +143,7 @@ namespace ASLConnector
 
 
         //--------------------------------------------------------------------------------------
-        public void SendVolumesFiltered(object sender, NewContinousDataEventArgs e)
+        public void SendVolumesFiltered(object sender, NewContinuousDataEventArgs e)
         {
 
             try

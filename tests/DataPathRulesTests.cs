@@ -93,7 +93,7 @@ public class DataPathRulesTests
         using var dir = new TempDir();
         dir.Write("lung.ini", VR3ConfigHandlerTests.Header + "(_ini_computer)\tStand alone\t(int)\tglobal_stand_alone_flag\t=\t0\t()\t()\t()\n");
         var outputs = new List<double[,]>();
-        NewContionousDataEventHandler record = (s, e) => outputs.Add(e.DataArray);
+        NewContinuousDataEventHandler record = (s, e) => outputs.Add(e.DataArray);
         ManikinOfAge("Adult");
         subscriptions.Addvalue((ushort)Settings.FilteredEnum.TIME, Client);
         subscriptions.Addvalue((ushort)Settings.FilteredEnum.TOTALFLOW, Client);

@@ -117,13 +117,13 @@ namespace ASLConnector.CommandHandler
                     MainHandler.ASLLogger.Log("FilteredHandlerX", $"DataToSend was {DataToSend(DataHandler.FilterData.ToProcess)}...");
                     if (!filtered_subscription)
                     {
-                        DataHandler.NewFilteredDataEvent += new NewContionousDataEventHandler(SendFilteredData);
+                        DataHandler.NewFilteredDataEvent += new NewContinuousDataEventHandler(SendFilteredData);
                         filtered_subscription = true;
                     }
                 }
                 else
                 {
-                    DataHandler.NewFilteredDataEvent -= new NewContionousDataEventHandler(SendFilteredData);
+                    DataHandler.NewFilteredDataEvent -= new NewContinuousDataEventHandler(SendFilteredData);
                     filtered_subscription = false;
                 }
             }
@@ -155,7 +155,7 @@ namespace ASLConnector.CommandHandler
             return false;
         }
 
-        private void SendFilteredData(object sender, NewContinousDataEventArgs e)
+        private void SendFilteredData(object sender, NewContinuousDataEventArgs e)
         {
             try
             {
@@ -171,7 +171,7 @@ namespace ASLConnector.CommandHandler
 
         private void CloseAction(object sender, EventArgs e)
         {
-            DataHandler.NewFilteredDataEvent -= new NewContionousDataEventHandler(SendFilteredData);
+            DataHandler.NewFilteredDataEvent -= new NewContinuousDataEventHandler(SendFilteredData);
             DataHandler.FilterData.RemoveAll(thread_id);
         }
     }

@@ -133,7 +133,7 @@ namespace ASLConnector.CommandHandler
             return false;
         }
 
-        private void SendRawData(object? sender, NewContinousDataEventArgs e)
+        private void SendRawData(object? sender, NewContinuousDataEventArgs e)
         {
             // Only the channels whose flags are set are included in what is sent.
             OnSend(new PipeConnector.DataEventArgs(DataHandler.ReorganizeData(e.DataArray, raw_values)));
